@@ -286,7 +286,7 @@ public sealed class DroneCore : IDroneContext, IDroneControl
     public void Report(string text)
     {
         // A null text still produces an empty line.
-        Emit(DroneLogKind.Informational, text ?? "");
+        Emit(DroneLogKind.Info, text ?? "");
     }
 
     /// <summary>
@@ -426,7 +426,7 @@ public sealed class DroneCore : IDroneContext, IDroneControl
         if (sender is { } commandSender)
         {
             // Trimmed only for the echo. Parsing gets the line as given.
-            Emit(DroneLogKind.UserInput, commandSender.Name + "> " + line.Trim());
+            Emit(DroneLogKind.Command, commandSender.Name + "> " + line.Trim());
         }
 
         if (!Commands.TryParse(line, out command, out string[] args, out string rejection))
@@ -489,7 +489,7 @@ public sealed class DroneCore : IDroneContext, IDroneControl
                     return true;
 
                 case CommandResultKind.Instant:
-                    Emit(DroneLogKind.Informational, result.Message ?? "");
+                    Emit(DroneLogKind.Info, result.Message ?? "");
                     return true;
 
                 default:

@@ -528,6 +528,13 @@ namespace LCDrone.Core.Navigation
         }
     }
 
+    /// <summary>
+    /// Marks a behavior that moves the drone, so DroneCore.IsMoving can find it inside composites.
+    /// </summary>
+    public interface IMovementBehavior
+    {
+    }
+
     public interface IDroneSteering
     {
         bool StartSteer(

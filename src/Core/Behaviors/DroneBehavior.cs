@@ -26,7 +26,7 @@ public abstract class DroneBehavior
     public FailKind FailKind { get; private set; }
     public CancelReason? ExitReason { get; private set; }
     public bool IsRunning => Status == BehaviorStatus.Running;
-    public bool IsFinished => Status != BehaviorStatus.Idle && Status != BehaviorStatus.Running;
+    public bool IsFinished => Status != BehaviorStatus.NotStarted && Status != BehaviorStatus.Running;
     protected IDroneContext Context { get; private set; }
 
     protected DroneBehavior(string name)
@@ -74,7 +74,7 @@ public abstract class DroneBehavior
 
     internal void Start(IDroneContext context)
     {
-        if (Status != BehaviorStatus.Idle)
+        if (Status != BehaviorStatus.NotStarted)
         {
             // An instance runs only once; a new task needs a new instance.
             throw new InvalidOperationException("Behavior '" + Name + "' was already started.");

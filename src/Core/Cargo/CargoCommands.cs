@@ -44,7 +44,7 @@ public static class CargoCommands
             (context, args) => ExecuteDrop(core, all: true, args), helpLine: DropHelpLine));
         commands.Register(new DroneCommand(Cargo, "List what the drone carries.",
             (context, args) => args.Length == 0 ? ExecuteCargo(core) : BuiltInCommands.NoArguments(Cargo),
-            isTelemetry: true, helpLine: DropHelpLine));
+            readOnly: true, helpLine: DropHelpLine));
         commands.Register(new DroneCommand(Yes, "Say yes to the drone's question.",
             (context, args) => ExecuteEquipmentAnswer(core, pickup: true, args),
             aliases: new[] { "y" }, helpLine: EquipmentAnswerHelpLine));
@@ -77,11 +77,11 @@ public static class CargoCommands
             return CantCarry();
         }
 
-        // Whether the core has a "tow" module decides keepTug. dropFirst is never set from this
+        // Whether the core has a "tow" module decides canTow. The name is never set from this
         // command.
         bool hasTow = core.Modules.Get("tow") != null;
         return CommandResult.StartBehavior(new CollectScrapBehavior(
-            cargo, navigator, core.Report, dropFirst: null, keepTug: hasTow));
+            cargo, navigator, core.Report, canTow: hasTow));
     }
 
     static CommandResult ExecuteDeliver(DroneCore core, string[] args)
@@ -116,7 +116,7 @@ public static class CargoCommands
             {
                 new MoveToBehavior(navigator, MoveTarget.ShipInside),
                 new WaitBehavior(TowSettleSeconds, "let the tow settle"),
-                new DropCargoBehavior(cargo, deliver: true, core.Report, true, "drop the cargo"),
+                new DropCargoBehavior(cargo, all: true, core.Report, true, "drop the cargo"),
                 new MoveToBehavior(navigator, MoveTarget.Ship)
             }));
         }
@@ -126,7 +126,7 @@ public static class CargoCommands
         return CommandResult.StartBehavior(new SequenceBehavior(Deliver, new DroneBehavior[]
         {
             new MoveToBehavior(navigator, MoveTarget.Ship),
-            new DropCargoBehavior(cargo, deliver: true, core.Report, true, "drop the cargo")
+            new DropCargoBehavior(cargo, all: true, core.Report, true, "drop the cargo")
         }));
     }
 

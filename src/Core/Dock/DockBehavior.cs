@@ -1,6 +1,7 @@
 using System;
 using LCDrone.Core.Behaviors;
 using LCDrone.Core.Cargo;
+using LCDrone.Core.Commands;
 using LCDrone.Core.Navigation;
 
 namespace LCDrone.Core.Dock
@@ -176,14 +177,14 @@ namespace LCDrone.Core.Dock
                 "Fly into the ship's dock and stow (drops the cargo).",
                 (context, args) => ExecuteDock(core, args),
                 kind: DroneCommandKind.Behavior,
-                helpSegment: HelpLine));
+                helpLine: HelpLine));
 
             core.Commands.Register(new DroneCommand(
                 Undock,
                 "Come out of the dock and hover.",
                 (context, args) => ExecuteUndock(core, args),
                 kind: DroneCommandKind.Behavior,
-                helpSegment: HelpLine));
+                helpLine: HelpLine));
         }
 
         internal const string HelpLine = "go to entrance/ship/me - Fly; dock [n]/undock.";

@@ -32,7 +32,7 @@ namespace LCDrone.Core.Lamp
                 (context, args) => ExecuteWithModule(core, args),
                 Usage,
                 kind: DroneCommandKind.Instant,
-                helpSegment: HelpLine));
+                helpLine: HelpLine));
         }
 
         private static CommandResult ExecuteWithModule(DroneCore core, string[] args)

@@ -80,8 +80,8 @@ namespace LCDrone.Core.Mapping
                     number,
                     mainTile,
                     tiles[mainTile].Name,
-                    new Slice<int>(groups[g].ToArray()),
-                    new Slice<int>(neighbourNumbers.ToArray()));
+                    new ArraySegment<int>(groups[g].ToArray()),
+                    new ArraySegment<int>(neighbourNumbers.ToArray()));
             }
 
             var roomOfTile = new int[count];

@@ -93,7 +93,7 @@ namespace LCDrone.Core.Modules
                 false,
                 new[] { "modules buy" },
                 kind: DroneCommandKind.Instant,
-                autopilotSafe: true,
+                readOnly: true,
                 helpLine: HelpLine));
 
             registry.Register(new DroneCommand(
@@ -104,7 +104,7 @@ namespace LCDrone.Core.Modules
                 false,
                 new[] { "modules install" },
                 kind: DroneCommandKind.Instant,
-                autopilotSafe: false,
+                readOnly: false,
                 helpLine: HelpLine));
 
             // Remove is an alias here, so "module remove" and "module uninstall" are one command.
@@ -116,7 +116,7 @@ namespace LCDrone.Core.Modules
                 false,
                 new[] { Remove, "modules uninstall", "modules remove" },
                 kind: DroneCommandKind.Instant,
-                autopilotSafe: false,
+                readOnly: false,
                 helpLine: HelpLine));
 
             // This only catches "module" with no known verb. The text matches ModuleText.Usage, so

@@ -2,15 +2,6 @@ using System;
 
 namespace LCDrone.Core.Modules;
 
-// Which slot a module can occupy.
-public enum ModuleSlotKind
-{
-    Corner,
-    Top,
-    Back,
-    Lamp
-}
-
 // A drone module the buy menu and upgrade layout know about. The module
 // instance itself is created on demand through the factory.
 public sealed class ModuleDefinition

@@ -11,18 +11,19 @@ namespace LCDrone.Core.Save
             DroneFleetSnapshot snapshot,
             int legacyMaxHealth,
             out DroneFleetSnapshot migrated,
-            out string error)
+            out string error,
+            int completedQuotas = 0)
         {
             migrated = null;
-            // 6 is the newest schema; raising it needs a new step below.
+            // 8 is the newest schema; raising it needs a new step below.
             if (snapshot == null || snapshot.Drones == null ||
                 snapshot.SchemaVersion < OldestSupportedSchema ||
-                snapshot.SchemaVersion > 6)
+                snapshot.SchemaVersion > 8)
             {
                 error = "Unsupported or missing drone fleet schema.";
                 return false;
             }
-            if (snapshot.SchemaVersion == 6)
+            if (snapshot.SchemaVersion == 8)
             {
                 // A current save is returned as the same instance, with no copy made.
                 migrated = snapshot; error = ""; return true;
@@ -45,6 +46,8 @@ namespace LCDrone.Core.Save
             if (version == 3) { modules = V3ToV4(drones); version = 4; }
             if (version == 4) { turretAmmo = V4ToV5(drones); version = 5; }
             if (version == 5) { V5ToV6(drones); version = 6; }
+            if (version == 6) { V6ToV7(drones); version = 7; }
+            if (version == 7) { V7ToV8(drones, completedQuotas); version = 8; }
             migrated = new DroneFleetSnapshot
             {
                 SchemaVersion = version, Drones = drones, Modules = modules, TurretAmmo = turretAmmo,
@@ -98,6 +101,20 @@ namespace LCDrone.Core.Save
             // schema 5 had no dock flag: every drone starts undocked
             foreach (var drone in drones)
                 if (drone != null) drone.Docked = false;
+        }
+
+        private static void V6ToV7(List<DroneSaveRecord> drones)
+        {
+            // schema 6 had no drone numbers: every drone starts unnumbered and the load numbers it
+            foreach (var drone in drones)
+                if (drone != null) drone.Number = 0;
+        }
+
+        private static void V7ToV8(List<DroneSaveRecord> drones, int completedQuotas)
+        {
+            // schema 7 had no loss quota: a lost drone counts as lost at the current quota
+            foreach (var drone in drones)
+                if (drone != null) drone.LostAtQuota = drone.Lost ? completedQuotas : 0;
         }
     }
 }

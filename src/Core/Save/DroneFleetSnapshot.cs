@@ -41,6 +41,8 @@ namespace LCDrone.Core.Save
         public int TurretAmmo;
         /// <summary>Whether the drone sits in the dock (schema 6).</summary>
         public bool Docked;
+        public int Number;
+        public int LostAtQuota;
     }
 
     [Serializable] public sealed class UpgradeLevelRecord

@@ -25,7 +25,7 @@ namespace LCDrone.Core.Scanning
                 ScanCommands.DebugScan,
                 "Scan and always spawn bonus scrap in the room.",
                 (_, args) => ScanCommands.ExecuteScan(core, args, forceBonus: true, scanner: null),
-                hidden: true));
+                debugOnly: true));
         }
     }
 }

@@ -4,13 +4,6 @@
  */
 namespace LCDrone.Core.TerminalScreen
 {
-    public enum MonitorRemovalAction
-    {
-        None,
-        KeepSelection,
-        ShowNext,
-    }
-
     public static class MonitorRemoval
     {
         public static MonitorRemovalAction Plan(int removedIndex, int selectedIndex, int countAfter, out int index)
