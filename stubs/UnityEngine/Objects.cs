@@ -232,11 +232,11 @@ namespace UnityEngine
             }
         }
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
+        internal bool started;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool started;
 
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine)
         {
@@ -261,7 +261,7 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.frameCount++;
-            var live = Live.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToList();
+            var live = Live.OfType<Behaviour>().Where(b => b.isActiveAndEnabled).ToList();
             foreach (var b in live.Where(b => !b.started))
             {
                 b.started = true;
