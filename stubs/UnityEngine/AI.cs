@@ -142,18 +142,18 @@ namespace UnityEngine.AI
             get
             {
                 if (!hasPath) return 0f;
-                float d = Vector3.Distance(GetPathOrigin(), current.points[corner]);
+                float d = Vector3.Distance(Origin(), current.points[corner]);
                 for (int i = corner + 1; i < current.points.Length; i++)
                     d += Vector3.Distance(current.points[i - 1], current.points[i]);
                 return d;
             }
         }
 
-        public Vector3 GetPathOrigin() => transform.position - Vector3.up * baseOffset;
+        internal Vector3 Origin() => transform.position - Vector3.up * baseOffset;
 
         void CopyPathTo(NavMeshPath target)
         {
-            target.points = hasPath ? new[] { GetPathOrigin() }.Concat(current.points.Skip(corner)).ToArray() : Array.Empty<Vector3>();
+            target.points = hasPath ? new[] { Origin() }.Concat(current.points.Skip(corner)).ToArray() : Array.Empty<Vector3>();
             target.status = current.status;
         }
 
@@ -163,7 +163,7 @@ namespace UnityEngine.AI
                 return false;
             destination = hit.position;
             var p = new NavMeshPath();
-            if (!NavMesh.CalculatePath(GetPathOrigin(), hit.position, areaMask, p))
+            if (!NavMesh.CalculatePath(Origin(), hit.position, areaMask, p))
                 return false;
             current = p;
             corner = 1;
@@ -182,7 +182,7 @@ namespace UnityEngine.AI
                 velocity = Vector3.zero;
                 return;
             }
-            Vector3 from = GetPathOrigin(), to = current.points[corner];
+            Vector3 from = Origin(), to = current.points[corner];
             float step = speed * Time.deltaTime, d = Vector3.Distance(from, to);
             if (corner == current.points.Length - 1 && d <= Math.Max(stoppingDistance, 0.01f))
             {

@@ -1,0 +1,315 @@
+// Stand-in for DawnLib (the content library the plug-in registers its terminal command, store
+// predicates, pricing and save data through), with only the members the plug-in calls. Terminal
+// commands answer their keyword; the save container keeps values in memory per save file.
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using DunGen.Graph;
+using UnityEngine;
+
+namespace Dawn
+{
+    public class NamespacedKey
+    {
+        protected NamespacedKey(string @namespace, string key)
+        {
+            Namespace = @namespace;
+            Key = key;
+        }
+
+        public string Namespace { get; }
+        public string Key { get; }
+
+        public static NamespacedKey From(string @namespace, string key) => new NamespacedKey(@namespace, key);
+
+        public override bool Equals(object obj) => obj is NamespacedKey other && other.Namespace == Namespace && other.Key == Key;
+        public override int GetHashCode() => HashCode.Combine(Namespace, Key);
+        public override string ToString() => Namespace + ":" + Key;
+    }
+
+    public sealed class NamespacedKey<T> : NamespacedKey
+    {
+        NamespacedKey(string @namespace, string key) : base(@namespace, key) { }
+
+        public new static NamespacedKey<T> From(string @namespace, string key) => new NamespacedKey<T>(@namespace, key);
+    }
+
+    public interface IProvider<T>
+    {
+        T Provide();
+    }
+
+    public sealed class SimpleProvider<T> : IProvider<T>
+    {
+        readonly T value;
+        public SimpleProvider(T value) => this.value = value;
+        public T Provide() => value;
+    }
+
+    public class TerminalPurchaseResult
+    {
+        public bool Purchasable { get; private set; }
+        public bool Visible { get; private set; }
+        public TerminalNode FailNode { get; private set; }
+
+        public static TerminalPurchaseResult Success() => new TerminalPurchaseResult { Purchasable = true, Visible = true };
+        public static TerminalPurchaseResult Hidden() => new TerminalPurchaseResult();
+
+        public TerminalPurchaseResult SetFailNode(TerminalNode node)
+        {
+            FailNode = node;
+            return this;
+        }
+    }
+
+    /// <summary>Named values kept in one save file; Set and TryGet work on the values as they are.</summary>
+    public class PersistentDataContainer
+    {
+        static readonly List<PersistentDataContainer> corrupted = new List<PersistentDataContainer>();
+        readonly Dictionary<NamespacedKey, object> values = new Dictionary<NamespacedKey, object>();
+
+        /// <summary>The containers whose file could not be read.</summary>
+        static IEnumerable<PersistentDataContainer> HasCorruptedData => corrupted;
+
+        public void Set<T>(NamespacedKey key, T value) => values[key] = value;
+
+        public bool TryGet<T>(NamespacedKey key, out T value)
+        {
+            if (values.TryGetValue(key, out var stored) && stored is T typed)
+            {
+                value = typed;
+                return true;
+            }
+            value = default;
+            return false;
+        }
+    }
+
+    public enum ClearText { None, Result }
+    public enum MatchInsert { Above, Below, Replace }
+    public enum MatchIndex { First, Last, All }
+
+    public sealed class TerminalCommandBasicInformation
+    {
+        public TerminalCommandBasicInformation(string commandName, string category, string description, ClearText clearText)
+        {
+            CommandName = commandName;
+            Category = category;
+            Description = description;
+            ClearText = clearText;
+        }
+
+        public string CommandName { get; }
+        public string Category { get; }
+        public string Description { get; }
+        public ClearText ClearText { get; }
+    }
+
+    public sealed class DawnEventDrivenCommandInfo
+    {
+        public TerminalNode ResultNode { get; internal set; }
+        internal Action<Terminal, TerminalNode> OnTerminalEvent;
+    }
+
+    public sealed class DawnTerminalCommandInfo
+    {
+        public NamespacedKey<DawnTerminalCommandInfo> Key { get; internal set; }
+        public List<string> Keywords { get; internal set; } = new List<string>();
+        public DawnEventDrivenCommandInfo EventDrivenCommandInfo { get; internal set; }
+    }
+
+    public sealed class TerminalCommandBuilder
+    {
+        internal readonly DawnTerminalCommandInfo Info = new DawnTerminalCommandInfo();
+
+        public TerminalCommandBuilder SetKeywords(List<string> keywords)
+        {
+            Info.Keywords = keywords;
+            return this;
+        }
+
+        public TerminalCommandBuilder DefineEventDrivenCommand(Action<EventDrivenCommandBuilder> build)
+        {
+            var eventBuilder = new EventDrivenCommandBuilder();
+            build(eventBuilder);
+            Info.EventDrivenCommandInfo = eventBuilder.Info;
+            return this;
+        }
+    }
+
+    public sealed class EventDrivenCommandBuilder
+    {
+        internal readonly DawnEventDrivenCommandInfo Info = new DawnEventDrivenCommandInfo { ResultNode = ScriptableObject.CreateInstance<TerminalNode>() };
+
+        public EventDrivenCommandBuilder SetResultNodeDisplayText(Func<string> text)
+        {
+            Info.ResultNode.displayText = text();
+            return this;
+        }
+
+        public EventDrivenCommandBuilder SetOnTerminalEvent(Action<Terminal, TerminalNode> onEvent)
+        {
+            Info.OnTerminalEvent = onEvent;
+            return this;
+        }
+    }
+
+    /// <summary>
+    /// Inserts text into a node's display text next to the first (or every) match of an anchor.
+    /// The insertion is made when the node is set.
+    /// </summary>
+    public sealed class TerminalTextModifier
+    {
+        readonly string anchor;
+        readonly IProvider<string> text;
+        MatchInsert insert = MatchInsert.Below;
+        MatchIndex index = MatchIndex.First;
+        TerminalNode node;
+
+        public TerminalTextModifier(string anchor, IProvider<string> text)
+        {
+            this.anchor = anchor;
+            this.text = text;
+        }
+
+        public TerminalTextModifier SetNodeFromKeyword(string keyword)
+        {
+            node = DawnLib.FindKeyword(keyword)?.specialKeywordResult;
+            Apply();
+            return this;
+        }
+
+        public TerminalTextModifier SetInsertStyle(MatchInsert style)
+        {
+            insert = style;
+            Apply();
+            return this;
+        }
+
+        public TerminalTextModifier SetIndexStyle(MatchIndex style)
+        {
+            index = style;
+            Apply();
+            return this;
+        }
+
+        string original;
+
+        void Apply()
+        {
+            if (node == null) return;
+            original ??= node.displayText;
+            var result = original;
+            var at = index == MatchIndex.Last ? result.LastIndexOf(anchor, StringComparison.Ordinal) : result.IndexOf(anchor, StringComparison.Ordinal);
+            if (at < 0) return;
+            var added = text.Provide();
+            result = insert switch
+            {
+                MatchInsert.Above => result.Insert(at, added),
+                MatchInsert.Replace => result.Remove(at, anchor.Length).Insert(at, added),
+                _ => result.Insert(at + anchor.Length, added),
+            };
+            node.displayText = result;
+        }
+    }
+
+    public sealed class DawnDungeonInfo
+    {
+        public NamespacedKey Key { get; internal set; }
+    }
+
+    public sealed class DawnUnlockableItemInfo
+    {
+        public TerminalNode RequestNode { get; internal set; }
+    }
+
+    public static class DawnLib
+    {
+        static readonly List<DawnTerminalCommandInfo> commands = new List<DawnTerminalCommandInfo>();
+        static readonly Dictionary<string, PersistentDataContainer> saves = new Dictionary<string, PersistentDataContainer>();
+
+        public static DawnTerminalCommandInfo DefineTerminalCommand(NamespacedKey<DawnTerminalCommandInfo> key,
+            TerminalCommandBasicInformation information, Action<TerminalCommandBuilder> build)
+        {
+            var builder = new TerminalCommandBuilder();
+            build(builder);
+            builder.Info.Key = key;
+            commands.Add(builder.Info);
+            return builder.Info;
+        }
+
+        /// <summary>The container of the save file the game has loaded.</summary>
+        public static PersistentDataContainer GetCurrentSave()
+        {
+            var file = GameNetworkManager.Instance?.currentSaveFileName;
+            if (file == null) return null;
+            if (!saves.TryGetValue(file, out var save)) saves[file] = save = new PersistentDataContainer();
+            return save;
+        }
+
+        /// <summary>Finds the command a typed word belongs to, runs its event and gives its result node.</summary>
+        public static TerminalNode RunCommand(Terminal terminal, string word)
+        {
+            foreach (var command in commands)
+            {
+                if (!command.Keywords.Contains(word) || command.EventDrivenCommandInfo == null) continue;
+                var node = command.EventDrivenCommandInfo.ResultNode;
+                command.EventDrivenCommandInfo.OnTerminalEvent?.Invoke(terminal, node);
+                return node;
+            }
+            return null;
+        }
+
+        internal static TerminalKeyword FindKeyword(string word)
+        {
+            var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+            if (terminal?.terminalNodes == null) return null;
+            foreach (var keyword in terminal.terminalNodes.allKeywords)
+                if (keyword.word == word) return keyword;
+            return null;
+        }
+
+        public static bool TryGetDawnInfo(this DungeonFlow flow, out DawnDungeonInfo info)
+        {
+            info = new DawnDungeonInfo { Key = NamespacedKey.From("lethal_company", flow.name.ToLowerInvariant()) };
+            return true;
+        }
+
+        public static DawnUnlockableItemInfo GetDawnInfo(this UnlockableItem unlockable) =>
+            unlockable.shopSelectionNode == null ? null : new DawnUnlockableItemInfo { RequestNode = unlockable.shopSelectionNode };
+    }
+}
+
+namespace Dusk
+{
+    using Dawn;
+
+    public abstract class DuskTerminalPredicate : ScriptableObject
+    {
+        public abstract void Register(NamespacedKey namespacedKey);
+        public abstract TerminalPurchaseResult CanPurchase();
+    }
+
+    public abstract class DuskPricingStrategy : ScriptableObject, IProvider<int>
+    {
+        public abstract void Register(NamespacedKey id);
+        public abstract int Provide();
+    }
+
+    public class DuskConfig
+    {
+        public ConfigEntry<int> Cost;
+    }
+
+    public class DuskItemDefinition : ScriptableObject
+    {
+        public int Cost;
+        public DuskConfig Config;
+    }
+
+    public class DuskUnlockableDefinition : ScriptableObject
+    {
+        public int Cost;
+        public DuskConfig Config;
+    }
+}
