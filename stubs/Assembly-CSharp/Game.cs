@@ -7,17 +7,15 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-public class Terminal : NetworkBehaviour { public TerminalNodesList terminalNodes; }
-public class TerminalNode : ScriptableObject { public string displayText = ""; }
-public class TerminalKeyword : ScriptableObject { public string word; public TerminalNode specialKeywordResult; }
-public class TerminalNodesList : ScriptableObject { public List<TerminalKeyword> allKeywords = new List<TerminalKeyword>(); }
 public class StartOfRound : NetworkBehaviour { public static StartOfRound Instance; }
 public class RoundManager : NetworkBehaviour { public static RoundManager Instance; }
 public class GameNetworkManager : MonoBehaviour { public static GameNetworkManager Instance; public string currentSaveFileName = "LCSaveFile1"; }
 public class HUDManager : NetworkBehaviour { public static HUDManager Instance; }
 public class GrabbableObject : NetworkBehaviour { }
-public class Item : ScriptableObject { }
-public class ShotgunItem : GrabbableObject { }
+public class ShotgunItem : GrabbableObject
+{
+    public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward) { }
+}
 public class SprayPaintItem : GrabbableObject { }
 public class EntranceTeleport : NetworkBehaviour
 {
@@ -36,10 +34,15 @@ public class InteractTrigger : NetworkBehaviour { }
 public class MineshaftElevatorController : NetworkBehaviour { }
 public class DoorLock : NetworkBehaviour { }
 public class BreakerBox : NetworkBehaviour { }
-public class Landmine : NetworkBehaviour { }
+public class Landmine : NetworkBehaviour
+{
+    public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f,
+        int nonLethalDamage = 50, float physicsForce = 0f, GameObject overridePrefab = null, bool goThroughCar = false)
+    {
+    }
+}
 public class ShipTeleporter : NetworkBehaviour { }
 [Serializable] public class UnlockableItem { public TerminalNode shopSelectionNode; }
-public class SandSpiderWebTrap : MonoBehaviour { }
 
 public interface IHittable
 {

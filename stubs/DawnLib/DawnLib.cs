@@ -155,8 +155,8 @@ namespace Dawn
     }
 
     /// <summary>
-    /// Inserts text into a node's display text next to the first (or every) match of an anchor.
-    /// The insertion is made when the node is set.
+    /// Inserts text into a keyword's node next to the first (or last) match of an anchor; the
+    /// terminal applies it whenever a line is typed.
     /// </summary>
     public sealed class TerminalTextModifier
     {
@@ -164,52 +164,49 @@ namespace Dawn
         readonly IProvider<string> text;
         MatchInsert insert = MatchInsert.Below;
         MatchIndex index = MatchIndex.First;
+        string keyword;
         TerminalNode node;
+        string original;
 
         public TerminalTextModifier(string anchor, IProvider<string> text)
         {
             this.anchor = anchor;
             this.text = text;
+            DawnLib.Modifiers.Add(this);
         }
 
-        public TerminalTextModifier SetNodeFromKeyword(string keyword)
+        public TerminalTextModifier SetNodeFromKeyword(string word)
         {
-            node = DawnLib.FindKeyword(keyword)?.specialKeywordResult;
-            Apply();
+            keyword = word;
             return this;
         }
 
         public TerminalTextModifier SetInsertStyle(MatchInsert style)
         {
             insert = style;
-            Apply();
             return this;
         }
 
         public TerminalTextModifier SetIndexStyle(MatchIndex style)
         {
             index = style;
-            Apply();
             return this;
         }
 
-        string original;
-
-        void Apply()
+        internal void Apply(Terminal terminal)
         {
-            if (node == null) return;
-            original ??= node.displayText;
-            var result = original;
-            var at = index == MatchIndex.Last ? result.LastIndexOf(anchor, StringComparison.Ordinal) : result.IndexOf(anchor, StringComparison.Ordinal);
+            var target = terminal.terminalNodes.allKeywords.Find(k => k.word == keyword)?.specialKeywordResult;
+            if (target == null) return;
+            if (target != node) (node, original) = (target, target.displayText);
+            var at = index == MatchIndex.Last ? original.LastIndexOf(anchor, StringComparison.Ordinal) : original.IndexOf(anchor, StringComparison.Ordinal);
             if (at < 0) return;
             var added = text.Provide();
-            result = insert switch
+            node.displayText = insert switch
             {
-                MatchInsert.Above => result.Insert(at, added),
-                MatchInsert.Replace => result.Remove(at, anchor.Length).Insert(at, added),
-                _ => result.Insert(at + anchor.Length, added),
+                MatchInsert.Above => original.Insert(at, added),
+                MatchInsert.Replace => original.Remove(at, anchor.Length).Insert(at, added),
+                _ => original.Insert(at + anchor.Length, added),
             };
-            node.displayText = result;
         }
     }
 
@@ -247,9 +244,14 @@ namespace Dawn
             return save;
         }
 
+        internal static readonly List<TerminalTextModifier> Modifiers = new List<TerminalTextModifier>();
+
+        static DawnLib() => Terminal.CommandHook = RunCommand;
+
         /// <summary>Finds the command a typed word belongs to, runs its event and gives its result node.</summary>
-        public static TerminalNode RunCommand(Terminal terminal, string word)
+        static TerminalNode RunCommand(Terminal terminal, string word)
         {
+            foreach (var modifier in Modifiers) modifier.Apply(terminal);
             foreach (var command in commands)
             {
                 if (!command.Keywords.Contains(word) || command.EventDrivenCommandInfo == null) continue;
@@ -257,15 +259,6 @@ namespace Dawn
                 command.EventDrivenCommandInfo.OnTerminalEvent?.Invoke(terminal, node);
                 return node;
             }
-            return null;
-        }
-
-        internal static TerminalKeyword FindKeyword(string word)
-        {
-            var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
-            if (terminal?.terminalNodes == null) return null;
-            foreach (var keyword in terminal.terminalNodes.allKeywords)
-                if (keyword.word == word) return keyword;
             return null;
         }
 
