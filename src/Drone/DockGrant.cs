@@ -1,6 +1,5 @@
 using Dawn;
 using HarmonyLib;
-using LCDrone.Core.Logging;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -123,7 +123,7 @@ internal static class MapLabels {
         if (map == null || !TryGetSetup(out Transform parent, out TMP_Text template)) return;
         // At a size setting of 150, the scale is 1.5 and room numbers get a font size of 63.
         float size = RoomFontSize * NumberLabelScale;
-        Color color = PluginConfig.ReadMapColor(Plugin.BoundConfig.RoomNumberColor);
+        Color color = PluginConfig.ReadColor(Plugin.BoundConfig.RoomNumberColor);
         foreach (var room in map.Rooms.Rooms) {
             if (map.TryGetRoomPoint(room.Number, out var pos)
                 && map.TryGetRoomFloor(room.Number, out int floor)) {
@@ -208,7 +208,7 @@ internal static class MapLabels {
         // The old labels are already gone at this point, so a failed setup leaves none.
         if (!TryGetSetup(out Transform parent, out TMP_Text template)) return;
         float size = OutsideFontSize * NumberLabelScale;
-        Color color = PluginConfig.ReadMapColor(Plugin.BoundConfig.OutsideNumberColor);
+        Color color = PluginConfig.ReadColor(Plugin.BoundConfig.OutsideNumberColor);
         foreach (var target in MapService.OutsideTargets) {
             switch (target.Kind) {
                 case OutsideTargetKind.Entrance:
@@ -357,9 +357,9 @@ internal static class MapLabels {
         // Door pins are left as they are, since they do not use the number style.
         float scale = NumberLabelScale;
         RestyleLabels(roomLabels, RoomFontSize * scale,
-            PluginConfig.ReadMapColor(Plugin.BoundConfig.RoomNumberColor));
+            PluginConfig.ReadColor(Plugin.BoundConfig.RoomNumberColor));
         RestyleLabels(outsidePointLabels, OutsideFontSize * scale,
-            PluginConfig.ReadMapColor(Plugin.BoundConfig.OutsideNumberColor));
+            PluginConfig.ReadColor(Plugin.BoundConfig.OutsideNumberColor));
     }
 
     private static void RestyleLabels(List<GameObject> list, float fontSize, Color color) {

@@ -234,7 +234,7 @@ internal static class MapOutlines {
 
     // Always opaque.
     private static Color GetColor() {
-        Color c = PluginConfig.ReadMapColor(Plugin.BoundConfig.RoomOutlineColor);
+        Color c = PluginConfig.ReadColor(Plugin.BoundConfig.RoomOutlineColor);
         // Alpha is forced to 1.
         return new Color(c.r, c.g, c.b, 1f);
     }

@@ -3,7 +3,6 @@ using GameNetcodeStuff;
 using LCDrone.Cargo;
 using LCDrone.Core.Cargo;
 using LCDrone.Core.Navigation;
-using LCDrone.Core.Scan;
 using LCDrone.Drone;
 using LCDrone.Mapping;
 using PathfindingLib.Utilities;

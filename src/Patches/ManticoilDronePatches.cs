@@ -1,6 +1,5 @@
 using HarmonyLib;
 using LCDrone.Drone;
-using LCDrone.Input;
 using UnityEngine;
 
 namespace LCDrone.Patches;

@@ -10,7 +10,12 @@ namespace DunGen
     public class Dungeon : MonoBehaviour { }
     public class Doorway : MonoBehaviour { }
     public class Door : MonoBehaviour { }
-    public class AdjacentRoomCullingModified : MonoBehaviour { }
+    public class AdjacentRoomCullingModified : MonoBehaviour
+    {
+        Dictionary<Tile, List<Renderer>> tileRenderers = new Dictionary<Tile, List<Renderer>>();
+        Dictionary<Door, List<Renderer>> doorRenderers = new Dictionary<Door, List<Renderer>>();
+        Dictionary<Tile, List<Light>> lightSources = new Dictionary<Tile, List<Light>>();
+    }
 }
 
 namespace DunGen.Graph

@@ -7,10 +7,86 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-public class StartOfRound : NetworkBehaviour { public static StartOfRound Instance; }
-public class RoundManager : NetworkBehaviour { public static RoundManager Instance; }
-public class GameNetworkManager : MonoBehaviour { public static GameNetworkManager Instance; public string currentSaveFileName = "LCSaveFile1"; }
-public class HUDManager : NetworkBehaviour { public static HUDManager Instance; }
+public class StartOfRound : NetworkBehaviour
+{
+    public static StartOfRound Instance;
+    public PlayerControllerB[] allPlayerScripts = Array.Empty<PlayerControllerB>();
+    public PlayerControllerB localPlayerController;
+    public ManualCameraRenderer mapScreen;
+    public UnlockablesList unlockablesList = new UnlockablesList();
+    public Transform elevatorTransform;
+    public Collider shipInnerRoomBounds;
+    public Camera activeCamera;
+    public DunGen.AdjacentRoomCullingModified occlusionCuller;
+    public bool allPlayersDead;
+    public bool localPlayerUsingController;
+    public bool firingPlayersCutsceneRunning;
+    public int livingPlayers = 1;
+    public int collidersAndRoomMask;
+    public int collidersAndRoomMaskAndDefault;
+    public List<NetworkObject> VehiclesList = new List<NetworkObject>();
+
+    void Awake() => Instance = this;
+    void Start() { }
+    public void SetShipReadyToLand() { }
+    public void ShipHasLeft() { }
+    public void UnlockShipObject(int unlockableID) => unlockablesList.unlockables[unlockableID].hasBeenUnlockedByPlayer = true;
+}
+
+[Serializable]
+public class UnlockablesList
+{
+    public List<UnlockableItem> unlockables = new List<UnlockableItem>();
+}
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance;
+    public bool dungeonIsGenerating;
+    public int totalScrapValueInLevel;
+
+    void Awake() => Instance = this;
+    public override void OnDestroy() { }
+    public void GenerateNewFloor() => SetExitIDs(Vector3.zero);
+
+    public void SetExitIDs(Vector3 mainEntrancePosition)
+    {
+        var id = 1;
+        foreach (var entrance in FindObjectsOfType<EntranceTeleport>())
+            if (entrance.entranceId != 0) entrance.entranceId = id++;
+    }
+
+    /// <summary>The nearest navmesh point within the radius, else the position itself.</summary>
+    public Vector3 GetNavMeshPosition(Vector3 pos, UnityEngine.AI.NavMeshHit navHit = default, float sampleRadius = 5f, int areaMask = -1) =>
+        UnityEngine.AI.NavMesh.SamplePosition(pos, out navHit, sampleRadius, areaMask) ? navHit.position : pos;
+
+    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
+    {
+        foreach (var enemy in FindObjectsOfType<EnemyAI>())
+            if (Vector3.Distance(enemy.transform.position, noisePosition) <= noiseRange)
+                enemy.DetectNoise(noisePosition, noiseLoudness, timesPlayedInSameSpot, noiseID);
+    }
+}
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+    public string currentSaveFileName = "LCSaveFile1";
+    public PlayerControllerB localPlayerController;
+    public bool disableSteam = true;
+    public bool isHostingGame = true;
+
+    void Awake() => Instance = this;
+    public void SaveGame() { }
+    public void ResetSavedGameValues() { }
+}
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance;
+    public AudioSource UIAudio;
+
+    void Awake() => Instance = this;
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") =>
+        Debug.Log($"[tip] {headerText}: {bodyText}");
+}
 public class GrabbableObject : NetworkBehaviour { }
 public class ShotgunItem : GrabbableObject
 {
@@ -25,7 +101,23 @@ public class EntranceTeleport : NetworkBehaviour
     public Transform exitPoint;
 }
 public class AnimatedObjectTrigger : NetworkBehaviour { }
-public class ShipBuildModeManager : NetworkBehaviour { public static ShipBuildModeManager Instance; }
+public class ShipBuildModeManager : NetworkBehaviour
+{
+    public static ShipBuildModeManager Instance;
+    PlaceableShipObject placingObject;
+    bool CanConfirmPosition;
+    float timeSincePlacingObject;
+    public bool InBuildMode;
+
+    void Awake() => Instance = this;
+    public bool PlayerMeetsConditionsToBuild(bool log = true) => true;
+    public void ConfirmBuildMode_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+    public void StoreObjectLocalClient() { }
+    [ServerRpc(RequireOwnership = false)]
+    public void PlaceShipObjectServerRpc(Vector3 newPosition, Vector3 newRotation, NetworkObjectReference objectRef, int playerWhoMoved) { }
+    [ServerRpc(RequireOwnership = false)]
+    public void StoreObjectServerRpc(NetworkObjectReference objectRef, int playerWhoStored) { }
+}
 public class PlaceableShipObject : MonoBehaviour { }
 public class AutoParentToShip : MonoBehaviour { }
 public class ManualCameraRenderer : NetworkBehaviour { }
@@ -42,7 +134,13 @@ public class Landmine : NetworkBehaviour
     }
 }
 public class ShipTeleporter : NetworkBehaviour { }
-[Serializable] public class UnlockableItem { public TerminalNode shopSelectionNode; }
+[Serializable]
+public class UnlockableItem
+{
+    public string unlockableName = "";
+    public TerminalNode shopSelectionNode;
+    public bool hasBeenUnlockedByPlayer;
+}
 
 public interface IHittable
 {
@@ -67,5 +165,18 @@ public interface IVisibleThreat
 
 namespace GameNetcodeStuff
 {
-    public class PlayerControllerB : NetworkBehaviour { }
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        public string playerUsername = "Player";
+        public ulong playerClientId;
+        public ulong actualClientId;
+        public bool isPlayerControlled = true;
+        public bool isPlayerDead;
+        public bool isInsideFactory;
+        public bool isInHangarShipRoom;
+        public Camera gameplayCamera;
+
+        void SetHoverTipAndCurrentInteractTrigger() { }
+        public void CancelSpecialTriggerAnimations() { }
+    }
 }

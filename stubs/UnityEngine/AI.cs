@@ -288,4 +288,19 @@ namespace UnityEngine
             return default;
         }
     }
+
+}
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshObstacleShape { Capsule, Box }
+
+    public sealed class NavMeshObstacle : Behaviour
+    {
+        public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Box;
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+    }
 }

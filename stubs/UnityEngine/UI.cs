@@ -242,6 +242,7 @@ namespace UnityEngine.Rendering.HighDefinition
         protected virtual void Setup(ScriptableRenderContext renderContext, CommandBuffer cmd) { }
         protected virtual void Execute(CustomPassContext ctx) { }
         protected virtual void Cleanup() { }
+        protected virtual bool executeInSceneView => true;
     }
 
     public sealed class CustomPassVolume : Behaviour
