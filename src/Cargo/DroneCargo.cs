@@ -311,7 +311,7 @@ internal sealed class DroneCargo : IDroneCargo, IEquipmentDroneCargo, ITowDroneC
         // The rules for what may be taken are in the core.
         var flags = ScrapItems.GetFlags(item);
         var check = ScrapSelection.Check(flags, kind);
-        if (check != ScrapRejection.Allowed)
+        if (check != ScrapRejection.None)
         {
             // Taken gets its own wording; any other rejection shows the enum value's name.
             error = check == ScrapRejection.Taken

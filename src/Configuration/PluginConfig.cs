@@ -240,7 +240,7 @@ namespace LCDrone.Configuration {
             // An enum entry like the key entries above, so the file stores the member name, such
             // as High.
             SonarQuality = cfg.Bind("Effects", "SonarQuality",
-                                    SonarQuality.High,
+                                    LCDrone.Core.Scanning.SonarQuality.High,
                                     new ConfigDescription("How many rays your game casts to find where a sonar pulse stops at walls and doors: High (32,768 rays), Medium (8,192) or Low (2,048). Lower is cheaper on a slow PC; the pulse's edges at walls and doorways get coarser. Only affects your own screen."));
             // Bound directly through BindColor because it sits in the Effects section rather than
             // Map.

@@ -275,7 +275,7 @@ namespace LCDrone.Drone
             bool audible = destroyed || Time.time >= nextHitNoise;
             if (!destroyed && audible)
                 nextHitNoise = Time.time + 0.5f;
-            SendAudioCue(destroyed ? DroneAudio.Cue.Destroyed : DroneAudio.Cue.Damage, audible, alwaysHear: true);
+            SendAudioCue(destroyed ? DroneAudio.Cue.Destroyed : DroneAudio.Cue.Damage, audible, worldSound: true);
 
             Plugin.Logger.LogInfo($"[Drone {DroneId}] Took {damage} {source} damage ({health}/{hull.MaxHealth} health).");
 
@@ -340,7 +340,7 @@ namespace LCDrone.Drone
                 SendPrivateLine(senderId, DroneLogKind.Error, HullText.ResetRefusedNoCharges(DroneId));
                 return;
             }
-            if (result != ResetResult.Succeeded)
+            if (result != ResetResult.Done)
                 return;
             RestoreHoverFromServer();
             SyncHull();
@@ -687,15 +687,15 @@ namespace LCDrone.Drone
             if (!DroneModuleBay.IsShipTeleporterOwned())
             {
                 Plugin.Logger.LogInfo($"[Drone {DroneId}] Has a teleport receiver, but the crew doesn't own the ship teleporter.");
-                failure = HullText.ReceiverFailed(shipLeaving: false);
+                failure = HullText.ReceiverFailed(noCharges: false);
                 return false;
             }
             if (hull.ResetCharges <= 0)
             {
                 Plugin.Logger.LogInfo($"[Drone {DroneId}] Has a teleport receiver, but no reset charge to teleport with.");
-                // With no charge left, the shipLeaving: true wording of ReceiverFailed is used.
+                // With no charge left, the noCharges: true wording of ReceiverFailed is used.
                 // The other failures use false.
-                failure = HullText.ReceiverFailed(shipLeaving: true);
+                failure = HullText.ReceiverFailed(noCharges: true);
                 return false;
             }
             DropTowedDroneFromServer("Teleporting");
@@ -703,7 +703,7 @@ namespace LCDrone.Drone
             if (!navigator.TeleportToShip(out string navFailure))
             {
                 Plugin.Logger.LogWarning($"[Drone {DroneId}] The teleport receiver couldn't bring the drone to the ship: {navFailure}");
-                failure = HullText.ReceiverFailed(shipLeaving: false);
+                failure = HullText.ReceiverFailed(noCharges: false);
                 return false;
             }
 

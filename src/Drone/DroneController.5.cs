@@ -584,7 +584,14 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 
     private void LogLineLocally(DroneLogLine line)
     {
+        DroneLog.AddLocal(line.Kind, line.Text);
     }
+
+    [ClientRpc]
+    private void DroneLogClientRpc(uint sequence, DroneLogKind kind, string text) => DroneLog.AddShared(DroneId, sequence, kind, text);
+
+    [ClientRpc]
+    private void PrivateLineClientRpc(DroneLogKind kind, string text, ClientRpcParams clientRpcParams = default) => DroneLog.AddLocal(kind, text);
 
     private void SyncActiveBehaviorName()
     {

@@ -319,7 +319,7 @@ namespace LCDrone.Drone
                 return;
             }
 
-            Vector3 floor = NavTargets.TryGetShipPoint(DroneId, out Vector3 target, allowPitWall: false)
+            Vector3 floor = NavTargets.TryGetShipPoint(DroneId, out Vector3 target)
                 ? target
                 : ship.TransformPoint(DroneSpawner.GetShipRestPosition(DroneId)) - (Vector3.up * 1f);
             LeaveDockAt(floor, ship.rotation);

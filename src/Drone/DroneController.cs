@@ -439,7 +439,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			List<ModuleDefinition> leftover = new List<ModuleDefinition>();
 			moduleLayout = DroneModuleLayout.FromRecords(restoredModules, leftover);
 			ReturnDisplacedModules(leftover);
-            turretAmmo.Value = TurretAmmo.ClampLoaded(restoredTurretAmmo);
+            turretAmmo.Value = Core.Turret.TurretAmmo.ClampLoaded(restoredTurretAmmo);
 			// Stats are computed after upgrades and modules are set up, because the hull takes its
 			// max health, charge cap and reset bonus from them.
 			DroneStats stats = ComputeStats();
@@ -507,7 +507,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			cargo = new DroneCargo(this, () => navigator);
 			core.Cargo = cargo;
 			core.Upgrades = new DroneUpgradeShop(this);
-			ApplyUpgradeStats(resync: false);
+			ApplyUpgradeStats(grantIncrease: false);
 			core.ModuleBay = new DroneModuleBay(this);
 			core.ShipTerminalInUse = IsShipTerminalInUse;
 			core.Scans = DroneScans.Shared;

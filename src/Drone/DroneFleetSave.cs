@@ -200,13 +200,15 @@ internal static class DroneFleetSave
 
             var snapshot = JsonUtility.FromJson<DroneFleetSnapshot>(json);
             loadedSchema = snapshot != null ? snapshot.SchemaVersion : 0;
-            var cleaned = DroneFleetState.TryLoad(snapshot, out var loaded, out var error, Plugin.BoundConfig.LegacyMaxHealthValue);
+            var cleaned = DroneFleetState.TryLoad(snapshot, out var loaded, out var error, Plugin.BoundConfig.LegacyMaxHealthValue, CompletedQuotas);
             if (!cleaned)
             {
                 Plugin.Logger.LogError(error);
                 return false;
             }
             fleet = loaded;
+            // Lost drones are kept for LostDroneRetentionQuotas quotas after their loss.
+            if (fleet.PruneLost(CompletedQuotas, Plugin.BoundConfig.LostDroneRetentionQuotas.Value).Count > 0) dirty = true;
             moduleStock = ModuleInventory.FromRecords(fleet.GetStock());
             ammoStock = new TurretAmmoStock(fleet.AmmoStock);
             return true;
@@ -260,10 +262,12 @@ internal static class DroneFleetSave
         if (changed) dirty = true;
     }
 
+    private static int CompletedQuotas => TimeOfDay.Instance != null ? TimeOfDay.Instance.timesFulfilledQuota : 0;
+
     internal static void MarkLost(DroneController drone)
     {
         if (!Ready || restoring || clearing || !drone.IsOwned) return;
-        if (fleet.TryMarkLost(drone.PersistentId, drone.Health, drone.ResetCharges, drone.IsDisabled))
+        if (fleet.TryMarkLost(drone.PersistentId, drone.Health, drone.ResetCharges, drone.IsDisabled, CompletedQuotas))
             dirty = true;
     }
 

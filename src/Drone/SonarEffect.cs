@@ -288,7 +288,7 @@ internal static class SonarEffect
                     continue;
 
                 // Scrap gets the loot glow; anything else is equipment.
-                var glow = item.itemProperties == null || item.itemProperties.isScrap ? SonarGlow.Loot : SonarGlow.Equipment;
+                var glow = item.itemProperties == null || item.itemProperties.isScrap ? SonarGlow.Scrap : SonarGlow.Equipment;
 
                 AddRenderers(items, item, glow);
             }

@@ -74,10 +74,10 @@ internal static class MapLabels {
     internal static void RefreshVisibility() {
         // On the host, or with no network, both host values stay 0, and MatchesHost decides what
         // that means.
-        GetHostFingerprints(out ulong interior, out ulong outside);
+        GetHostFingerprints(out ulong interior, out ulong hostOutside);
         // With no map, our interior fingerprint is taken as 0.
         bool rooms = MapLabelText.MatchesHost(interior, (ulong)(MapService.Map?.FingerprintValue ?? 0));
-        bool outside = MapLabelText.MatchesHost(outside, MapService.OutsideFingerprint);
+        bool outside = MapLabelText.MatchesHost(hostOutside, MapService.OutsideFingerprint);
         SetRoomLabelsShown(rooms);
         SetShown(outsideLabels, ref outsideLabelsShown, outside, "outside");
         // Inside door pins follow the outside match, then the selected floor.
@@ -139,8 +139,8 @@ internal static class MapLabels {
         RefreshVisibility();
     }
 
-    internal static bool TryCycleFloor(out string message) {
-        bool changed = ShipFloor.TryCycle(GetShipMonitorTargetPosition(), out message);
+    internal static bool TryCycleFloor(out string message, bool upward = true) {
+        bool changed = ShipFloor.TryCycle(GetShipMonitorTargetPosition(), out message, upward);
         // The refresh runs whether or not the floor changed.
         OnShipFloorChanged();
         return changed;
@@ -150,6 +150,12 @@ internal static class MapLabels {
         bool changed = ShipFloor.TrySelect(floorNumber, out message);
         OnShipFloorChanged();
         return changed;
+    }
+
+    /// <summary>Drops the floor choice and the pan, so the monitor starts centred on its new target.</summary>
+    internal static void ResetShipMonitorView() {
+        ResetFloorSelection();
+        ShipMonitorPan.Reset();
     }
 
     internal static void ResetFloorSelection() {
@@ -212,7 +218,7 @@ internal static class MapLabels {
         foreach (var target in MapService.OutsideTargets) {
             switch (target.Kind) {
                 case OutsideTargetKind.Entrance:
-                case OutsideTargetKind.FireEscape: {
+                case OutsideTargetKind.FireExit: {
                     MapLabelKind kind = target.Kind == OutsideTargetKind.Entrance
                         ? MapLabelKind.Entrance : MapLabelKind.FireExit;
                     string text = MapLabelText.Format(kind, target.Number);

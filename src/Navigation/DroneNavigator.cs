@@ -221,8 +221,8 @@ internal sealed class DroneNavigator : IDroneNavigator, IDroneSteering, IDisposa
                 return new(NavigationPhase.Arrived, 0, 0f, 0f, legId, false, null, 0, null, 0, false, 0, default, false, null);
             }
 
-            // Blocked wins over the others. Idle here means no leg has been planned yet.
-            var phase = noPathResults > 0 ? NavigationPhase.Blocked : !leg.HasValue ? NavigationPhase.Idle : NavigationPhase.Moving;
+            // NoPath wins over the others. Idle here means no leg has been planned yet.
+            var phase = noPathResults > 0 ? NavigationPhase.NoPath : !leg.HasValue ? NavigationPhase.Idle : NavigationPhase.Moving;
             // This is squared speed.
             var speed = agent.enabled ? agent.velocity.sqrMagnitude : 0f;
             var remaining = GetRemainingDistance(NavPosition, out var remainingEstimated);
@@ -822,7 +822,7 @@ internal sealed class DroneNavigator : IDroneNavigator, IDroneSteering, IDisposa
     private void OnPlanResult(SmartPathDestination? result)
     {
         // noPathResults counts failures since the last success or invalidation. The hint is set
-        // only on the first failure, and Status reports Blocked while the count is above zero.
+        // only on the first failure, and Status reports NoPath while the count is above zero.
         if (result == null)
         {
             noPathResults++;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using LCDrone.Core.Navigation;
+using LCDrone.Drone;
 
 namespace LCDrone.Navigation;
 
@@ -44,7 +45,7 @@ internal sealed class ElevatorClientClamp
 
         var p = drone.position;
         if (!ElevatorRider.IsOnCar(p, carPosition)) return;
-        var clampedY = ElevatorCarMath.ClampDroneY(p.y, carPosition.y);
+        var clampedY = ElevatorCarMath.ClampDroneY(p.y, carPosition.y, DroneController.GroundClearance);
         // This only ever raises the drone. A drone already at or above the clamped height is left
         // alone.
         if (clampedY <= p.y) return;

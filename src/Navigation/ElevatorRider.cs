@@ -102,7 +102,7 @@ internal sealed class ElevatorRider
                 // to the car as the car moves.
                 offset = dronePosition - car.elevatorInsidePoint.position;
                 if (disabled)
-                    offset.y = ElevatorCarMath.SnapDisabledOffsetY(offset.y);
+                    offset.y = ElevatorCarMath.SnapDisabledOffsetY(offset.y, DroneController.GroundClearance);
                 return Change.Started;
             }
             return Change.None;
@@ -127,7 +127,7 @@ internal sealed class ElevatorRider
         if (ridingCar == null || ridingCar.elevatorInsidePoint == null) return;
         var carPosition = ridingCar.elevatorInsidePoint.position;
         var position = carPosition + offset;
-        var clampedY = ElevatorCarMath.ClampDroneY(position.y, carPosition.y);
+        var clampedY = ElevatorCarMath.ClampDroneY(position.y, carPosition.y, DroneController.GroundClearance);
         if (clampedY > position.y)
         {
             // The offset is raised as well, so later frames are not pulled back under the floor.

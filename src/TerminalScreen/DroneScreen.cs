@@ -796,7 +796,7 @@ internal static class DroneScreen
 
         // Shows the last 14 log lines; the status line appears only when more than one drone is
         // registered.
-        return DroneScreenText.Compose(header, DroneLog.GetLast(14), showStatusLine: DroneRegistry.Count > 1, noneSelected: drone == null, monitor: monitor);
+        return DroneScreenText.Compose(header, DroneLog.GetLast(14), showTags: DroneRegistry.Count > 1, noDrone: drone == null, monitor: monitor);
     }
 
     static string GetLockText(DroneController drone) => DroneScreenText.FormatLock(drone.IsLocked, drone.IsLockedByLocalPlayer, drone.LockHolderName);

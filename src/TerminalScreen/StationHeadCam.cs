@@ -75,7 +75,7 @@ namespace LCDrone.TerminalScreen
         private Transform target;
         private Transform head;
         private bool headInside;
-        private StationHeadCamView view = StationHeadCamView.None;
+        private StationHeadCamView view = StationHeadCamView.Off;
 
         // The target the camera last rendered. Until it has rendered the current target, the
         // texture still holds the previous subject.
@@ -126,7 +126,7 @@ namespace LCDrone.TerminalScreen
         // Whether the radar map pane should show it: a live subject, and a camera that has already
         // rendered it.
         internal bool Shown =>
-            !failed && view != StationHeadCamView.None
+            !failed && view != StationHeadCamView.Off
                     && target != null
                     && framedTarget == target;
 
@@ -238,8 +238,8 @@ namespace LCDrone.TerminalScreen
 
                 // ChooseView also sets head and headInside, which Pose and OnBeginCameraRendering
                 // use.
-                view = mapShown && target != null ? ChooseView(target) : StationHeadCamView.None;
-                if (view == StationHeadCamView.None)
+                view = mapShown && target != null ? ChooseView(target) : StationHeadCamView.Off;
+                if (view == StationHeadCamView.Off)
                 {
                     head = null;
                     framedTarget = null;
@@ -463,7 +463,7 @@ namespace LCDrone.TerminalScreen
             }
             // stateApplied blocks a second apply, which would otherwise record the already-changed
             // state as the original.
-            if (disposed || failed || stateApplied || view == StationHeadCamView.None)
+            if (disposed || failed || stateApplied || view == StationHeadCamView.Off)
             {
                 return;
             }
@@ -498,7 +498,7 @@ namespace LCDrone.TerminalScreen
                 RestoreState();
             }
             // Only from here does Shown report the texture as holding the current target.
-            if (view != StationHeadCamView.None)
+            if (view != StationHeadCamView.Off)
             {
                 framedTarget = target;
             }

@@ -87,6 +87,14 @@ public class HUDManager : NetworkBehaviour
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") =>
         Debug.Log($"[tip] {headerText}: {bodyText}");
 }
+public class TimeOfDay : NetworkBehaviour
+{
+    public static TimeOfDay Instance;
+    public int timesFulfilledQuota;
+
+    void Awake() => Instance = this;
+}
+
 public class GrabbableObject : NetworkBehaviour { }
 public class ShotgunItem : GrabbableObject
 {
