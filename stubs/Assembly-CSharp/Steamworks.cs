@@ -6,4 +6,13 @@ namespace Steamworks
 {
     public enum GamepadTextInputMode { Normal, Password }
     public enum GamepadTextInputLineMode { SingleLine, MultipleLines }
+
+    public static class SteamUtils
+    {
+        public static event Action<bool> OnGamepadTextInputDismissed;
+
+        public static bool ShowGamepadTextInput(GamepadTextInputMode inputMode, GamepadTextInputLineMode lineInputMode, string description, int maxChars, string existingText = "") => false;
+
+        public static string GetEnteredGamepadText() => "";
+    }
 }

@@ -57,7 +57,15 @@ public class Item : ScriptableObject
     public int creditsWorth;
     public float weight = 1f;
     public bool isScrap;
+    public bool twoHanded;
+    public float verticalOffset;
+    public int minValue;
+    public int maxValue;
+    public Vector3 restingRotation;
     public GameObject spawnPrefab;
+    public Mesh[] meshVariants = Array.Empty<Mesh>();
+    public Material[] materialVariants = Array.Empty<Material>();
+    public List<ItemGroup> spawnPositionTypes = new List<ItemGroup>();
 }
 
 public class Terminal : NetworkBehaviour
@@ -86,6 +94,10 @@ public class Terminal : NetworkBehaviour
     public int[] itemSalesPercentages = Array.Empty<int>();
     public List<int> orderedItemsFromTerminal = new List<int>();
     public AudioSource terminalAudio;
+    public AudioClip enterTerminalSFX;
+    public AudioClip leaveTerminalSFX;
+    public AudioClip[] keyboardClips = Array.Empty<AudioClip>();
+    public PlaceableShipObject placeableObject;
 
     public void BeginUsingTerminal()
     {
