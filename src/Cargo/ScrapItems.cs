@@ -328,7 +328,7 @@ internal static class ScrapItems
             GetWeight(item),
             GetFlags(item),
             room,
-            position.ToVec3());
+            InteriorMapper.ToVec3(position));
     }
 
     /// <summary>

@@ -439,7 +439,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			List<ModuleDefinition> leftover = new List<ModuleDefinition>();
 			moduleLayout = DroneModuleLayout.FromRecords(restoredModules, leftover);
 			ReturnDisplacedModules(leftover);
-            turretAmmo.Value = Core.Turret.TurretAmmo.ClampLoaded(restoredTurretAmmo);
+            turretAmmo.Value = LCDrone.Core.Turret.TurretAmmo.ClampLoaded(restoredTurretAmmo);
 			// Stats are computed after upgrades and modules are set up, because the hull takes its
 			// max health, charge cap and reset bonus from them.
 			DroneStats stats = ComputeStats();

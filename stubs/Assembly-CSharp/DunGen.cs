@@ -22,6 +22,7 @@ namespace DunGen
     public class TilePlacementData
     {
         public Bounds LocalBounds;
+        public float NormalizedPathDepth;
     }
 
     public class Dungeon : MonoBehaviour
@@ -33,12 +34,14 @@ namespace DunGen
     public class Doorway : MonoBehaviour
     {
         public Doorway ConnectedDoorway;
+        public Tile Tile;
         public Door DoorComponent;
     }
 
     public class Door : MonoBehaviour
     {
         public bool IsOpen = true;
+        public bool ShouldCullBehind => !IsOpen;
     }
 
     public class DungeonGenerator

@@ -18,6 +18,7 @@ public class EnemyType : ScriptableObject
 {
     public string enemyName = "";
     public bool canDie = true;
+    public AudioClip hitBodySFX;
 }
 
 /// <summary>What a seen threat is to an enemy: its script and where it was seen.</summary>
@@ -62,6 +63,8 @@ public class EnemyAI : NetworkBehaviour
     public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { }
 
     public virtual void OnDestroy() { }
+
+    public virtual Transform GetRadarHeadTransform() => eye != null ? eye : transform;
 
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)
     {

@@ -62,6 +62,8 @@ public class Item : ScriptableObject
     public int minValue;
     public int maxValue;
     public Vector3 restingRotation;
+    public Vector3 rotationOffset;
+    public Vector3 positionOffset;
     public GameObject spawnPrefab;
     public Mesh[] meshVariants = Array.Empty<Mesh>();
     public Material[] materialVariants = Array.Empty<Material>();

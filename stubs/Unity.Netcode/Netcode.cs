@@ -193,6 +193,7 @@ namespace Unity.Netcode.Components
     {
         public Vector3 Position;
         public bool IsTeleportingNextFrame;
+        public bool InLocalSpace;
     }
 
     public class NetworkTransform : NetworkBehaviour

@@ -240,10 +240,17 @@ namespace Unity.Collections
 
     public struct FixedString64Bytes
     {
-        readonly string value;
+        string value;
         public FixedString64Bytes(string value) { this.value = value; }
         public static implicit operator FixedString64Bytes(string s) => new FixedString64Bytes(s);
         public override string ToString() => value ?? "";
+        /// <summary>Keeps at most 61 UTF-8 bytes of the text, as a 64-byte fixed string holds.</summary>
+        public void CopyFromTruncated(string text)
+        {
+            var s = text ?? "";
+            while (System.Text.Encoding.UTF8.GetByteCount(s) > 61) s = s.Substring(0, s.Length - 1);
+            value = s;
+        }
         public bool IsEmpty => string.IsNullOrEmpty(value);
         public int Length => value?.Length ?? 0;
     }

@@ -7,6 +7,7 @@ namespace UnityEngine
 {
     public class Shader : Object
     {
+        public bool isSupported => true;
         static readonly List<string> properties = new List<string>();
         public static int PropertyToID(string name) { int i = properties.IndexOf(name); if (i < 0) { properties.Add(name); i = properties.Count - 1; } return i; }
         public static Shader Find(string name) => new Shader { name = name };
@@ -64,11 +65,13 @@ namespace UnityEngine
         public int height { get; set; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
     }
 
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RFloat = 18 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
 
     public class Texture2D : Texture
@@ -81,15 +84,18 @@ namespace UnityEngine
 
     public sealed class Texture2DArray : Texture
     {
-        public Texture2DArray(int width, int height, int depth, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.depth = depth; }
+        public Texture2DArray(int width, int height, int depth, TextureFormat format, bool mipChain, bool linear = false) { this.width = width; this.height = height; this.depth = depth; }
         public int depth { get; }
         public void SetPixels32(Color32[] colors, int arrayElement) { }
-        public void Apply() { }
+        public void SetPixelData<T>(T[] data, int mipLevel, int element) { }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public sealed class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits) { }
+        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor { width = width, height = height };
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
         public bool Create() => true;
         public void Release() { }
@@ -101,6 +107,7 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
         public int[] triangles { get; set; } = Array.Empty<int>();
         public Bounds bounds { get; set; }
+        public int subMeshCount { get; set; } = 1;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => triangles = indices;
@@ -134,7 +141,14 @@ namespace UnityEngine
     }
 
     public sealed class MeshRenderer : Renderer { }
-    public sealed class SkinnedMeshRenderer : Renderer { }
+    public struct RenderTextureDescriptor
+    {
+        public int width;
+        public int height;
+        public int depthBufferBits;
+    }
+
+    public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
     public sealed class MeshFilter : Component { public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } public Mesh sharedMesh { get; set; } }
 
     public sealed class LineRenderer : Renderer
@@ -149,6 +163,8 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public bool receiveShadows { get; set; }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         public Vector3 GetPosition(int i) => points[i];
         public void SetPositions(Vector3[] p) { positionCount = p.Length; Array.Copy(p, points, p.Length); }
@@ -167,6 +183,7 @@ namespace UnityEngine
         public float innerSpotAngle { get; set; }
         public LightShadows shadows { get; set; }
         public int cullingMask { get; set; } = -1;
+        public bool useColorTemperature { get; set; }
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -221,19 +238,77 @@ namespace UnityEngine
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
         public void PlayOneShot(AudioClip c, float volumeScale = 1f) { }
+        readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out var c) ? c : new AnimationCurve();
         public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume = 1f) { }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public struct Keyframe
+    {
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+    }
+    public sealed class AnimationCurve
+    {
+        public Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
+    }
+    public sealed class AudioDistortionFilter : Behaviour { public float distortionLevel { get; set; } }
+    public sealed class AudioHighPassFilter : Behaviour { public float cutoffFrequency { get; set; } public float highpassResonanceQ { get; set; } }
+    public sealed class AudioLowPassFilter : Behaviour { public float cutoffFrequency { get; set; } public float lowpassResonanceQ { get; set; } }
     public sealed class AudioListener : Behaviour { }
 
     public sealed class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-        public void Clear() { }
+        public MainModule main { get; } = new MainModule();
+        public ShapeModule shape { get; } = new ShapeModule();
+        public CollisionModule collision { get; } = new CollisionModule();
+        public void Play(bool withChildren = true) => isPlaying = true;
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) => isPlaying = false;
+        public void Clear(bool withChildren = true) { }
         public void Emit(int count) { }
+
+        public sealed class MainModule
+        {
+            public bool loop { get; set; }
+            public bool playOnAwake { get; set; }
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+        }
+
+        public sealed class CollisionModule
+        {
+            public LayerMask collidesWith { get; set; } = -1;
+        }
+
+        public sealed class ShapeModule
+        {
+            public SkinnedMeshRenderer skinnedMeshRenderer { get; set; }
+            public MeshRenderer meshRenderer { get; set; }
+            public Mesh mesh { get; set; }
+            public Vector3 rotation { get; set; }
+            public ParticleSystemShapeType shapeType { get; set; }
+            public Vector3 scale { get; set; } = Vector3.one;
+            public Vector3 position { get; set; }
+        }
+    }
+
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemShapeType { Sphere = 0, Box = 5, Circle = 10 }
+    public sealed class ParticleSystemRenderer : Renderer { }
+    public class RuntimeAnimatorController : Object
+    {
+        public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
+    }
+
+    public sealed class AnimationClip : Object
+    {
+        public float length { get; set; }
+        public bool isLooping { get; set; }
     }
 
     public sealed class Animator : Behaviour
@@ -244,6 +319,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => parameters[name] = value;
         public void SetTrigger(string name) => parameters[name] = true;
         public float speed { get; set; } = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
     }
 
     public static class QualitySettings
@@ -282,6 +358,7 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; set; }
         public bool IsValid() => name != null;
+        public bool isLoaded => IsValid();
     }
 
     public static class SceneManager

@@ -71,6 +71,7 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => $"({x:F2}, {y:F2})";
+        public void Normalize() { float m = magnitude; this = m > 1E-05f ? this / m : default; }
     }
 
     public struct Vector3 : IEquatable<Vector3>
@@ -122,6 +123,7 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+        public string ToString(string format) => $"({x.ToString(format)}, {y.ToString(format)}, {z.ToString(format)})";
     }
 
     public struct Vector4
@@ -231,14 +233,35 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 
+    /// <summary>An affine transform: a 3x3 linear part (rows m0..m2) and a translation t.</summary>
     public struct Matrix4x4
     {
-        public Quaternion rotation;
-        public Vector3 position, scale;
-        public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4 { position = pos, rotation = q, scale = s };
-        public Vector3 MultiplyPoint3x4(Vector3 p) => position + rotation * Vector3.Scale(scale, p);
+        Vector3 m0, m1, m2, t;
+        public static Matrix4x4 identity => new Matrix4x4 { m0 = new Vector3(1f, 0f, 0f), m1 = new Vector3(0f, 1f, 0f), m2 = new Vector3(0f, 0f, 1f) };
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Vector3 x = q * new Vector3(s.x, 0f, 0f), y = q * new Vector3(0f, s.y, 0f), z = q * new Vector3(0f, 0f, s.z);
+            return new Matrix4x4 { m0 = new Vector3(x.x, y.x, z.x), m1 = new Vector3(x.y, y.y, z.y), m2 = new Vector3(x.z, y.z, z.z), t = pos };
+        }
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(Vector3.Dot(m0, v), Vector3.Dot(m1, v), Vector3.Dot(m2, v));
+        public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + t;
         public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            Vector3 cx = a.MultiplyVector(new Vector3(b.m0.x, b.m1.x, b.m2.x)), cy = a.MultiplyVector(new Vector3(b.m0.y, b.m1.y, b.m2.y)), cz = a.MultiplyVector(new Vector3(b.m0.z, b.m1.z, b.m2.z));
+            return new Matrix4x4 { m0 = new Vector3(cx.x, cy.x, cz.x), m1 = new Vector3(cx.y, cy.y, cz.y), m2 = new Vector3(cx.z, cy.z, cz.z), t = a.MultiplyPoint3x4(b.t) };
+        }
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                Vector3 c0 = new Vector3(m0.x, m1.x, m2.x), c1 = new Vector3(m0.y, m1.y, m2.y), c2 = new Vector3(m0.z, m1.z, m2.z);
+                float det = Vector3.Dot(c0, Vector3.Cross(c1, c2));
+                var r = new Matrix4x4 { m0 = Vector3.Cross(c1, c2) / det, m1 = Vector3.Cross(c2, c0) / det, m2 = Vector3.Cross(c0, c1) / det };
+                r.t = -r.MultiplyVector(t);
+                return r;
+            }
+        }
     }
 
     public struct Color : IEquatable<Color>
@@ -261,6 +284,10 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+        public float maxColorComponent => Math.Max(r, Math.Max(g, b));
+        /// <summary>The colour with sRGB channels turned into linear ones.</summary>
+        public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
+        static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055f) / 1.055f, 2.4f);
     }
 
     public struct Color32
@@ -283,6 +310,7 @@ namespace UnityEngine
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
+        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
     }
 

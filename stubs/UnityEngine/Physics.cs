@@ -62,7 +62,11 @@ namespace UnityEngine
         public override Bounds bounds => new Bounds(transform.position, new Vector3(radius * 2f, height, radius * 2f));
     }
 
-    public class MeshCollider : Collider { }
+    public class MeshCollider : Collider
+    {
+        public bool convex { get; set; }
+        public Mesh sharedMesh { get; set; }
+    }
 
     public class CharacterController : Collider { }
 
@@ -138,6 +142,25 @@ namespace UnityEngine
 
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, q);
+
+        /// <summary>Overlap of the two colliders' world bounds: the way out along the shallowest axis.</summary>
+        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA,
+            Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
+        {
+            Bounds a = colliderA.bounds, b = colliderB.bounds;
+            a.center += positionA - colliderA.transform.position;
+            b.center += positionB - colliderB.transform.position;
+            direction = default;
+            distance = 0f;
+            if (!a.Intersects(b)) return false;
+            Vector3 push = Vector3.Min(b.max - a.min, a.max - b.min);
+            int axis = push.x <= push.y && push.x <= push.z ? 0 : push.y <= push.z ? 1 : 2;
+            distance = push[axis];
+            Vector3 d = default;
+            d[axis] = a.center[axis] >= b.center[axis] ? 1f : -1f;
+            direction = d;
+            return true;
+        }
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Linecast(start, end, out _, layerMask, q);

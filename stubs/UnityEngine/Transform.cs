@@ -38,6 +38,7 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -58,6 +59,11 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
         public void Rotate(Vector3 euler) => Rotate(euler.x, euler.y, euler.z);
+        public void Rotate(float x, float y, float z, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) Rotate(x, y, z);
+            else rotation = Quaternion.Euler(x, y, z) * rotation;
+        }
         public void Translate(Vector3 v) => position += v;
         public void LookAt(Vector3 p) => rotation = Quaternion.LookRotation(p - position);
         public void LookAt(Transform t) => LookAt(t.position);
@@ -108,4 +114,6 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Vector2 size => new Vector2(width, height);
     }
+
+    public enum Space { World, Self }
 }

@@ -32,6 +32,7 @@ namespace UnityEngine.UI
         public float value { get; set; }
         public float size { get; set; }
         public RectTransform handleRect { get; set; }
+        public Graphic targetGraphic { get; set; }
     }
 
     public class ScrollRect : Behaviour
@@ -56,6 +57,53 @@ namespace UnityEngine.UI
 namespace UnityEngine
 {
     public sealed class Sprite : Object { }
+}
+
+namespace UnityEngine.UI
+{
+    public sealed class CanvasScaler : Behaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; }
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
+    }
+
+    public sealed class GraphicRaycaster : Behaviour { }
+
+    public sealed class ContentSizeFitter : Behaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public sealed class AspectRatioFitter : Behaviour
+    {
+        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public AspectMode aspectMode { get; set; }
+        public float aspectRatio { get; set; } = 1f;
+    }
+
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+}
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+        public Camera worldCamera { get; set; }
+        public static void ForceUpdateCanvases() { }
+    }
 }
 
 namespace UnityEngine.EventSystems
@@ -108,6 +156,16 @@ namespace TMPro
         public Vector4 margin { get; set; }
         public int maxVisibleLines { get; set; }
         public float preferredHeight => fontSize * (text.Split('\n').Length);
+        public Material fontSharedMaterial { get; set; }
+        public bool isOrthographic { get; set; }
+        /// <summary>A monospace estimate: 0.6 of the font size per character, one font size per line.</summary>
+        public Vector2 GetPreferredValues(string s, float width, float height)
+        {
+            var lines = s.Split('\n');
+            var longest = 0;
+            foreach (var line in lines) longest = Math.Max(longest, line.Length);
+            return new Vector2(longest * fontSize * 0.6f, lines.Length * fontSize);
+        }
         public void ForceMeshUpdate() { }
         public void SetText(string s) => text = s;
     }
@@ -125,6 +183,12 @@ namespace TMPro
         public TMP_Text textComponent { get; set; }
         public bool isFocused { get; private set; }
         public bool interactable { get; set; } = true;
+        public bool richText { get; set; } = true;
+        public RectTransform textViewport { get; set; }
+        public bool customCaretColor { get; set; }
+        public Color caretColor { get; set; }
+        public bool wasCanceled { get; set; }
+        public void SetTextWithoutNotify(string value) => text = value;
         public UnityEngine.Events.UnityEvent<string> onSubmit { get; } = new UnityEngine.Events.UnityEvent<string>();
         public UnityEngine.Events.UnityEvent<string> onValueChanged { get; } = new UnityEngine.Events.UnityEvent<string>();
         public void ActivateInputField() => isFocused = true;
@@ -157,11 +221,13 @@ namespace UnityEngine.InputSystem
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl pageUpKey => this[Key.PageUp];
         public KeyControl pageDownKey => this[Key.PageDown];
+        public IReadOnlyList<KeyControl> allKeys { get { var all = new List<KeyControl>(); foreach (Key k in Enum.GetValues(typeof(Key))) if (k != Key.None) all.Add(this[k]); return all; } }
+        public KeyControl anyKey { get { var any = new KeyControl(); foreach (var k in keys.Values) any.wasPressedThisFrame |= k.wasPressedThisFrame; return any; } }
     }
 
     public sealed class InputAction
     {
-        public struct CallbackContext { }
+        public struct CallbackContext { public bool performed { get; set; } }
         public string name { get; set; }
         public bool enabled { get; private set; } = true;
         public bool pressed { get; set; }
@@ -195,7 +261,15 @@ namespace UnityEngine.Rendering
         public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
     }
 
-    public sealed class CommandBuffer { }
+    public sealed class CommandBuffer
+    {
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1) { }
+    }
+
+    public struct RenderStateBlock { }
+
+    [Flags]
+    public enum SortingCriteria { None = 0, SortingLayer = 1, RenderQueue = 2, BackToFront = 4, QuantizedFrontToBack = 8, OptimizeStateChanges = 16, CanvasOrder = 32, RendererPriority = 64, CommonOpaque = 59, CommonTransparent = 23 }
     public static class CoreUtils
     {
         public static void DrawFullScreen(CommandBuffer cmd, Material material, MaterialPropertyBlock properties = null, int shaderPassId = 0) { }
@@ -209,6 +283,10 @@ namespace UnityEngine.Rendering.HighDefinition
         public float intensity { get; set; }
         public float range { get; set; }
         public bool affectsVolumetric { get; set; }
+        public float lightDimmer { get; set; } = 1f;
+        public float volumetricDimmer { get; set; } = 1f;
+        public Color color { get; private set; } = Color.white;
+        public void SetColor(Color value) => color = value;
         public void SetIntensity(float value) => intensity = value;
         public void SetRange(float value) => range = value;
     }
@@ -219,11 +297,11 @@ namespace UnityEngine.Rendering.HighDefinition
         public ClearColorMode clearColorMode { get; set; }
         public Color backgroundColorHDR { get; set; }
         public bool customRenderingSettings { get; set; }
+        public bool hasPersistentHistory { get; set; }
     }
 
     public enum CustomPassInjectionPoint { BeforeRendering, AfterOpaqueDepthAndNormal, BeforeTransparent, BeforePostProcess, AfterPostProcess }
     public enum CustomPassTargetBuffer { Camera, Custom, None }
-    public enum CustomPassRenderQueueType { Opaque, AllOpaque, Transparent, All }
 
     public struct CustomPassContext
     {
@@ -243,6 +321,7 @@ namespace UnityEngine.Rendering.HighDefinition
         protected virtual void Execute(CustomPassContext ctx) { }
         protected virtual void Cleanup() { }
         protected virtual bool executeInSceneView => true;
+        public enum RenderQueueType { OpaqueNoAlphaTest, OpaqueAlphaTest, AllOpaque, Transparent, All }
     }
 
     public sealed class CustomPassVolume : Behaviour
@@ -252,10 +331,12 @@ namespace UnityEngine.Rendering.HighDefinition
         public List<CustomPass> customPasses { get; } = new List<CustomPass>();
         public Camera targetCamera { get; set; }
         public float priority { get; set; }
+        public CustomPass AddPassOfType<T>() where T : CustomPass, new() { var pass = new T(); customPasses.Add(pass); return pass; }
     }
 
     public static class CustomPassUtils
     {
-        public static void DrawRenderers(in CustomPassContext ctx, LayerMask layerMask, CustomPassRenderQueueType renderQueueFilter = CustomPassRenderQueueType.All, Material overrideMaterial = null, int overrideMaterialIndex = 0) { }
+        public static void DrawRenderers(in CustomPassContext ctx, LayerMask layerMask, CustomPass.RenderQueueType renderQueueFilter = CustomPass.RenderQueueType.All, Material overrideMaterial = null, int overrideMaterialIndex = 0,
+            RenderStateBlock overrideRenderState = default, SortingCriteria sorting = SortingCriteria.CommonOpaque) { }
     }
 }
