@@ -166,28 +166,67 @@ namespace UnityEngine
         public static GameObject FindGameObjectWithTag(string tag) => Live.OfType<GameObject>().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
 
+        /// <summary>
+        /// Copies the hierarchy as Unity does: each component is a fresh instance (field initialisers
+        /// run) given the public and [SerializeField] fields of the original, with references into the
+        /// copied hierarchy pointed at the copies.
+        /// </summary>
         internal GameObject Clone(Transform parent)
         {
+            var map = new Dictionary<Object, Object>();
+            GameObject copy = CopyTree(parent, map);
+            foreach (var pair in map)
+                if (pair.Key is Component original && !(original is Transform))
+                    CopyFields(original, (Component)pair.Value, map);
+            copy.activeSelfValue = activeSelfValue;
+            foreach (var phase in new[] { "Awake", "OnEnable" })
+                foreach (Transform t in copy.transform.Walk().Where(t => t.gameObject.activeInHierarchy).ToList())
+                    foreach (Component c in t.gameObject.components.Skip(1).ToList())
+                        if (phase == "Awake" || c is Behaviour b && b.enabled) c.Call(phase);
+            return copy;
+        }
+
+        GameObject CopyTree(Transform parent, Dictionary<Object, Object> map)
+        {
             var copy = new GameObject(name) { layer = layer, tag = tag };
-            copy.activeSelfValue = false;
+            copy.activeSelfValue = parent != null && activeSelfValue;
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
             copy.transform.localScale = transform.localScale;
+            map[this] = copy;
+            map[transform] = copy.transform;
             foreach (Component c in components.Skip(1))
             {
-                var clone = (Component)c.MemberwiseCopy();
+                var clone = (Component)Activator.CreateInstance(c.GetType(), true);
                 clone.gameObject = copy;
+                clone.name = copy.name;
                 copy.components.Add(clone);
                 Live.Add(clone);
+                map[c] = clone;
             }
             foreach (Transform child in transform.children.ToList())
-                child.gameObject.Clone(copy.transform);
-            copy.SetActive(activeSelfValue);
-            if (copy.activeInHierarchy)
-                foreach (Component c in copy.components.Skip(1))
-                    c.Call("Awake");
+                child.gameObject.CopyTree(copy.transform, map);
             return copy;
+        }
+
+        static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
+        {
+            for (Type t = from.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
+                foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (field.IsInitOnly || !(field.IsPublic || field.IsDefined(typeof(SerializeField), false))) continue;
+                    object value = field.GetValue(from);
+                    if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
+                    else if (value is Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
+                    {
+                        var copy = (Array)array.Clone();
+                        for (int i = 0; i < copy.Length; i++)
+                            if (copy.GetValue(i) is Object e && map.TryGetValue(e, out Object m)) copy.SetValue(m, i);
+                        value = copy;
+                    }
+                    field.SetValue(to, value);
+                }
         }
     }
 
@@ -206,7 +245,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
-        internal object MemberwiseCopy() => MemberwiseClone();
 
         // Calls a Unity message (Awake, Update, OnEnable…) the way the engine does: by name, public or not.
         public void Call(string message)
