@@ -322,10 +322,15 @@ public class ButlerEnemyAI : EnemyAI
     public float berserkModeTimer;
     [ClientRpc] public void StabPlayerClientRpc(int playerId, bool startAttack) { }
 
+    // Only the local player near the butler gets the blast; farther away only the pop is heard.
     IEnumerator ButlerBlowUpAndPop()
     {
-        yield return null;
-        Landmine.SpawnExplosion(transform.position, true, 0f, 6f, 30);
+        yield return new WaitForSeconds(0.5f);
+        if (Vector3.Distance(GameNetworkManager.Instance.localPlayerController.transform.position, transform.position) < 8f)
+            Landmine.SpawnExplosion(transform.position + Vector3.up * 0.15f, true, 0f, 2f, 30);
+        else
+            Debug.Log("The butler popped.");
+        isEnemyDead = true;
     }
 }
 
@@ -345,7 +350,7 @@ public class HoarderBugAI : EnemyAI
 
     bool GrabTargetItemIfClose() => false;
     void GrabItem(NetworkObject item) { }
-    void DropItem(NetworkObject dropItemNetworkObject, Vector3 targetFloorPosition, bool droppingInNest = true) { }
+    void DropItem(NetworkObject item, Vector3 targetFloorPosition, bool droppingInNest = true) { }
 }
 
 public class GiantKiwiAI : EnemyAI

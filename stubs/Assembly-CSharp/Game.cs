@@ -47,7 +47,19 @@ public class StartOfRound : NetworkBehaviour
     void Start() { }
     public void SetShipReadyToLand() { }
     public void ShipHasLeft() { }
-    public void UnlockShipObject(int unlockableID) => unlockablesList.unlockables[unlockableID].hasBeenUnlockedByPlayer = true;
+
+    /// <summary>Unlocks a piece of furniture once, spawning its prefab in the ship.</summary>
+    public void UnlockShipObject(int unlockableID)
+    {
+        var unlockable = unlockablesList.unlockables[unlockableID];
+        if (unlockable.hasBeenUnlockedByPlayer) return;
+        unlockable.hasBeenUnlockedByPlayer = true;
+        if (unlockable.prefabObject == null) return;
+        var spawned = Instantiate(unlockable.prefabObject, elevatorTransform);
+        spawned.transform.localPosition = new Vector3(-2f, 0f, -8f);
+        spawned.SetActive(true);
+        spawned.GetComponent<NetworkObject>()?.Spawn();
+    }
 }
 
 [Serializable]

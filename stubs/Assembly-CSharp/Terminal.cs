@@ -72,8 +72,8 @@ public class Item : ScriptableObject
 
 public class Terminal : NetworkBehaviour
 {
-    /// <summary>Lets a library answer a typed word before the keyword list does (DawnLib's commands).</summary>
-    internal static Func<Terminal, string, TerminalNode> CommandHook;
+    /// <summary>Lets a library answer the typed words before the keyword list does (DawnLib's commands).</summary>
+    internal static Func<Terminal, string[], TerminalNode> CommandHook;
 
     public TerminalNodesList terminalNodes;
     public TMP_InputField screenText;
@@ -130,7 +130,7 @@ public class Terminal : NetworkBehaviour
         playerDefinedAmount = words.Length > 2 && int.TryParse(words[2], out var amount) ? Math.Clamp(amount, 0, 10) : 1;
         foreach (var option in currentNode?.terminalOptions ?? Array.Empty<CompatibleNoun>())
             if (Matches(option.noun, words[0])) return option.result;
-        var hooked = CommandHook?.Invoke(this, words[0]);
+        var hooked = CommandHook?.Invoke(this, words);
         if (hooked != null) return hooked;
         foreach (var keyword in terminalNodes.allKeywords)
         {
@@ -151,7 +151,8 @@ public class Terminal : NetworkBehaviour
     {
         currentNode = node;
         var text = "\n\n" + node.displayText.Replace("[playerCredits]", "$" + groupCredits)
-            .Replace("[totalCost]", "$" + totalCostOfItems).Replace("[variableAmount]", playerDefinedAmount.ToString());
+            .Replace("[totalCost]", "$" + totalCostOfItems).Replace("[variableAmount]", playerDefinedAmount.ToString())
+            .Replace("[buyableItemsList]", string.Concat(Array.ConvertAll(buyableItemsList, item => $"* {item.itemName}  //  Price: ${item.creditsWorth}\n")));
         currentText = node.clearPreviousText ? text : currentText + text;
         screenText.text = currentText;
         textAdded = 0;

@@ -1,8 +1,10 @@
 // Stand-in for DawnLib (the content library the plug-in registers its terminal command, store
 // predicates, pricing and save data through), with only the members the plug-in calls. Terminal
-// commands answer their keyword; the save container keeps values in memory per save file.
+// commands answer their keyword; the save container keeps values in a file per save file.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
 using BepInEx.Configuration;
 using DunGen.Graph;
 using UnityEngine;
@@ -62,26 +64,45 @@ namespace Dawn
         }
     }
 
-    /// <summary>Named values kept in one save file; Set and TryGet work on the values as they are.</summary>
+    /// <summary>
+    /// Named text values kept in one save file beside the game's save (a JSON object of
+    /// "namespace:key" to text); Set writes the file. A file that can't be read marks the
+    /// container as corrupted.
+    /// </summary>
     public class PersistentDataContainer
     {
         static readonly List<PersistentDataContainer> corrupted = new List<PersistentDataContainer>();
-        readonly Dictionary<NamespacedKey, object> values = new Dictionary<NamespacedKey, object>();
+        readonly Dictionary<string, string> values = new Dictionary<string, string>();
+        readonly string path;
 
         /// <summary>The containers whose file could not be read.</summary>
         static IEnumerable<PersistentDataContainer> HasCorruptedData => corrupted;
 
-        public void Set<T>(NamespacedKey key, T value) => values[key] = value;
+        internal PersistentDataContainer(string path)
+        {
+            this.path = path;
+            try
+            {
+                if (File.Exists(path)) values = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path));
+            }
+            catch (Exception)
+            {
+                corrupted.Add(this);
+            }
+        }
+
+        public void Set<T>(NamespacedKey key, T value)
+        {
+            values[key.ToString()] = Convert.ToString(value);
+            File.WriteAllText(path, JsonSerializer.Serialize(values));
+        }
 
         public bool TryGet<T>(NamespacedKey key, out T value)
         {
-            if (values.TryGetValue(key, out var stored) && stored is T typed)
-            {
-                value = typed;
-                return true;
-            }
             value = default;
-            return false;
+            if (!values.TryGetValue(key.ToString(), out var stored)) return false;
+            value = (T)Convert.ChangeType(stored, typeof(T));
+            return true;
         }
     }
 
@@ -240,7 +261,8 @@ namespace Dawn
         {
             var file = GameNetworkManager.Instance?.currentSaveFileName;
             if (file == null) return null;
-            if (!saves.TryGetValue(file, out var save)) saves[file] = save = new PersistentDataContainer();
+            if (!saves.TryGetValue(file, out var save))
+                saves[file] = save = new PersistentDataContainer(Path.Combine(Application.persistentDataPath, file + ".dawn.json"));
             return save;
         }
 
@@ -248,13 +270,15 @@ namespace Dawn
 
         static DawnLib() => Terminal.CommandHook = RunCommand;
 
-        /// <summary>Finds the command a typed word belongs to, runs its event and gives its result node.</summary>
-        static TerminalNode RunCommand(Terminal terminal, string word)
+        /// <summary>Finds the command the first typed word belongs to, runs its event and gives its result node.</summary>
+        static TerminalNode RunCommand(Terminal terminal, string[] words)
         {
             foreach (var modifier in Modifiers) modifier.Apply(terminal);
+            var refused = Dusk.DuskContent.Refresh(terminal, words);
+            if (refused != null) return refused;
             foreach (var command in commands)
             {
-                if (!command.Keywords.Contains(word) || command.EventDrivenCommandInfo == null) continue;
+                if (!command.Keywords.Contains(words[0]) || command.EventDrivenCommandInfo == null) continue;
                 var node = command.EventDrivenCommandInfo.ResultNode;
                 command.EventDrivenCommandInfo.OnTerminalEvent?.Invoke(terminal, node);
                 return node;
@@ -287,6 +311,35 @@ namespace Dusk
     {
         public abstract void Register(NamespacedKey id);
         public abstract int Provide();
+    }
+
+    /// <summary>
+    /// The store items the content loader registered with their pricing and predicate: before each
+    /// typed line the prices are provided again, and buying an item its predicate refuses gives the
+    /// predicate's fail node (or the terminal's "nothing by that name" node when it has none).
+    /// </summary>
+    public static class DuskContent
+    {
+        static readonly List<(Item item, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)> items = new();
+
+        public static void RegisterItem(NamespacedKey key, Item item, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)
+        {
+            pricing.Register(key);
+            predicate.Register(key);
+            items.Add((item, pricing, predicate));
+        }
+
+        internal static TerminalNode Refresh(Terminal terminal, string[] words)
+        {
+            foreach (var (item, pricing, predicate) in items)
+            {
+                item.creditsWorth = pricing.Provide();
+                if (words.Length < 2 || !"buy".StartsWith(words[0]) || !item.itemName.ToLowerInvariant().StartsWith(words[1])) continue;
+                var result = predicate.CanPurchase();
+                if (!result.Purchasable) return result.FailNode ?? terminal.terminalNodes.specialNodes[11];
+            }
+            return null;
+        }
     }
 
     public class DuskConfig

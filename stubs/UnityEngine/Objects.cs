@@ -40,9 +40,10 @@ namespace UnityEngine
             {
                 foreach (var child in go.transform.children.ToList())
                     DestroyImmediate(child.gameObject);
-                foreach (var c in go.components.ToList())
-                    DestroyImmediate(c);
                 go.transform.SetParent(null);
+                // The Transform goes last, so the others still find their object's place.
+                foreach (var c in go.components.AsEnumerable().Reverse().ToList())
+                    DestroyImmediate(c);
             }
             else if (o is Component c)
             {
@@ -111,8 +112,10 @@ namespace UnityEngine
         {
             this.name = name;
             Live.Add(this);
-            AddComponent(typeof(Transform));
-            foreach (Type t in types)
+            // A RectTransform given here takes the place of the plain Transform.
+            Type root = types.FirstOrDefault(typeof(Transform).IsAssignableFrom) ?? typeof(Transform);
+            AddComponent(root);
+            foreach (Type t in types.Where(t => t != root))
                 AddComponent(t);
         }
 
@@ -131,9 +134,12 @@ namespace UnityEngine
             bool wasActive = activeInHierarchy;
             activeSelfValue = value;
             if (wasActive != activeInHierarchy)
-                foreach (Behaviour b in GetComponentsInChildren<Behaviour>(true))
-                    if (b.enabled && (b.gameObject == this || b.gameObject.activeInHierarchy == value))
-                        b.Call(value ? "OnEnable" : "OnDisable");
+                foreach (Component c in GetComponentsInChildren<Component>(true))
+                    if (c.gameObject == this || c.gameObject.activeInHierarchy == value)
+                    {
+                        if (value) c.Wake();
+                        if (c is Behaviour b && b.enabled) b.Call(value ? "OnEnable" : "OnDisable");
+                    }
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -147,7 +153,7 @@ namespace UnityEngine
             Live.Add(c);
             if (activeInHierarchy)
             {
-                c.Call("Awake");
+                c.Wake();
                 if (c is Behaviour b && b.enabled)
                     b.Call("OnEnable");
             }
@@ -182,7 +188,7 @@ namespace UnityEngine
             foreach (var phase in new[] { "Awake", "OnEnable" })
                 foreach (Transform t in copy.transform.Walk().Where(t => t.gameObject.activeInHierarchy).ToList())
                     foreach (Component c in t.gameObject.components.Skip(1).ToList())
-                        if (phase == "Awake" || c is Behaviour b && b.enabled) c.Call(phase);
+                        if (phase == "Awake") c.Wake(); else if (c is Behaviour b && b.enabled) c.Call(phase);
             return copy;
         }
 
@@ -245,6 +251,16 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
+
+        bool awoken;
+
+        // Awake runs once, when the object is first active.
+        internal void Wake()
+        {
+            if (awoken) return;
+            awoken = true;
+            Call("Awake");
+        }
 
         // Calls a Unity message (Awake, Update, OnEnable…) the way the engine does: by name, public or not.
         public void Call(string message)
@@ -367,7 +383,7 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying => true;
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
+        public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
     }
 
     [AttributeUsage(AttributeTargets.Field)]

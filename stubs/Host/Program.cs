@@ -1,0 +1,232 @@
+// Stand-in for the game that BepInEx loads the plug-in into: it loads the plug-in as BepInEx does,
+// registers the plug-in's content as its asset bundle would (the drone prefab, the store item, the
+// dock), builds a ship with a terminal and a player and a small moon with a three-room interior,
+// then runs the frames. Each line typed on standard input goes into the terminal and through
+// Terminal.OnSubmit; the terminal's screen is printed after it. At the end of input the ship
+// leaves and the game saves, so the next run loads the fleet again.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using DunGen;
+using Dusk;
+using GameNetcodeStuff;
+using LCDrone;
+using LCDrone.Drone;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.SceneManagement;
+
+static class Program
+{
+    const float FrameTime = 0.05f;
+    const float SecondsPerLine = 5f;
+
+    static Scene moon = new Scene { name = "Level1Experimentation" };
+
+    static void Main(string[] args)
+    {
+        var data = Path.GetFullPath(args.Length > 0 ? args[0] : "host-data");
+        Application.persistentDataPath = data;
+        BaseUnityPlugin.ConfigDirectory = Path.Combine(data, "config");
+        Directory.CreateDirectory(BaseUnityPlugin.ConfigDirectory);
+
+        NetworkManager.Singleton = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+
+        var credits = GameSave.Load(data, out var unlocked);
+        var round = BuildShip(credits, unlocked, out var terminal);
+        BuildMoon();
+        Run(1f);
+
+        // The ship lands and the level generates.
+        round.inShipPhase = false;
+        round.shipHasLanded = true;
+        RoundManager.Instance.GenerateNewFloor();
+        RoundManager.Instance.FinishGeneratingLevel();
+        Run(1f);
+
+        terminal.BeginUsingTerminal();
+        Console.WriteLine(terminal.screenText.text);
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            terminal.screenText.text = terminal.currentText + line;
+            terminal.textAdded = line.Length;
+            terminal.OnSubmit();
+            Run(SecondsPerLine);
+            Console.WriteLine("> " + line);
+            Console.WriteLine(terminal.screenText.text);
+        }
+
+        terminal.QuitTerminal();
+        round.ShipHasLeft();
+        round.inShipPhase = true;
+        GameNetworkManager.Instance.SaveGame();
+        GameSave.Write(data, terminal.groupCredits, round);
+    }
+
+    static void Run(float seconds)
+    {
+        for (float t = 0; t < seconds; t += FrameTime) MonoBehaviour.RunFrame(FrameTime);
+    }
+
+    static T Add<T>(string name, Vector3 position, Transform parent = null) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        go.transform.position = position;
+        return go.GetComponent<T>() ?? go.AddComponent<T>();
+    }
+
+    // What the plug-in's asset bundle holds, registered as the content library does at start.
+    static (GameObject drone, GameObject dock) RegisterContent(Terminal terminal)
+    {
+        var drone = new GameObject("LCDrone");
+        drone.SetActive(false);
+        drone.AddComponent<NetworkObject>();
+        drone.AddComponent<DroneNetworkTransform>();
+        drone.AddComponent<NavMeshAgent>();
+        drone.AddComponent<DroneController>();
+        Add<Light>("Flashlight", Vector3.zero, drone.transform).enabled = false;
+        Add<Light>("StatusIndicator", Vector3.up * 0.3f, drone.transform);
+        NetworkManager.Singleton.NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = drone });
+
+        var dock = new GameObject("LCDock");
+        dock.SetActive(false);
+        dock.AddComponent<NetworkObject>();
+        dock.AddComponent<DroneDock>();
+        dock.AddComponent<PlaceableShipObject>();
+        NetworkManager.Singleton.NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = dock });
+
+        var item = ScriptableObject.CreateInstance<Item>();
+        item.itemName = "LCDrone";
+        terminal.buyableItemsList = new[] { item };
+        terminal.itemSalesPercentages = new[] { 100 };
+        DuskContent.RegisterItem(Dawn.NamespacedKey.From("lcdrone", "lcdrone"), item,
+            ScriptableObject.CreateInstance<LCDroneDronePricingStrategy>(),
+            ScriptableObject.CreateInstance<LCDrone.Patches.LCDroneShopPurchasePredicate>());
+        return (drone, dock);
+    }
+
+    static StartOfRound BuildShip(int credits, string[] unlocked, out Terminal terminal)
+    {
+        new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        new GameObject("HUDManager").AddComponent<HUDManager>();
+        new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+        new GameObject("ShipBuildModeManager").AddComponent<ShipBuildModeManager>();
+        var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        var ship = new GameObject("HangarShip").transform;
+        round.elevatorTransform = ship;
+        round.middleOfShipNode = new GameObject("MiddleOfShip").transform;
+        round.middleOfShipNode.position = new Vector3(0f, 0f, -6f);
+        round.shipLandingPosition = new GameObject("ShipLanding").transform;
+        var inner = Add<BoxCollider>("ShipInnerRoom", new Vector3(0f, 1.5f, -6f), ship);
+        inner.size = new Vector3(8f, 3f, 12f);
+        round.shipInnerRoomBounds = inner;
+        round.mapScreen = Add<ManualCameraRenderer>("MapScreen", Vector3.zero, ship);
+        round.mapScreen.mapCamera = Add<Camera>("MapCamera", new Vector3(0f, 50f, 0f), ship);
+        round.mapScreen.mapCameraStationaryUI = Add<Transform>("MapCameraUI", Vector3.zero, ship);
+        round.objectCodePrefab = Add<TextMeshProUGUI>("ObjectCode", Vector3.zero);
+        round.objectCodePrefab.font = new TMP_FontAsset();
+        NavMesh.Areas.Add(new Bounds(new Vector3(0f, 1.5f, -6f), new Vector3(8f, 3f, 12f)));
+
+        var player = Add<PlayerControllerB>("Player", new Vector3(0f, 0f, -3f));
+        player.playerUsername = "Host";
+        player.isInHangarShipRoom = true;
+        round.allPlayerScripts = new[] { player };
+        round.localPlayerController = player;
+        round.ClientPlayerList[0] = 0;
+        GameNetworkManager.Instance.localPlayerController = player;
+
+        terminal = Add<Terminal>("Terminal", new Vector3(-3f, 1f, -10f), ship);
+        terminal.screenText = terminal.gameObject.AddComponent<TMP_InputField>();
+        terminal.groupCredits = credits;
+        var (_, dock) = RegisterContent(terminal);
+        terminal.terminalNodes = TerminalPages.Build(terminal);
+
+        round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "LCDock", prefabObject = dock });
+        foreach (var unlockable in round.unlockablesList.unlockables.Where(u => unlocked.Contains(u.unlockableName)).ToList())
+            round.UnlockShipObject(round.unlockablesList.unlockables.IndexOf(unlockable));
+        return round;
+    }
+
+    // The moon: open ground in front of the ship, a main entrance and a fire exit, and below it an
+    // interior of three rooms in a row with AI nodes, a locked door and two pieces of scrap.
+    static void BuildMoon()
+    {
+        var roundManager = new GameObject("RoundManager").AddComponent<RoundManager>();
+        roundManager.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+        StartOfRound.Instance.currentLevel = roundManager.currentLevel;
+        NavMesh.Areas.Add(new Bounds(new Vector3(0f, 1.5f, 20f), new Vector3(30f, 3f, 40f)));
+        roundManager.outsideAINodes = new[] { new Vector3(8f, 0f, 15f), new Vector3(-10f, 0f, 30f) }
+            .Select(p => OnMoon(Add<Transform>("OutsideAINode", p).gameObject)).ToArray();
+        roundManager.outsideAIDryNodes = roundManager.outsideAINodes;
+
+        roundManager.dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<RuntimeDungeon>();
+        var dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
+        dungeon.DungeonFlow = ScriptableObject.CreateInstance<DunGen.Graph.DungeonFlow>();
+        dungeon.DungeonFlow.name = "Level1Flow";
+        roundManager.dungeonGenerator.Generator.CurrentDungeon = dungeon;
+        string[] names = { "StartRoom", "Hallway", "StorageRoom" };
+        Doorway previous = null;
+        for (var i = 0; i < names.Length; i++)
+        {
+            var tile = Add<Tile>(names[i], new Vector3(0f, -100f, 100f + 10f * i), dungeon.transform);
+            tile.Placement.LocalBounds = new Bounds(new Vector3(0f, 2f, 0f), new Vector3(10f, 4f, 10f));
+            tile.Placement.NormalizedPathDepth = i / 2f;
+            dungeon.AllTiles.Add(tile);
+            NavMesh.Areas.Add(new Bounds(tile.transform.position + Vector3.up * 2f, new Vector3(10f, 4f, 10f)));
+            Add<Transform>("AINode", tile.transform.position + new Vector3(2f, 0f, 0f), tile.transform);
+            if (previous != null)
+            {
+                var doorway = Add<Doorway>("Doorway", tile.transform.position - new Vector3(0f, 0f, 5f), tile.transform);
+                (doorway.Tile, doorway.ConnectedDoorway, previous.ConnectedDoorway) = (tile, previous, doorway);
+                tile.UsedDoorways.Add(doorway);
+                previous.Tile.UsedDoorways.Add(previous);
+            }
+            previous = Add<Doorway>("Doorway", tile.transform.position + new Vector3(0f, 0f, 5f), tile.transform);
+            previous.Tile = tile;
+        }
+        roundManager.insideAINodes = dungeon.GetComponentsInChildren<Transform>().Where(t => t.name == "AINode").Select(t => t.gameObject).ToArray();
+
+        Entrance(0, new Vector3(0f, 0f, 38f), new Vector3(0f, -100f, 96f), dungeon.AllTiles[0].transform);
+        Entrance(1, new Vector3(14f, 0f, 35f), new Vector3(4f, -100f, 124f), dungeon.AllTiles[2].transform);
+
+        var door = Add<TerminalAccessibleObject>("BigDoor", new Vector3(0f, -100f, 115f), dungeon.AllTiles[1].transform);
+        door.objectCode = "b3";
+        door.isBigDoor = true;
+        door.gameObject.AddComponent<NetworkObject>().Spawn();
+
+        Scrap("Large axle", 40, new Vector3(-2f, -100f, 121f), dungeon.AllTiles[2].transform);
+        Scrap("Toy robot", 56, new Vector3(2f, -100f, 119f), dungeon.AllTiles[2].transform);
+    }
+
+    static GameObject OnMoon(GameObject go)
+    {
+        SceneManager.MoveGameObjectToScene(go, moon);
+        return go;
+    }
+
+    static void Entrance(int id, Vector3 outside, Vector3 inside, Transform insideTile)
+    {
+        foreach (var (position, toBuilding, parent) in new[] { (outside, true, (Transform)null), (inside, false, insideTile) })
+        {
+            var entrance = Add<EntranceTeleport>(toBuilding ? "EntranceTeleportA" : "EntranceTeleportB", position, parent);
+            (entrance.entranceId, entrance.isEntranceToBuilding) = (id, toBuilding);
+            entrance.entrancePoint = Add<Transform>("EntrancePoint", position + new Vector3(0f, 0f, toBuilding ? -1.5f : 1.5f), entrance.transform);
+            OnMoon(entrance.gameObject).AddComponent<NetworkObject>().Spawn();
+        }
+    }
+
+    static void Scrap(string name, int value, Vector3 position, Transform parent)
+    {
+        var scrap = Add<GrabbableObject>(name, position, parent);
+        scrap.itemProperties = ScriptableObject.CreateInstance<Item>();
+        (scrap.itemProperties.itemName, scrap.itemProperties.isScrap, scrap.itemProperties.weight) = (name, true, 1.2f);
+        scrap.SetScrapValue(value);
+        scrap.gameObject.AddComponent<NetworkObject>().Spawn();
+    }
+}
