@@ -221,8 +221,8 @@ internal sealed class DroneNavigator : IDroneNavigator, IDroneSteering, IDisposa
                 return new(NavigationPhase.Arrived, 0, 0f, 0f, legId, false, null, 0, null, 0, false, 0, default, false, null);
             }
 
-            // NoPath wins over the others. Idle here means no leg has been planned yet.
-            var phase = noPathResults > 0 ? NavigationPhase.NoPath : !leg.HasValue ? NavigationPhase.Idle : NavigationPhase.Moving;
+            // NoPath wins over the others. Planning means no leg has been planned yet.
+            var phase = noPathResults > 0 ? NavigationPhase.NoPath : !leg.HasValue ? NavigationPhase.Planning : NavigationPhase.Moving;
             // This is squared speed.
             var speed = agent.enabled ? agent.velocity.sqrMagnitude : 0f;
             var remaining = GetRemainingDistance(NavPosition, out var remainingEstimated);

@@ -57,7 +57,6 @@ public class StartOfRound : NetworkBehaviour
         if (unlockable.prefabObject == null) return;
         var spawned = Instantiate(unlockable.prefabObject, elevatorTransform);
         spawned.transform.localPosition = new Vector3(-2f, 0f, -8f);
-        spawned.SetActive(true);
         spawned.GetComponent<NetworkObject>()?.Spawn();
     }
 }
@@ -305,6 +304,8 @@ public class EntranceTeleport : NetworkBehaviour
     public EntranceTeleport exitScript;
     public AudioSource entrancePointAudio;
     public AudioClip[] doorAudios = Array.Empty<AudioClip>();
+
+    void Start() => FindExitPoint();
 
     /// <summary>Finds the entrance with the same id on the other side.</summary>
     public bool FindExitPoint()

@@ -84,8 +84,10 @@ static class Program
     // What the plug-in's asset bundle holds, registered as the content library does at start.
     static (GameObject drone, GameObject dock) RegisterContent(Terminal terminal)
     {
-        var drone = new GameObject("LCDrone");
-        drone.SetActive(false);
+        // Prefabs sit under an inactive root, so they don't run but their copies do.
+        var bundle = new GameObject("lcdrone asset bundle").transform;
+        bundle.gameObject.SetActive(false);
+        var drone = Add<Transform>("LCDrone", Vector3.zero, bundle).gameObject;
         drone.AddComponent<NetworkObject>();
         drone.AddComponent<DroneNetworkTransform>();
         drone.AddComponent<NavMeshAgent>();
@@ -94,8 +96,7 @@ static class Program
         Add<Light>("StatusIndicator", Vector3.up * 0.3f, drone.transform);
         NetworkManager.Singleton.NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = drone });
 
-        var dock = new GameObject("LCDock");
-        dock.SetActive(false);
+        var dock = Add<Transform>("LCDock", Vector3.zero, bundle).gameObject;
         dock.AddComponent<NetworkObject>();
         dock.AddComponent<DroneDock>();
         dock.AddComponent<PlaceableShipObject>();
