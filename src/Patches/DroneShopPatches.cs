@@ -359,7 +359,7 @@ internal static class DroneShopPatches
 
         for (var purchased = 0; purchased < amount; purchased++)
         {
-            var drone = DroneSpawner.SpawnOnShip(out error);
+            var drone = DroneSpawner.SpawnOnShip(out error, owned: true);
             if (drone == null)
             {
                 foreach (var spawn in spawned)
