@@ -257,7 +257,12 @@ public class TerminalAccessibleObject : NetworkBehaviour
     public bool isDoorOpen;
 
     [ClientRpc]
-    public void SetDoorOpenClientRpc(bool open) => isDoorOpen = open;
+    public void SetDoorOpenClientRpc(bool open)
+    {
+        isDoorOpen = open;
+        var trigger = GetComponent<AnimatedObjectTrigger>();
+        if (trigger != null && !RoundManager.Instance.powerOffPermanently) trigger.boolValue = open;
+    }
 }
 
 public class Turret : NetworkBehaviour

@@ -199,6 +199,7 @@ static class Program
         var door = Add<TerminalAccessibleObject>("BigDoor", new Vector3(0f, -100f, 115f), dungeon.AllTiles[1].transform);
         door.objectCode = "b3";
         door.isBigDoor = true;
+        door.gameObject.AddComponent<AnimatedObjectTrigger>().boolValue = true;
         door.gameObject.AddComponent<NetworkObject>().Spawn();
 
         Scrap("Large axle", 40, new Vector3(-2f, -100f, 121f), dungeon.AllTiles[2].transform);
