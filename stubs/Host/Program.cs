@@ -29,6 +29,20 @@ static class Program
     static void Main(string[] args)
     {
         var data = Path.GetFullPath(args.Length > 0 ? args[0] : "host-data");
+        var terminal = Start(data);
+        Console.WriteLine(terminal.screenText.text);
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            Console.WriteLine("> " + line);
+            Console.WriteLine(Submit(terminal, line));
+        }
+        LeaveAndSave(data, terminal);
+    }
+
+    /// <summary>Loads the plug-in, builds the ship and the moon, lands and opens the terminal.</summary>
+    internal static Terminal Start(string data)
+    {
         Application.persistentDataPath = data;
         BaseUnityPlugin.ConfigDirectory = Path.Combine(data, "config");
         Directory.CreateDirectory(BaseUnityPlugin.ConfigDirectory);
@@ -49,18 +63,23 @@ static class Program
         Run(1f);
 
         terminal.BeginUsingTerminal();
-        Console.WriteLine(terminal.screenText.text);
-        string line;
-        while ((line = Console.ReadLine()) != null)
-        {
-            terminal.screenText.text = terminal.currentText + line;
-            terminal.textAdded = line.Length;
-            terminal.OnSubmit();
-            Run(SecondsPerLine);
-            Console.WriteLine("> " + line);
-            Console.WriteLine(terminal.screenText.text);
-        }
+        return terminal;
+    }
 
+    /// <summary>Types the line into the terminal, lets the game run and gives the screen.</summary>
+    internal static string Submit(Terminal terminal, string line, float seconds = SecondsPerLine)
+    {
+        terminal.screenText.text = terminal.currentText + line;
+        terminal.textAdded = line.Length;
+        terminal.OnSubmit();
+        Run(seconds);
+        return terminal.screenText.text;
+    }
+
+    /// <summary>The ship leaves and the game saves.</summary>
+    internal static void LeaveAndSave(string data, Terminal terminal)
+    {
+        var round = StartOfRound.Instance;
         terminal.QuitTerminal();
         round.ShipHasLeft();
         round.inShipPhase = true;
@@ -68,7 +87,7 @@ static class Program
         GameSave.Write(data, terminal.groupCredits, round);
     }
 
-    static void Run(float seconds)
+    internal static void Run(float seconds)
     {
         for (float t = 0; t < seconds; t += FrameTime) MonoBehaviour.RunFrame(FrameTime);
     }

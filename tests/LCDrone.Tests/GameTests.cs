@@ -1,0 +1,137 @@
+using System.Collections;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using LCDrone.Configuration;
+using LCDrone.Drone;
+using LCDrone.TerminalScreen;
+using UnityEngine;
+using Xunit;
+
+namespace LCDrone.Tests;
+
+/// <summary>The jobs a player runs from the ship terminal, with the plug-in's patches applied.</summary>
+[Collection("world")]
+public class GameTests(World world)
+{
+    [Fact]
+    public void StoreRefusesADroneWhenCreditsAreShort()
+    {
+        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        var count = DroneRegistry.Count;
+        world.Terminal.groupCredits = 10;
+        var screen = world.Type("buy lcdrone");
+        Assert.Contains("You can't afford that", screen);
+        Assert.Equal(10, world.Terminal.groupCredits);
+        Assert.Equal(count, DroneRegistry.Count);
+    }
+
+    [Fact]
+    public void BuyingADroneTakesTheCreditsAndSpawnsItOnTheShip()
+    {
+        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        var count = DroneRegistry.Count;
+        world.Terminal.groupCredits = 5000;
+        Assert.Contains("Please CONFIRM", world.Type("buy lcdrone"));
+        var price = world.Terminal.totalCostOfItems;
+        Assert.Contains("Ordered 1 LCDrone", world.Type("confirm"));
+        Assert.Equal(5000 - price, world.Terminal.groupCredits);
+        Assert.Equal(count + 1, DroneRegistry.Count);
+        Assert.True(DroneRegistry.All.All(d => d.OnShip || d.IsInside));
+        Assert.Contains(StartOfRound.Instance.unlockablesList.unlockables, u => u.unlockableName == "LCDock" && u.hasBeenUnlockedByPlayer);
+    }
+
+    [Fact]
+    public void OtherPageListsTheDroneCommand()
+    {
+        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        Assert.Contains("current planet.\n\n>DRONE\nOpen the drone control screen.", world.Type("other"));
+    }
+
+    [Fact]
+    public void DroneScreenAnswersCommandsAndLeavesOnExit()
+    {
+        world.OpenScreen();
+        Assert.Contains("LCDRONE  -  DRONE", world.Terminal.screenText.text);
+        Assert.Contains("Status: idle", world.Type("status"));
+        Assert.Contains("Unknown command 'fly'. Type help for the commands.", world.Type("fly"));
+        Assert.Contains("Usage: go to player", world.Type("go to"));
+        world.Type("exit");
+        Assert.False(DroneScreen.IsActive(world.Terminal));
+        Assert.Contains(">STORE", world.Terminal.screenText.text);
+    }
+
+    [Fact]
+    public void GoToRoomFliesThroughTheMainEntranceAndCollectsAndDeliversScrap()
+    {
+        world.OpenScreen();
+        var drone = world.Drone();
+        world.Type("go to room 3", 40f);
+        Assert.Contains("Status: idle, in room 3", world.Type("status"));
+        Assert.True(drone.IsInside);
+        Assert.InRange(drone.transform.position.z, 115f, 125f);
+
+        Assert.Contains("Collected 2 items", world.Type("collect scrap", 20f));
+        Assert.Contains("Toy robot (56), Large axle (40)", world.Type("cargo"));
+        Assert.Contains("Delivered 2 items (96 value).", world.Type("deliver", 60f));
+        Assert.True(drone.OnShip);
+    }
+
+    [Fact]
+    public void CodedDoorOpensAndClosesAndAnUnknownCodeIsRefused()
+    {
+        world.OpenScreen();
+        Assert.Contains("Secure door code 'b3': closed 1", world.Type("close b3"));
+        Assert.False(Object.FindObjectsOfType<AnimatedObjectTrigger>().Single().boolValue);
+        Assert.Contains("Secure door code 'b3': opened 1", world.Type("open b3"));
+        Assert.Contains("No secure door found with code 'z9'.", world.Type("open z9"));
+    }
+
+    [Fact]
+    public void ModuleBoughtAndInstalledLightsTheLampAndTheFleetSaveKeepsIt()
+    {
+        world.OpenScreen();
+        world.Terminal.groupCredits = 5000;
+        Assert.Contains("has no lamp", world.Type("lamp on"));
+        world.Type("module buy lamp");
+        Assert.Contains("Installed lamp on drone", world.Type("module install lamp"));
+        Assert.Contains("Lamp on.", world.Type("lamp on"));
+        Assert.Contains("Upgraded speed to level 1", world.Type("upgrade speed"));
+
+        // The game saves in orbit.
+        StartOfRound.Instance.inShipPhase = true;
+        GameNetworkManager.Instance.SaveGame();
+        StartOfRound.Instance.inShipPhase = false;
+        var save = File.ReadAllText(Path.Combine(world.Data, "LCSaveFile1.dawn.json"));
+        Assert.Contains(world.Drone().PersistentId, save);
+        Assert.Contains("lamp", save);
+        Assert.Contains("speed", save);
+    }
+
+    [Fact]
+    public void ConfiguredPriceIsOfferedAndReadBackAfterASave()
+    {
+        world.OpenScreen();
+        var path = Path.Combine(world.Data, "config", "LCDrone.cfg");
+        Plugin.BoundConfig.ScannerPrice.Value = 175;
+        Assert.Contains("scanner - 175", world.Type("modules"));
+        Plugin.BoundConfig.ScannerPrice.ConfigFile.Save();
+        Assert.Equal(175, new PluginConfig(new ConfigFile(path, true)).ScannerPrice.Value);
+    }
+
+    [Fact]
+    public void ButlerPopFarFromThePlayerStillHurtsADroneBesideIt()
+    {
+        var drone = world.Drone();
+        var health = drone.Health;
+        StartOfRound.Instance.localPlayerController.transform.position = new Vector3(0f, 0f, 30f);
+        var butler = new GameObject("Butler").AddComponent<ButlerEnemyAI>();
+        butler.transform.position = drone.transform.position;
+        butler.StartCoroutine((IEnumerator)typeof(ButlerEnemyAI).GetMethod("ButlerBlowUpAndPop",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(butler, null)!);
+        Program.Run(2f);
+        StartOfRound.Instance.localPlayerController.transform.position = new Vector3(0f, 0f, -3f);
+        Object.Destroy(butler.gameObject);
+        Assert.True(drone.Health < health);
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Linq;
+using LCDrone.Drone;
+using LCDrone.TerminalScreen;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LCDrone.Tests;
+
+/// <summary>
+/// One game for the whole test run, started by the host stand-in as the README's start command
+/// does: the plug-in is loaded once, so its patches and statics are shared.
+/// </summary>
+public sealed class World
+{
+    public readonly string Data = Path.Combine(Path.GetTempPath(), "lcdrone-tests-" + Guid.NewGuid().ToString("N"));
+    public readonly Terminal Terminal;
+
+    public World() => Terminal = Program.Start(Data);
+
+    /// <summary>Types a line into the terminal and gives the screen once the game has run.</summary>
+    public string Type(string line, float seconds = 1f) => Program.Submit(Terminal, line, seconds);
+
+    /// <summary>The first drone, bought in the store if the crew has none.</summary>
+    public DroneController Drone()
+    {
+        if (DroneRegistry.Count == 0)
+        {
+            Terminal.groupCredits = 5000;
+            Type("buy lcdrone");
+            Type("confirm");
+        }
+        return DroneRegistry.All.OrderBy(d => d.DroneId).First();
+    }
+
+    /// <summary>Opens the drone screen with the first drone selected.</summary>
+    public void OpenScreen()
+    {
+        Drone();
+        if (!DroneScreen.IsActive(Terminal)) Type("drone");
+    }
+}
+
+[CollectionDefinition("world")]
+public sealed class WorldCollection : ICollectionFixture<World> { }
