@@ -174,7 +174,7 @@ static class Program
     }
 
     // The moon: open ground in front of the ship, a main entrance and a fire exit, and below it an
-    // interior of three rooms in a row with AI nodes, a locked door and two pieces of scrap.
+    // interior of three rooms in a row with AI nodes, a coded door, two pieces of scrap and a shovel.
     static void BuildMoon()
     {
         var roundManager = new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -221,8 +221,9 @@ static class Program
         door.gameObject.AddComponent<AnimatedObjectTrigger>().boolValue = true;
         door.gameObject.AddComponent<NetworkObject>().Spawn();
 
-        Scrap("Large axle", 40, new Vector3(-2f, -100f, 121f), dungeon.AllTiles[2].transform);
-        Scrap("Toy robot", 56, new Vector3(2f, -100f, 119f), dungeon.AllTiles[2].transform);
+        Item("Large axle", 40, new Vector3(-2f, -100f, 121f), dungeon.AllTiles[2].transform);
+        Item("Toy robot", 56, new Vector3(2f, -100f, 119f), dungeon.AllTiles[2].transform);
+        Item("Shovel", 0, new Vector3(-3f, -100f, 111f), dungeon.AllTiles[1].transform);
     }
 
     static GameObject OnMoon(GameObject go)
@@ -242,11 +243,12 @@ static class Program
         }
     }
 
-    static void Scrap(string name, int value, Vector3 position, Transform parent)
+    // An item of no value is equipment.
+    static void Item(string name, int value, Vector3 position, Transform parent)
     {
         var scrap = Add<GrabbableObject>(name, position, parent);
         scrap.itemProperties = ScriptableObject.CreateInstance<Item>();
-        (scrap.itemProperties.itemName, scrap.itemProperties.isScrap, scrap.itemProperties.weight) = (name, true, 1.2f);
+        (scrap.itemProperties.itemName, scrap.itemProperties.isScrap, scrap.itemProperties.weight) = (name, value > 0, 1.2f);
         scrap.SetScrapValue(value);
         scrap.gameObject.AddComponent<NetworkObject>().Spawn();
     }

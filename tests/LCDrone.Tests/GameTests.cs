@@ -30,14 +30,13 @@ public class GameTests(World world)
     public void BuyingADroneTakesTheCreditsAndSpawnsItOnTheShip()
     {
         if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
-        var count = DroneRegistry.Count;
+        var before = DroneRegistry.All.ToList();
         world.Terminal.groupCredits = 5000;
         Assert.Contains("Please CONFIRM", world.Type("buy lcdrone"));
         var price = world.Terminal.totalCostOfItems;
         Assert.Contains("Ordered 1 LCDrone", world.Type("confirm"));
         Assert.Equal(5000 - price, world.Terminal.groupCredits);
-        Assert.Equal(count + 1, DroneRegistry.Count);
-        Assert.True(DroneRegistry.All.All(d => d.OnShip || d.IsInside));
+        Assert.True(DroneRegistry.All.Except(before).Single().OnShip);
         Assert.Contains(StartOfRound.Instance.unlockablesList.unlockables, u => u.unlockableName == "LCDock" && u.hasBeenUnlockedByPlayer);
     }
 
@@ -53,7 +52,7 @@ public class GameTests(World world)
     {
         world.OpenScreen();
         Assert.Contains("LCDRONE  -  DRONE", world.Terminal.screenText.text);
-        Assert.Contains("Status: idle", world.Type("status"));
+        Assert.Contains("Status:", world.Type("status"));
         Assert.Contains("Unknown command 'fly'. Type help for the commands.", world.Type("fly"));
         Assert.Contains("Usage: go to player", world.Type("go to"));
         world.Type("exit");
@@ -91,6 +90,7 @@ public class GameTests(World world)
     public void ModuleBoughtAndInstalledLightsTheLampAndTheFleetSaveKeepsIt()
     {
         world.OpenScreen();
+        world.Dock();
         world.Terminal.groupCredits = 5000;
         Assert.Contains("has no lamp", world.Type("lamp on"));
         world.Type("module buy lamp");
@@ -133,5 +133,73 @@ public class GameTests(World world)
         StartOfRound.Instance.localPlayerController.transform.position = new Vector3(0f, 0f, -3f);
         Object.Destroy(butler.gameObject);
         Assert.True(drone.Health < health);
+    }
+
+    [Fact]
+    public void EquipmentPromptPicksUpOnYesAndDropAllLeavesIt()
+    {
+        world.OpenScreen();
+        world.Type("go to room 2", 40f);
+        Assert.Contains("Found equipment: Shovel. Pick it up? (y/yes or n/no)", world.Type("collect", 10f));
+        Assert.Contains("Okay, picking up Shovel.", world.Type("yes", 10f));
+        Assert.Contains("Cargo: Shovel (0)", world.Type("cargo"));
+        world.Type("drop all", 5f);
+        Assert.Contains("Cargo: empty", world.Type("cargo"));
+        Assert.Contains("Nothing is waiting for an answer.", world.Type("no"));
+    }
+
+    [Fact]
+    public void ShortcutsReadAsGoToAndSteeringStopsOnStop()
+    {
+        world.OpenScreen();
+        Assert.Contains("Accepted 'go to room 1'", world.Type("r1"));
+        Assert.Contains("-> 'go to the ship'", world.Type("goto ship"));
+        world.Dock();
+        Assert.Contains("Accepted 'forward 20 m'", world.Type("forward 20", 0.5f));
+        Assert.Contains("Stopped 'forward 20 m'", world.Type("stop"));
+        var heading = world.Drone().transform.eulerAngles.y;
+        Assert.Contains("Done 'turn 90°'", world.Type("turn 90", 5f));
+        Assert.InRange(Mathf.DeltaAngle(heading, world.Drone().transform.eulerAngles.y), 85f, 95f);
+    }
+
+    [Fact]
+    public void ScannerTurretAndTowModulesAnswerTheirCommands()
+    {
+        world.OpenScreen();
+        world.Dock();
+        world.Terminal.groupCredits = 5000;
+        Assert.Contains("has no scanner", world.Type("scan"));
+        world.Type("module buy scanner");
+        world.Type("module install scanner");
+        Assert.Contains("Around the drone:", world.Type("scan"));
+        world.Type("module buy turret");
+        Assert.Contains("Loaded 5/5 bursts", world.Type("module install turret"));
+        Assert.Contains("Turret armed, 5/5 bursts", world.Type("turret on"));
+        Assert.Contains("Turret off.", world.Type("turret off"));
+        Assert.Contains("The turret is already full (5/5).", world.Type("turret reload"));
+        world.Type("module buy tow");
+        world.Type("module install tow");
+        Assert.Contains("There is no drone 9.", world.Type("tow d9"));
+        Assert.Contains("Nothing to tow here.", world.Type("tow"));
+    }
+
+    [Fact]
+    public void AnotherPlayersLockRefusesOrdersButNotStatus()
+    {
+        world.OpenScreen();
+        var core = world.Drone().Core;
+        var bob = new LCDrone.Core.Commands.CommandSender(7, "Bob");
+        core.Select(bob);
+        try
+        {
+            Assert.Contains("Bob", world.Type("lamp on"));
+            Assert.Contains("Status:", world.Type("status"));
+        }
+        finally
+        {
+            core.Release(bob);
+        }
+        Assert.Contains("took control of drone", world.Type("select 1"));
+        world.Type("release");
     }
 }

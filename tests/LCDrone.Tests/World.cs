@@ -41,6 +41,13 @@ public sealed class World
         Drone();
         if (!DroneScreen.IsActive(Terminal)) Type("drone");
     }
+
+    /// <summary>Stops the selected drone and docks it on the ship.</summary>
+    public void Dock()
+    {
+        Type("stop");
+        Assert.Contains("Done 'dock'", Type("dock", 90f));
+    }
 }
 
 [CollectionDefinition("world")]
