@@ -96,7 +96,8 @@ public class GameTests(World world)
         world.Type("module buy lamp");
         Assert.Contains("Installed lamp on drone", world.Type("module install lamp"));
         Assert.Contains("Lamp on.", world.Type("lamp on"));
-        Assert.Contains("Upgraded speed to level 1", world.Type("upgrade speed"));
+        Assert.Contains("Upgraded speed to level 1: +15% speed (-100 credits).", world.Type("upgrade speed"));
+        Assert.Contains("speed 1/5 - next +30% speed: 200", world.Type("upgrades"));
 
         // The game saves in orbit.
         StartOfRound.Instance.inShipPhase = true;
@@ -119,6 +120,18 @@ public class GameTests(World world)
         Assert.Equal(175, new PluginConfig(new ConfigFile(path, true)).ScannerPrice.Value);
     }
 
+    [Fact]
+    public void OldConfigWithTheOldDefaultHealthIsMigratedOnce()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "lcdrone-config-" + System.Guid.NewGuid().ToString("N") + ".cfg");
+        File.WriteAllText(path, "[Drone]\nMaxHealth = 5\n");
+        var config = new PluginConfig(new ConfigFile(path, true));
+        Assert.Equal((10, 5, 1), (config.MaxHealth.Value, config.LegacyMaxHealth.Value, config.ConfigVersion.Value));
+
+        config.MaxHealth.Value = 5;
+        config.MaxHealth.ConfigFile.Save();
+        Assert.Equal(5, new PluginConfig(new ConfigFile(path, true)).MaxHealth.Value);
+    }
     [Fact]
     public void ButlerPopFarFromThePlayerStillHurtsADroneBesideIt()
     {
