@@ -56,7 +56,6 @@ public class StartOfRound : NetworkBehaviour
         unlockable.hasBeenUnlockedByPlayer = true;
         if (unlockable.prefabObject == null) return;
         var spawned = Instantiate(unlockable.prefabObject, elevatorTransform);
-        spawned.transform.localPosition = new Vector3(-2f, 0f, -8f);
         spawned.GetComponent<NetworkObject>()?.Spawn();
     }
 }

@@ -117,7 +117,7 @@ public class Terminal : NetworkBehaviour
         var node = ParsePlayerSentence();
         textAdded = 0;
         if (node == null) node = terminalNodes.specialNodes[10];
-        if (node.buyItemIndex != -1) LoadNewNodeIfAffordable(node);
+        if (node.buyItemIndex != -1 || node.shipUnlockableID != -1) LoadNewNodeIfAffordable(node);
         else LoadNewNode(node);
     }
 
@@ -159,11 +159,15 @@ public class Terminal : NetworkBehaviour
         LoadTerminalImage(node);
     }
 
+    /// <summary>Buys the node's store item (or ship furniture) when the credits cover it.</summary>
     public void LoadNewNodeIfAffordable(TerminalNode node)
     {
-        var item = buyableItemsList[node.buyItemIndex];
-        var sale = itemSalesPercentages.Length > node.buyItemIndex ? itemSalesPercentages[node.buyItemIndex] : 100;
-        totalCostOfItems = item.creditsWorth * sale / 100 * playerDefinedAmount;
+        if (node.shipUnlockableID != -1) totalCostOfItems = node.itemCost;
+        else
+        {
+            var sale = itemSalesPercentages.Length > node.buyItemIndex ? itemSalesPercentages[node.buyItemIndex] : 100;
+            totalCostOfItems = buyableItemsList[node.buyItemIndex].creditsWorth * sale / 100 * playerDefinedAmount;
+        }
         if (groupCredits < totalCostOfItems)
         {
             LoadNewNode(terminalNodes.specialNodes[2]);
@@ -172,6 +176,12 @@ public class Terminal : NetworkBehaviour
         if (!node.isConfirmationNode)
         {
             groupCredits -= totalCostOfItems;
+            if (node.buyUnlockable)
+            {
+                StartOfRound.Instance.BuyShipUnlockableClientRpc(groupCredits, node.shipUnlockableID);
+                LoadNewNode(node);
+                return;
+            }
             var bought = new int[playerDefinedAmount];
             Array.Fill(bought, node.buyItemIndex);
             if (IsServer) BuyItemsServerRpc(bought, groupCredits, numberOfItemsInDropship);

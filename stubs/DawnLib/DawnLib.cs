@@ -314,31 +314,42 @@ namespace Dusk
     }
 
     /// <summary>
-    /// The store items the content loader registered with their pricing and predicate: before each
-    /// typed line the prices are provided again, and buying an item its predicate refuses gives the
-    /// predicate's fail node (or the terminal's "nothing by that name" node when it has none).
+    /// The store entries (items and ship furniture) the content loader registered with their
+    /// pricing and predicate. Before each typed line the prices are provided again; "buy <name>"
+    /// gives the request node of the first entry of that name its predicate lets through, or the
+    /// fail node of the first one refused (the terminal's "nothing by that name" node without one).
     /// </summary>
     public static class DuskContent
     {
-        static readonly List<(Item item, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)> items = new();
+        static readonly List<(string name, TerminalNode request, Action<int> price, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)> entries = new();
 
-        public static void RegisterItem(NamespacedKey key, Item item, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)
+        public static void RegisterItem(NamespacedKey key, Item item, TerminalNode request, DuskPricingStrategy pricing, DuskTerminalPredicate predicate) =>
+            Register(key, item.itemName, request, price => item.creditsWorth = price, pricing, predicate);
+
+        public static void RegisterUnlockable(NamespacedKey key, UnlockableItem unlockable, TerminalNode request, TerminalNode confirmed,
+            DuskPricingStrategy pricing, DuskTerminalPredicate predicate) =>
+            Register(key, unlockable.unlockableName, request, price => request.itemCost = confirmed.itemCost = price, pricing, predicate);
+
+        static void Register(NamespacedKey key, string name, TerminalNode request, Action<int> price, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)
         {
             pricing.Register(key);
             predicate.Register(key);
-            items.Add((item, pricing, predicate));
+            entries.Add((name.ToLowerInvariant(), request, price, pricing, predicate));
         }
 
         internal static TerminalNode Refresh(Terminal terminal, string[] words)
         {
-            foreach (var (item, pricing, predicate) in items)
+            foreach (var entry in entries) entry.price(entry.pricing.Provide());
+            if (words.Length < 2 || !"buy".StartsWith(words[0])) return null;
+            var typed = string.Join(" ", words, 1, words.Length - (int.TryParse(words[^1], out _) && words.Length > 2 ? 2 : 1));
+            TerminalNode refused = null;
+            foreach (var entry in entries.FindAll(e => e.name.StartsWith(typed)))
             {
-                item.creditsWorth = pricing.Provide();
-                if (words.Length < 2 || !"buy".StartsWith(words[0]) || !item.itemName.ToLowerInvariant().StartsWith(words[1])) continue;
-                var result = predicate.CanPurchase();
-                if (!result.Purchasable) return result.FailNode ?? terminal.terminalNodes.specialNodes[11];
+                var result = entry.predicate.CanPurchase();
+                if (result.Purchasable) return entry.request;
+                refused ??= result.FailNode ?? terminal.terminalNodes.specialNodes[11];
             }
-            return null;
+            return refused;
         }
     }
 

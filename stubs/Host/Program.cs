@@ -7,12 +7,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using DunGen;
 using Dusk;
 using GameNetcodeStuff;
 using LCDrone;
 using LCDrone.Drone;
+using LCDrone.TerminalScreen;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -66,14 +68,31 @@ static class Program
         return terminal;
     }
 
-    /// <summary>Types the line into the terminal, lets the game run and gives the screen.</summary>
+    /// <summary>
+    /// Types the line into the terminal, or into the Command Station screen while the player sits
+    /// at one, lets the game run and gives the screen. "/use" is the player's interact key at the
+    /// nearest Command Station instead of typing.
+    /// </summary>
     internal static string Submit(Terminal terminal, string line, float seconds = SecondsPerLine)
     {
-        terminal.screenText.text = terminal.currentText + line;
-        terminal.textAdded = line.Length;
-        terminal.OnSubmit();
+        var player = StartOfRound.Instance.localPlayerController;
+        var station = UnityEngine.Object.FindObjectsOfType<TMP_InputField>().FirstOrDefault(field => field != terminal.screenText);
+        if (line == "/use")
+        {
+            var trigger = UnityEngine.Object.FindObjectsOfType<CommandStation>()
+                .OrderBy(s => Vector3.Distance(s.transform.position, player.transform.position)).FirstOrDefault()?.GetComponent<InteractTrigger>();
+            if (trigger != null && trigger.interactable) trigger.onInteract.Invoke(player);
+        }
+        else if (station != null) station.onSubmit.Invoke(line);
+        else
+        {
+            terminal.screenText.text = terminal.currentText + line;
+            terminal.textAdded = line.Length;
+            terminal.OnSubmit();
+        }
         Run(seconds);
-        return terminal.screenText.text;
+        var log = GameObject.Find("Log")?.GetComponent<TextMeshProUGUI>();
+        return log != null ? log.text : terminal.screenText.text;
     }
 
     /// <summary>The ship leaves and the game saves.</summary>
@@ -100,8 +119,9 @@ static class Program
         return go.GetComponent<T>() ?? go.AddComponent<T>();
     }
 
-    // What the plug-in's asset bundle holds, registered as the content library does at start.
-    static (GameObject drone, GameObject dock) RegisterContent(Terminal terminal)
+    // What the plug-in's asset bundle holds, registered as the content library does at start: the
+    // drone and its store item, the dock and the three Command Stations as ship furniture.
+    static void RegisterContent(StartOfRound round, Terminal terminal)
     {
         // Prefabs sit under an inactive root, so they don't run but their copies do.
         var bundle = new GameObject("lcdrone asset bundle").transform;
@@ -115,20 +135,39 @@ static class Program
         Add<Light>("StatusIndicator", Vector3.up * 0.3f, drone.transform);
         NetworkManager.Singleton.NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = drone });
 
-        var dock = Add<Transform>("LCDock", Vector3.zero, bundle).gameObject;
-        dock.AddComponent<NetworkObject>();
-        dock.AddComponent<DroneDock>();
-        dock.AddComponent<PlaceableShipObject>();
-        NetworkManager.Singleton.NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = dock });
-
         var item = ScriptableObject.CreateInstance<Item>();
         item.itemName = "LCDrone";
         terminal.buyableItemsList = new[] { item };
         terminal.itemSalesPercentages = new[] { 100 };
-        DuskContent.RegisterItem(Dawn.NamespacedKey.From("lcdrone", "lcdrone"), item,
+        DuskContent.RegisterItem(Dawn.NamespacedKey.From("lcdrone", "lcdrone"), item, TerminalPages.Order(item.itemName, 0, -1).request,
             ScriptableObject.CreateInstance<LCDroneDronePricingStrategy>(),
             ScriptableObject.CreateInstance<LCDrone.Patches.LCDroneShopPurchasePredicate>());
-        return (drone, dock);
+
+        var dock = Add<Transform>("LCDock", Vector3.zero, bundle).gameObject;
+        dock.transform.localPosition = new Vector3(-2f, 0f, -8f);
+        dock.AddComponent<NetworkObject>();
+        dock.AddComponent<DroneDock>();
+        dock.AddComponent<PlaceableShipObject>();
+        round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "LCDock", prefabObject = dock });
+
+        for (var slot = 0; slot < 3; slot++)
+        {
+            var station = Add<Transform>("Command Station", Vector3.zero, bundle).gameObject;
+            station.transform.localPosition = new Vector3(2f + slot, 0f, -4f);
+            station.AddComponent<NetworkObject>();
+            station.AddComponent<AutoParentToShip>();
+            station.AddComponent<CommandStation>();
+            station.AddComponent<PlaceableShipObject>();
+            station.AddComponent<InteractTrigger>();
+            var unlockable = new UnlockableItem { unlockableName = slot == 0 ? "Command Station" : "Command Station " + (slot + 1), prefabObject = station };
+            round.unlockablesList.unlockables.Add(unlockable);
+            var (request, confirmed) = TerminalPages.Order(unlockable.unlockableName, -1, round.unlockablesList.unlockables.Count - 1);
+            var predicate = ScriptableObject.CreateInstance<LCDroneCommandStationStorePredicate>();
+            // The asset's serialized slot number.
+            typeof(LCDroneCommandStationStorePredicate).GetField("slot", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(predicate, slot);
+            DuskContent.RegisterUnlockable(Dawn.NamespacedKey.From("lcdrone", "command_station_" + slot), unlockable, request, confirmed,
+                ScriptableObject.CreateInstance<LCDroneCommandStationPricingStrategy>(), predicate);
+        }
     }
 
     static StartOfRound BuildShip(int credits, string[] unlocked, out Terminal terminal)
@@ -163,11 +202,11 @@ static class Program
 
         terminal = Add<Terminal>("Terminal", new Vector3(-3f, 1f, -10f), ship);
         terminal.screenText = terminal.gameObject.AddComponent<TMP_InputField>();
+        terminal.screenText.textComponent = Add<TextMeshProUGUI>("TerminalText", Vector3.zero, terminal.transform);
+        terminal.screenText.textComponent.font = round.objectCodePrefab.font;
         terminal.groupCredits = credits;
-        var (_, dock) = RegisterContent(terminal);
-        terminal.terminalNodes = TerminalPages.Build(terminal);
-
-        round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "LCDock", prefabObject = dock });
+        terminal.terminalNodes = TerminalPages.Build();
+        RegisterContent(round, terminal);
         foreach (var unlockable in round.unlockablesList.unlockables.Where(u => unlocked.Contains(u.unlockableName)).ToList())
             round.UnlockShipObject(round.unlockablesList.unlockables.IndexOf(unlockable));
         return round;

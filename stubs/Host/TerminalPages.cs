@@ -23,7 +23,21 @@ static class TerminalPages
         return keyword;
     }
 
-    internal static TerminalNodesList Build(Terminal terminal)
+    /// <summary>A store order: the request asking to confirm, and the confirmed purchase.</summary>
+    internal static (TerminalNode request, TerminalNode confirmed) Order(string name, int item, int unlockable)
+    {
+        var confirmed = Node($"Ordered [variableAmount] {name}. Your new balance is [playerCredits].\n\n", item);
+        var request = Node($"You have requested to order [variableAmount] {name}. Total cost: [totalCost].\nPlease CONFIRM or DENY.\n\n", item, true);
+        (request.shipUnlockableID, confirmed.shipUnlockableID, confirmed.buyUnlockable) = (unlockable, unlockable, unlockable != -1);
+        request.terminalOptions = new[]
+        {
+            new CompatibleNoun { noun = Keyword("confirm"), result = confirmed },
+            new CompatibleNoun { noun = Keyword("deny"), result = Node("Cancelled order.\n\n") },
+        };
+        return (request, confirmed);
+    }
+
+    internal static TerminalNodesList Build()
     {
         var list = ScriptableObject.CreateInstance<TerminalNodesList>();
         for (var i = 0; i < 14; i++) list.specialNodes.Add(Node(""));
@@ -33,22 +47,9 @@ static class TerminalPages
         list.specialNodes[11] = Node("There is nothing by that name.\n\n");
         var help = list.specialNodes[13] = Node(">STORE\nTo see the items for sale.\n\n>OTHER\nTo see the list of other commands.\n\n");
         var other = Node(">SCAN\nTo scan for the number of items left on the current planet.\n\n>SWITCH [Player name]\nTo switch the radar to a player.\n\n");
-
-        var item = terminal.buyableItemsList[0];
-        var noun = Keyword(item.itemName.ToLowerInvariant());
-        var receipt = Node($"Ordered [variableAmount] {item.itemName}. Your new balance is [playerCredits].\n\n", 0);
-        var cancel = Node("Cancelled order.\n\n");
-        var request = Node($"You have requested to order [variableAmount] {item.itemName}. Total cost: [totalCost].\nPlease CONFIRM or DENY.\n\n", 0, true);
-        request.terminalOptions = new[]
-        {
-            new CompatibleNoun { noun = Keyword("confirm"), result = receipt },
-            new CompatibleNoun { noun = Keyword("deny"), result = cancel },
-        };
-        var buy = Keyword("buy", verb: true);
-        buy.compatibleNouns = new[] { new CompatibleNoun { noun = noun, result = request } };
         list.allKeywords.AddRange(new[]
         {
-            Keyword("help", help), Keyword("other", other), Keyword("store", Node("Balance: [playerCredits]\n[buyableItemsList]\n")), buy, noun,
+            Keyword("help", help), Keyword("other", other), Keyword("store", Node("Balance: [playerCredits]\n[buyableItemsList]\n")), Keyword("buy", verb: true),
         });
         return list;
     }
