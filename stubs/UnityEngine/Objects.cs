@@ -11,7 +11,8 @@ namespace UnityEngine
     {
         internal static readonly List<Object> Live = new List<Object>();
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string ownName = "";
+        public virtual string name { get => ownName; set => ownName = value; }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
@@ -148,7 +149,6 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             Live.Add(c);
             if (activeInHierarchy)
@@ -206,7 +206,6 @@ namespace UnityEngine
             {
                 var clone = (Component)Activator.CreateInstance(c.GetType(), true);
                 clone.gameObject = copy;
-                clone.name = copy.name;
                 copy.components.Add(clone);
                 Live.Add(clone);
                 map[c] = clone;
@@ -240,6 +239,8 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        // A component goes by its object's name.
+        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);

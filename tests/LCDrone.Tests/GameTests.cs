@@ -215,4 +215,34 @@ public class GameTests(World world)
         Assert.Contains("took control of drone", world.Type("select 1"));
         world.Type("release");
     }
+
+    [Fact]
+    public void CommandStationFromTheStoreOpensTheDroneScreenAndItsMapFollowsTheDrone()
+    {
+        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        var drone = world.Drone();
+        world.Terminal.groupCredits = 1000;
+        Assert.Contains("order 1 Command Station.", world.Type("buy command station"));
+        Assert.Contains("Ordered 1 Command Station.", world.Type("confirm"));
+        Assert.Equal(750, world.Terminal.groupCredits);
+        Assert.Contains("order 1 Command Station 2.", world.Type("buy command station"));
+        world.Type("deny");
+
+        world.Type("/use");
+        try
+        {
+            Assert.True(DroneScreen.IsUsingStation);
+            Assert.Contains("Status:", world.Type("status"));
+            var map = Object.FindObjectsOfType<Camera>(true).Single(c => c.name == "LCDrone Station Map Camera");
+            // Above the drone, looking down.
+            Assert.Equal(new Vector2(drone.transform.position.x, drone.transform.position.z).ToString(),
+                new Vector2(map.transform.position.x, map.transform.position.z).ToString());
+            Assert.True(map.transform.position.y > drone.transform.position.y);
+        }
+        finally
+        {
+            world.Type("exit");
+        }
+        Assert.False(DroneScreen.IsUsingStation);
+    }
 }
