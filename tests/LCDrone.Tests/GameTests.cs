@@ -245,4 +245,27 @@ public class GameTests(World world)
         }
         Assert.False(DroneScreen.IsUsingStation);
     }
+
+    [Fact]
+    public void LandingRepairsADockedDroneAndLeavingLosesOneLeftInside()
+    {
+        world.OpenScreen();
+        world.Dock();
+        var drone = world.Drone();
+        // Out of the dock, where drones take no damage.
+        world.Type("forward 1", 3f);
+        drone.DamageFromExplosion();
+        Assert.True(drone.Health < drone.MaxHealth, $"{drone.Health} {drone.MaxHealth} {drone.IsDisabled}");
+        StartOfRound.Instance.SetShipReadyToLand();
+        Assert.Equal(drone.MaxHealth, drone.Health);
+
+        world.Type("go to room 1", 40f);
+        Assert.True(drone.IsInside);
+        StartOfRound.Instance.ShipHasLeft();
+        Program.Run(1f);
+        Assert.DoesNotContain(drone, DroneRegistry.All);
+        // The next moon.
+        RoundManager.Instance.GenerateNewFloor();
+        RoundManager.Instance.FinishGeneratingLevel();
+    }
 }

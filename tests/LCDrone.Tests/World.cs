@@ -28,6 +28,7 @@ public sealed class World
     {
         if (DroneRegistry.Count == 0)
         {
+            if (DroneScreen.IsActive(Terminal)) Type("exit");
             Terminal.groupCredits = 5000;
             Type("buy lcdrone");
             Type("confirm");
@@ -45,6 +46,7 @@ public sealed class World
     /// <summary>Stops the selected drone and docks it on the ship.</summary>
     public void Dock()
     {
+        if (Drone().IsDocked) return;
         Type("stop");
         Assert.Contains("Done 'dock'", Type("dock", 90f));
     }
