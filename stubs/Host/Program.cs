@@ -20,6 +20,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 static class Program
 {
@@ -204,6 +205,7 @@ static class Program
         terminal.screenText = terminal.gameObject.AddComponent<TMP_InputField>();
         terminal.screenText.textComponent = Add<TextMeshProUGUI>("TerminalText", Vector3.zero, terminal.transform);
         terminal.screenText.textComponent.font = round.objectCodePrefab.font;
+        terminal.scrollBarVertical = terminal.gameObject.AddComponent<Scrollbar>();
         terminal.groupCredits = credits;
         terminal.terminalNodes = TerminalPages.Build();
         RegisterContent(round, terminal);

@@ -268,4 +268,27 @@ public class GameTests(World world)
         RoundManager.Instance.GenerateNewFloor();
         RoundManager.Instance.FinishGeneratingLevel();
     }
+
+    [Fact]
+    public void DroneScreenShowsTheNewestLinesIgnoresOverlongOnesAndLeavesAReaderScrolledUp()
+    {
+        world.OpenScreen();
+        for (var i = 0; i < 8; i++) world.Type("cargo");
+        var screen = world.Type("status");
+        var log = screen[(screen.IndexOf("----") + 41)..].Trim('\n', '>', ' ').Split('\n');
+        Assert.Equal(LCDrone.Core.TerminalScreen.DroneScreenText.VisibleLogLines, log.Length);
+        Assert.StartsWith("Health:", log[^1]);
+
+        Assert.EndsWith("Command too long (max 128 characters).</color>\n\n> ", world.Type(new string('x', DroneController.MaxCommandLength + 1)));
+
+        // The reader scrolls up once the reply is in; the drone's later lines leave the view there.
+        world.Type("forward 30", 0.5f);
+        var before = world.Terminal.screenText.text;
+        world.Terminal.scrollBarVertical.value = 1f;
+        Program.Run(20f);
+        Assert.Equal(1f, world.Terminal.scrollBarVertical.value);
+        Assert.NotEqual(before, world.Terminal.screenText.text);
+        world.Type("status");
+        Assert.Equal(0f, world.Terminal.scrollBarVertical.value);
+    }
 }
