@@ -208,6 +208,14 @@ static class Program
         terminal.scrollBarVertical = terminal.gameObject.AddComponent<Scrollbar>();
         terminal.groupCredits = credits;
         terminal.terminalNodes = TerminalPages.Build();
+        // The game's own ship teleporter, furniture like the plug-in's.
+        var furniture = new GameObject("ship furniture").transform;
+        furniture.gameObject.SetActive(false);
+        var teleporter = Add<ShipTeleporter>("Teleporter", Vector3.zero, furniture);
+        teleporter.transform.localPosition = new Vector3(0f, 0f, -10f);
+        teleporter.teleporterPosition = teleporter.transform;
+        teleporter.gameObject.AddComponent<NetworkObject>();
+        round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Teleporter", prefabObject = teleporter.gameObject });
         RegisterContent(round, terminal);
         foreach (var unlockable in round.unlockablesList.unlockables.Where(u => unlocked.Contains(u.unlockableName)).ToList())
             round.UnlockShipObject(round.unlockablesList.unlockables.IndexOf(unlockable));

@@ -291,4 +291,29 @@ public class GameTests(World world)
         world.Type("status");
         Assert.Equal(0f, world.Terminal.scrollBarVertical.value);
     }
+
+    [Fact]
+    public void ShipTeleporterBeamsUpTheDroneOnTheRadarMonitor()
+    {
+        world.OpenScreen();
+        world.Dock();
+        world.Terminal.groupCredits = 5000;
+        // The crew owns the ship teleporter.
+        StartOfRound.Instance.UnlockShipObject(StartOfRound.Instance.unlockablesList.unlockables.FindIndex(u => u.unlockableName == "Teleporter"));
+        Assert.Contains("Installed receiver", world.Type("module buy receiver") + world.Type("module install receiver"));
+        var drone = world.Drone();
+        world.Type("go to room 1", 40f);
+        Assert.True(drone.IsInside);
+
+        var monitor = StartOfRound.Instance.mapScreen;
+        monitor.targetTransformIndex = monitor.radarTargets.FindIndex(target => target.transform == drone.transform);
+        Assert.True(monitor.targetTransformIndex >= 0);
+        monitor.targetedPlayer = null;
+        var teleporter = Object.FindObjectOfType<ShipTeleporter>();
+        teleporter.StartCoroutine((IEnumerator)typeof(ShipTeleporter).GetMethod("beamUpPlayer",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(teleporter, null)!);
+        Program.Run(10f);
+        Assert.False(drone.IsInside, world.Terminal.screenText.text);
+        Assert.True(drone.OnShip);
+    }
 }
