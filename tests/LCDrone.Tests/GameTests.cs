@@ -194,6 +194,13 @@ public class GameTests(World world)
         world.Type("module install tow");
         Assert.Contains("There is no drone 9.", world.Type("tow d9"));
         Assert.Contains("Nothing to tow here.", world.Type("tow"));
+
+        Assert.Contains("No rooms scanned yet this round.", world.Type("rooms"));
+        world.Type("go to room 3", 40f);
+        Assert.Contains("Room 3:", world.Type("scan"));
+        var rooms = world.Type("rooms");
+        // Room 3 is listed with its scrap, or counted empty once its scrap was delivered.
+        Assert.Matches("r3: |1 room empty", rooms[rooms.LastIndexOf("Host> rooms")..]);
     }
 
     [Fact]
