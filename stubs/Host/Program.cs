@@ -188,6 +188,7 @@ static class Program
         round.shipInnerRoomBounds = inner;
         round.mapScreen = Add<ManualCameraRenderer>("MapScreen", Vector3.zero, ship);
         round.mapScreen.mapCamera = Add<Camera>("MapCamera", new Vector3(0f, 50f, 0f), ship);
+        round.mapScreen.headMountedCam = Add<Camera>("HeadMountedCam", Vector3.zero, ship);
         round.mapScreen.mapCameraStationaryUI = Add<Transform>("MapCameraUI", Vector3.zero, ship);
         round.objectCodePrefab = Add<TextMeshProUGUI>("ObjectCode", Vector3.zero);
         round.objectCodePrefab.font = new TMP_FontAsset();

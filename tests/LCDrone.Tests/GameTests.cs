@@ -240,11 +240,15 @@ public class GameTests(World world)
         {
             Assert.True(DroneScreen.IsUsingStation);
             Assert.Contains("Status:", world.Type("status"));
+            world.Type("go to room 1", 40f);
             var map = Object.FindObjectsOfType<Camera>(true).Single(c => c.name == "LCDrone Station Map Camera");
             // Above the drone, looking down.
             Assert.Equal(new Vector2(drone.transform.position.x, drone.transform.position.z).ToString(),
                 new Vector2(map.transform.position.x, map.transform.position.z).ToString());
             Assert.True(map.transform.position.y > drone.transform.position.y);
+            // The head cam shows the drone's nose only away from the ship.
+            var head = Object.FindObjectsOfType<Camera>(true).Single(c => c.name == "LCDrone Station Camera");
+            Assert.True(drone.IsInside && head.enabled);
         }
         finally
         {
