@@ -365,7 +365,10 @@ public class ShipBuildModeManager : NetworkBehaviour
     public void ConfirmBuildMode_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
     public void StoreObjectLocalClient() { }
     [ServerRpc(RequireOwnership = false)]
-    public void PlaceShipObjectServerRpc(Vector3 newPosition, Vector3 newRotation, NetworkObjectReference objectRef, int playerWhoMoved) { }
+    public void PlaceShipObjectServerRpc(Vector3 newPosition, Vector3 newRotation, NetworkObjectReference objectRef, int playerWhoMoved)
+    {
+        if (objectRef.TryGet(out var placed)) placed.transform.SetPositionAndRotation(newPosition, Quaternion.Euler(newRotation));
+    }
     [ServerRpc(RequireOwnership = false)]
     public void StoreObjectServerRpc(NetworkObjectReference objectRef, int playerWhoStored) { }
 }

@@ -249,12 +249,23 @@ public class GameTests(World world)
             // The head cam shows the drone's nose only away from the ship.
             var head = Object.FindObjectsOfType<Camera>(true).Single(c => c.name == "LCDrone Station Camera");
             Assert.True(drone.IsInside && head.enabled);
+
+            // Nobody may build or move the station while it is in use.
+            Assert.False(ShipBuildModeManager.Instance.PlayerMeetsConditionsToBuild());
+            var station = Object.FindObjectOfType<CommandStation>();
+            var place = station.transform.position;
+            ShipBuildModeManager.Instance.PlaceShipObjectServerRpc(place + Vector3.right, Vector3.zero, station.NetworkObject, 0);
+            Assert.Equal(place, station.transform.position);
         }
         finally
         {
-            world.Type("exit");
+                world.Type("exit");
         }
         Assert.False(DroneScreen.IsUsingStation);
+        Assert.True(ShipBuildModeManager.Instance.PlayerMeetsConditionsToBuild());
+        var moved = Object.FindObjectOfType<CommandStation>();
+        ShipBuildModeManager.Instance.PlaceShipObjectServerRpc(new Vector3(3f, 0f, -5f), Vector3.zero, moved.NetworkObject, 0);
+        Assert.Equal(new Vector3(3f, 0f, -5f), moved.transform.position);
     }
 
     [Fact]
