@@ -1,8 +1,9 @@
 // Stand-in for the game that BepInEx loads the plug-in into: it loads the plug-in as BepInEx does,
-// registers the plug-in's content as its asset bundle would (the drone prefab, the store item, the
-// dock), builds a ship with a terminal and a player and a small moon with a three-room interior,
-// then runs the frames. Each line typed on standard input goes into the terminal and through
-// Terminal.OnSubmit; the terminal's screen is printed after it. At the end of input the ship
+// registers the plug-in's content as its asset bundle would (the drone prefab and its store item,
+// the dock and the Command Stations), builds a ship with a terminal, a teleporter and a player and
+// a small moon with a three-room interior, then runs the frames. Each line typed on standard input
+// goes into the terminal and through Terminal.OnSubmit ("/use" sits at a Command Station, whose
+// screen then takes the lines); the screen is printed after it. At the end of input the ship
 // leaves and the game saves, so the next run loads the fleet again.
 using System;
 using System.IO;
@@ -271,9 +272,9 @@ static class Program
         door.gameObject.AddComponent<AnimatedObjectTrigger>().boolValue = true;
         door.gameObject.AddComponent<NetworkObject>().Spawn();
 
-        Item("Large axle", 40, new Vector3(-2f, -100f, 121f), dungeon.AllTiles[2].transform);
-        Item("Toy robot", 56, new Vector3(2f, -100f, 119f), dungeon.AllTiles[2].transform);
-        Item("Shovel", 0, new Vector3(-3f, -100f, 111f), dungeon.AllTiles[1].transform);
+        PlaceItem("Large axle", 40, new Vector3(-2f, -100f, 121f), dungeon.AllTiles[2].transform);
+        PlaceItem("Toy robot", 56, new Vector3(2f, -100f, 119f), dungeon.AllTiles[2].transform);
+        PlaceItem("Shovel", 0, new Vector3(-3f, -100f, 111f), dungeon.AllTiles[1].transform);
     }
 
     static GameObject OnMoon(GameObject go)
@@ -294,7 +295,7 @@ static class Program
     }
 
     // An item of no value is equipment.
-    static void Item(string name, int value, Vector3 position, Transform parent)
+    static void PlaceItem(string name, int value, Vector3 position, Transform parent)
     {
         var scrap = Add<GrabbableObject>(name, position, parent);
         scrap.itemProperties = ScriptableObject.CreateInstance<Item>();

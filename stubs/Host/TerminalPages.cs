@@ -1,7 +1,6 @@
 // Stand-in for the game's terminal pages and its own save file (part of the host stand-in): the
 // keywords and nodes the ship's terminal answers with, and the credits and unlocked furniture the
 // game keeps between runs.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -185,10 +185,11 @@ namespace UnityEngine
                 if (pair.Key is Component original && !(original is Transform))
                     CopyFields(original, (Component)pair.Value, map);
             copy.activeSelfValue = activeSelfValue;
-            foreach (var phase in new[] { "Awake", "OnEnable" })
-                foreach (Transform t in copy.transform.Walk().Where(t => t.gameObject.activeInHierarchy).ToList())
-                    foreach (Component c in t.gameObject.components.Skip(1).ToList())
-                        if (phase == "Awake") c.Wake(); else if (c is Behaviour b && b.enabled) c.Call(phase);
+            var woken = copy.transform.Walk().Where(t => t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.components.Skip(1)).ToList();
+            foreach (Component c in woken)
+                c.Wake();
+            foreach (Behaviour b in woken.OfType<Behaviour>().Where(b => b.enabled))
+                b.Call("OnEnable");
             return copy;
         }
 
@@ -251,7 +252,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public bool CompareTag(string t) => gameObject.CompareTag(t);
-
 
         bool awoken;
 

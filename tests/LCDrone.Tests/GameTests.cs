@@ -1,4 +1,3 @@
-using System.Collections;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -17,7 +16,7 @@ public class GameTests(World world)
     [Fact]
     public void StoreRefusesADroneWhenCreditsAreShort()
     {
-        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        world.CloseScreen();
         var count = DroneRegistry.Count;
         world.Terminal.groupCredits = 10;
         var screen = world.Type("buy lcdrone");
@@ -29,7 +28,7 @@ public class GameTests(World world)
     [Fact]
     public void BuyingADroneTakesTheCreditsAndSpawnsItOnTheShip()
     {
-        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        world.CloseScreen();
         var before = DroneRegistry.All.ToList();
         world.Terminal.groupCredits = 5000;
         Assert.Contains("Please CONFIRM", world.Type("buy lcdrone"));
@@ -43,7 +42,7 @@ public class GameTests(World world)
     [Fact]
     public void OtherPageListsTheDroneCommand()
     {
-        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        world.CloseScreen();
         Assert.Contains("current planet.\n\n>DRONE\nOpen the drone control screen.", world.Type("other"));
     }
 
@@ -93,8 +92,7 @@ public class GameTests(World world)
         world.Dock();
         world.Terminal.groupCredits = 5000;
         Assert.Contains("has no lamp", world.Type("lamp on"));
-        world.Type("module buy lamp");
-        Assert.Contains("Installed lamp on drone", world.Type("module install lamp"));
+        Assert.Contains("Installed lamp on drone", world.Fit("lamp"));
         Assert.Contains("Lamp on.", world.Type("lamp on"));
         Assert.Contains("Upgraded speed to level 1: +15% speed (-100 credits).", world.Type("upgrade speed"));
         Assert.Contains("speed 1/5 - next +30% speed: 200", world.Type("upgrades"));
@@ -132,6 +130,7 @@ public class GameTests(World world)
         config.MaxHealth.ConfigFile.Save();
         Assert.Equal(5, new PluginConfig(new ConfigFile(path, true)).MaxHealth.Value);
     }
+
     [Fact]
     public void ButlerPopFarFromThePlayerStillHurtsADroneBesideIt()
     {
@@ -140,8 +139,7 @@ public class GameTests(World world)
         StartOfRound.Instance.localPlayerController.transform.position = new Vector3(0f, 0f, 30f);
         var butler = new GameObject("Butler").AddComponent<ButlerEnemyAI>();
         butler.transform.position = drone.transform.position;
-        butler.StartCoroutine((IEnumerator)typeof(ButlerEnemyAI).GetMethod("ButlerBlowUpAndPop",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(butler, null)!);
+        World.StartGameCoroutine(butler, "ButlerBlowUpAndPop");
         Program.Run(2f);
         StartOfRound.Instance.localPlayerController.transform.position = new Vector3(0f, 0f, -3f);
         Object.Destroy(butler.gameObject);
@@ -182,16 +180,13 @@ public class GameTests(World world)
         world.Dock();
         world.Terminal.groupCredits = 5000;
         Assert.Contains("has no scanner", world.Type("scan"));
-        world.Type("module buy scanner");
-        world.Type("module install scanner");
+        world.Fit("scanner");
         Assert.Contains("Around the drone:", world.Type("scan"));
-        world.Type("module buy turret");
-        Assert.Contains("Loaded 5/5 bursts", world.Type("module install turret"));
+        Assert.Contains("Loaded 5/5 bursts", world.Fit("turret"));
         Assert.Contains("Turret armed, 5/5 bursts", world.Type("turret on"));
         Assert.Contains("Turret off.", world.Type("turret off"));
         Assert.Contains("The turret is already full (5/5).", world.Type("turret reload"));
-        world.Type("module buy tow");
-        world.Type("module install tow");
+        world.Fit("tow");
         Assert.Contains("There is no drone 9.", world.Type("tow d9"));
         Assert.Contains("Nothing to tow here.", world.Type("tow"));
 
@@ -226,7 +221,7 @@ public class GameTests(World world)
     [Fact]
     public void CommandStationFromTheStoreOpensTheDroneScreenAndItsMapFollowsTheDrone()
     {
-        if (DroneScreen.IsActive(world.Terminal)) world.Type("exit");
+        world.CloseScreen();
         var drone = world.Drone();
         world.Terminal.groupCredits = 1000;
         Assert.Contains("order 1 Command Station.", world.Type("buy command station"));
@@ -259,7 +254,7 @@ public class GameTests(World world)
         }
         finally
         {
-                world.Type("exit");
+            world.Type("exit");
         }
         Assert.False(DroneScreen.IsUsingStation);
         Assert.True(ShipBuildModeManager.Instance.PlayerMeetsConditionsToBuild());
@@ -277,7 +272,7 @@ public class GameTests(World world)
         // Out of the dock, where drones take no damage.
         world.Type("forward 1", 3f);
         drone.DamageFromExplosion();
-        Assert.True(drone.Health < drone.MaxHealth, $"{drone.Health} {drone.MaxHealth} {drone.IsDisabled}");
+        Assert.True(drone.Health < drone.MaxHealth);
         StartOfRound.Instance.SetShipReadyToLand();
         Assert.Equal(drone.MaxHealth, drone.Health);
 
@@ -322,7 +317,7 @@ public class GameTests(World world)
         world.Terminal.groupCredits = 5000;
         // The crew owns the ship teleporter.
         StartOfRound.Instance.UnlockShipObject(StartOfRound.Instance.unlockablesList.unlockables.FindIndex(u => u.unlockableName == "Teleporter"));
-        Assert.Contains("Installed receiver", world.Type("module buy receiver") + world.Type("module install receiver"));
+        Assert.Contains("Installed receiver", world.Fit("receiver"));
         var drone = world.Drone();
         world.Type("go to room 1", 40f);
         Assert.True(drone.IsInside);
@@ -332,10 +327,9 @@ public class GameTests(World world)
         Assert.True(monitor.targetTransformIndex >= 0);
         monitor.targetedPlayer = null;
         var teleporter = Object.FindObjectOfType<ShipTeleporter>();
-        teleporter.StartCoroutine((IEnumerator)typeof(ShipTeleporter).GetMethod("beamUpPlayer",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(teleporter, null)!);
+        World.StartGameCoroutine(teleporter, "beamUpPlayer");
         Program.Run(10f);
-        Assert.False(drone.IsInside, world.Terminal.screenText.text);
+        Assert.False(drone.IsInside);
         Assert.True(drone.OnShip);
     }
 }

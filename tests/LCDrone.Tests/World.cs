@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using LCDrone.Drone;
 using LCDrone.TerminalScreen;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,7 +31,7 @@ public sealed class World
     {
         if (DroneRegistry.Count == 0)
         {
-            if (DroneScreen.IsActive(Terminal)) Type("exit");
+            CloseScreen();
             Terminal.groupCredits = 5000;
             Type("buy lcdrone");
             Type("confirm");
@@ -42,6 +45,23 @@ public sealed class World
         Drone();
         if (!DroneScreen.IsActive(Terminal)) Type("drone");
     }
+
+    /// <summary>Leaves the drone screen, back to the ship terminal.</summary>
+    public void CloseScreen()
+    {
+        if (DroneScreen.IsActive(Terminal)) Type("exit");
+    }
+
+    /// <summary>Buys a module on the drone screen and fits it, giving the fitting's reply.</summary>
+    public string Fit(string module)
+    {
+        Type("module buy " + module);
+        return Type("module install " + module);
+    }
+
+    /// <summary>Starts one of the game's private coroutines, as the game's own code would.</summary>
+    public static void StartGameCoroutine(MonoBehaviour owner, string method) =>
+        owner.StartCoroutine((IEnumerator)owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(owner, null)!);
 
     /// <summary>Stops the selected drone and docks it on the ship.</summary>
     public void Dock()
