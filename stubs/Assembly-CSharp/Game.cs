@@ -180,6 +180,8 @@ public class GrabbableObject : NetworkBehaviour
 
     public void SetScrapValue(int setValueTo) => scrapValue = setValueTo;
 
+    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+
     public void EnablePhysics(bool enable)
     {
         foreach (var collider in propColliders) if (collider != null) collider.enabled = enable;
@@ -298,6 +300,11 @@ public class ShotgunItem : GrabbableObject
 public class SprayPaintItem : GrabbableObject
 {
     public bool isWeedKillerSprayBottle;
+    bool isSpraying;
+    float sprayCanTank = 1f;
+
+    /// <summary>The use button: sprays while it is held down and the tank has some left.</summary>
+    public override void ItemActivate(bool used, bool buttonDown = true) => isSpraying = buttonDown && sprayCanTank > 0f;
 }
 public class EntranceTeleport : NetworkBehaviour
 {

@@ -288,7 +288,7 @@ namespace Dawn
 
         public static bool TryGetDawnInfo(this DungeonFlow flow, out DawnDungeonInfo info)
         {
-            info = new DawnDungeonInfo { Key = NamespacedKey.From("lethal_company", flow.name.ToLowerInvariant()) };
+            info = new DawnDungeonInfo { Key = NamespacedKey.From("game", flow.name.ToLowerInvariant()) };
             return true;
         }
 
@@ -315,7 +315,7 @@ namespace Dusk
 
     /// <summary>
     /// The store entries (items and ship furniture) the content loader registered with their
-    /// pricing and predicate. Before each typed line the prices are provided again; "buy <name>"
+    /// definition, pricing and predicate. Before each typed line the prices are provided again; "buy <name>"
     /// gives the request node of the first entry of that name its predicate lets through, or the
     /// fail node of the first one refused (the terminal's "nothing by that name" node without one).
     /// </summary>
@@ -323,15 +323,22 @@ namespace Dusk
     {
         static readonly List<(string name, TerminalNode request, Action<int> price, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)> entries = new();
 
-        public static void RegisterItem(NamespacedKey key, Item item, TerminalNode request, DuskPricingStrategy pricing, DuskTerminalPredicate predicate) =>
-            Register(key, item.itemName, request, price => item.creditsWorth = price, pricing, predicate);
+        static ConfigFile config;
 
-        public static void RegisterUnlockable(NamespacedKey key, UnlockableItem unlockable, TerminalNode request, TerminalNode confirmed,
-            DuskPricingStrategy pricing, DuskTerminalPredicate predicate) =>
-            Register(key, unlockable.unlockableName, request, price => request.itemCost = confirmed.itemCost = price, pricing, predicate);
+        public static void RegisterItem(NamespacedKey key, DuskItemDefinition definition, Item item, TerminalNode request, DuskPricingStrategy pricing,
+            DuskTerminalPredicate predicate) =>
+            Register(key, definition, item.itemName, request, price => item.creditsWorth = price, pricing, predicate);
 
-        static void Register(NamespacedKey key, string name, TerminalNode request, Action<int> price, DuskPricingStrategy pricing, DuskTerminalPredicate predicate)
+        public static void RegisterUnlockable(NamespacedKey key, DuskUnlockableDefinition definition, UnlockableItem unlockable, TerminalNode request,
+            TerminalNode confirmed, DuskPricingStrategy pricing, DuskTerminalPredicate predicate) =>
+            Register(key, definition, unlockable.unlockableName, request, price => request.itemCost = confirmed.itemCost = price, pricing, predicate);
+
+        // Each definition's cost is bound in the library's content config, whose value then wins.
+        static void Register(NamespacedKey key, DuskContentDefinition definition, string name, TerminalNode request, Action<int> price,
+            DuskPricingStrategy pricing, DuskTerminalPredicate predicate)
         {
+            config ??= new ConfigFile(Path.Combine(BepInEx.BaseUnityPlugin.ConfigDirectory, "DawnLib.content.cfg"), true);
+            definition.Config = new DuskConfig { Cost = config.Bind(key.ToString(), "Cost", definition.Cost, "The store price.") };
             pricing.Register(key);
             predicate.Register(key);
             entries.Add((name.ToLowerInvariant(), request, price, pricing, predicate));
@@ -358,15 +365,14 @@ namespace Dusk
         public ConfigEntry<int> Cost;
     }
 
-    public class DuskItemDefinition : ScriptableObject
+    /// <summary>A content definition's cost, and the config the library binds for it at registration.</summary>
+    public abstract class DuskContentDefinition : ScriptableObject
     {
         public int Cost;
         public DuskConfig Config;
     }
 
-    public class DuskUnlockableDefinition : ScriptableObject
-    {
-        public int Cost;
-        public DuskConfig Config;
-    }
+    public class DuskItemDefinition : DuskContentDefinition { }
+
+    public class DuskUnlockableDefinition : DuskContentDefinition { }
 }

@@ -2,9 +2,10 @@
 // registers the plug-in's content as its asset bundle would (the drone prefab and its store item,
 // the dock and the Command Stations), builds a ship with a terminal, a teleporter and a player and
 // a small moon with a three-room interior, then runs the frames. Each line typed on standard input
-// goes into the terminal and through Terminal.OnSubmit ("/use" sits at a Command Station, whose
-// screen then takes the lines); the screen is printed after it. At the end of input the ship
-// leaves and the game saves, so the next run loads the fleet again.
+// goes into the terminal and through Terminal.OnSubmit ("/use" presses the nearest usable interact
+// trigger: a Command Station, whose screen then takes the lines, or a drone's reset button); the
+// screen is printed after it. At the end of input the ship leaves and the game saves, so the next
+// run loads the fleet again.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,7 @@ using DunGen;
 using Dusk;
 using GameNetcodeStuff;
 using LCDrone;
+using LCDrone.Core.Modules;
 using LCDrone.Drone;
 using LCDrone.TerminalScreen;
 using TMPro;
@@ -63,6 +65,7 @@ static class Program
         round.inShipPhase = false;
         round.shipHasLanded = true;
         RoundManager.Instance.GenerateNewFloor();
+        PlaceDoor();
         RoundManager.Instance.FinishGeneratingLevel();
         Run(1f);
 
@@ -73,7 +76,7 @@ static class Program
     /// <summary>
     /// Types the line into the terminal, or into the Command Station screen while the player sits
     /// at one, lets the game run and gives the screen. "/use" is the player's interact key at the
-    /// nearest Command Station instead of typing.
+    /// nearest usable interact trigger instead of typing.
     /// </summary>
     internal static string Submit(Terminal terminal, string line, float seconds = SecondsPerLine)
     {
@@ -81,9 +84,9 @@ static class Program
         var station = UnityEngine.Object.FindObjectsOfType<TMP_InputField>().FirstOrDefault(field => field != terminal.screenText);
         if (line == "/use")
         {
-            var trigger = UnityEngine.Object.FindObjectsOfType<CommandStation>()
-                .OrderBy(s => Vector3.Distance(s.transform.position, player.transform.position)).FirstOrDefault()?.GetComponent<InteractTrigger>();
-            if (trigger != null && trigger.interactable) trigger.onInteract.Invoke(player);
+            var trigger = UnityEngine.Object.FindObjectsOfType<InteractTrigger>().Where(t => t.interactable)
+                .OrderBy(t => Vector3.Distance(t.transform.position, player.transform.position)).FirstOrDefault();
+            trigger?.onInteract.Invoke(player);
         }
         else if (station != null) station.onSubmit.Invoke(line);
         else
@@ -132,18 +135,41 @@ static class Program
         drone.AddComponent<NetworkObject>();
         drone.AddComponent<DroneNetworkTransform>();
         drone.AddComponent<NavMeshAgent>();
-        drone.AddComponent<DroneController>();
+        var controller = drone.AddComponent<DroneController>();
+        // The body the creatures' and shotguns' hits find, on the enemies' layer.
+        drone.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.3f, 0.6f);
+        drone.layer = 19;
         Add<Light>("Flashlight", Vector3.zero, drone.transform).enabled = false;
         Add<Light>("StatusIndicator", Vector3.up * 0.3f, drone.transform);
+        // The reset button, whose interact event calls the drone's reset.
+        var reset = Add<InteractTrigger>("ResetButton", Vector3.up * 0.2f, drone.transform);
+        reset.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        reset.onInteract.AddPersistentListener(controller, nameof(DroneController.RequestResetOnLocalClient));
+        Serialized(controller, "resetTrigger", reset);
+        // Blank art: the sonar materials, the module slots and one look for each module.
+        Serialized(controller, "sonarMaterial", new Material(Shader.Find("Blank")));
+        Serialized(controller, "sonarHighlightMaterial", new Material(Shader.Find("Blank")));
+        for (var slot = 0; slot < ModuleSlots.Count; slot++)
+            if (ModuleSlots.HasLook(slot)) Add<Transform>(ModuleSlots.TransformName(slot), Vector3.zero, drone.transform);
+        var looks = ModuleCatalog.All
+            .Select(module => new DroneModuleVisualEntry { id = module.Id, prefab = Add<Transform>(module.Id + " look", Vector3.zero, bundle).gameObject }).ToArray();
+        // The tow look's anchors: the winch's edge the cable leaves from, and the magnetic plug.
+        var tow = looks.Single(look => look.id == ModuleCatalog.Tow.Id).prefab.transform;
+        Add<Transform>("CableExit", Vector3.zero, tow);
+        Add<Transform>("MagneticPlug", Vector3.down * 0.3f, tow);
+        Serialized(controller, "moduleVisuals", looks);
         NetworkManager.Singleton.NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = drone });
 
         var item = ScriptableObject.CreateInstance<Item>();
         item.itemName = "LCDrone";
         terminal.buyableItemsList = new[] { item };
         terminal.itemSalesPercentages = new[] { 100 };
-        DuskContent.RegisterItem(Dawn.NamespacedKey.From("lcdrone", "lcdrone"), item, TerminalPages.Order(item.itemName, 0, -1).request,
-            ScriptableObject.CreateInstance<LCDroneDronePricingStrategy>(),
-            ScriptableObject.CreateInstance<LCDrone.Patches.LCDroneShopPurchasePredicate>());
+        var definition = ScriptableObject.CreateInstance<DuskItemDefinition>();
+        definition.Cost = 500;
+        var dronePricing = ScriptableObject.CreateInstance<LCDroneDronePricingStrategy>();
+        Serialized(dronePricing, "definition", definition);
+        DuskContent.RegisterItem(Dawn.NamespacedKey.From("lcdrone", "lcdrone"), definition, item, TerminalPages.Order(item.itemName, 0, -1).request,
+            dronePricing, ScriptableObject.CreateInstance<LCDrone.Patches.LCDroneShopPurchasePredicate>());
 
         var dock = Add<Transform>("LCDock", Vector3.zero, bundle).gameObject;
         dock.transform.localPosition = new Vector3(-2f, 0f, -8f);
@@ -165,12 +191,18 @@ static class Program
             round.unlockablesList.unlockables.Add(unlockable);
             var (request, confirmed) = TerminalPages.Order(unlockable.unlockableName, -1, round.unlockablesList.unlockables.Count - 1);
             var predicate = ScriptableObject.CreateInstance<LCDroneCommandStationStorePredicate>();
-            // The asset's serialized slot number.
-            typeof(LCDroneCommandStationStorePredicate).GetField("slot", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(predicate, slot);
-            DuskContent.RegisterUnlockable(Dawn.NamespacedKey.From("lcdrone", "command_station_" + slot), unlockable, request, confirmed,
-                ScriptableObject.CreateInstance<LCDroneCommandStationPricingStrategy>(), predicate);
+            Serialized(predicate, "slot", slot);
+            var source = ScriptableObject.CreateInstance<DuskUnlockableDefinition>();
+            source.Cost = 250;
+            var pricing = ScriptableObject.CreateInstance<LCDroneCommandStationPricingStrategy>();
+            Serialized(pricing, "source", source);
+            DuskContent.RegisterUnlockable(Dawn.NamespacedKey.From("lcdrone", "command_station_" + slot), source, unlockable, request, confirmed, pricing, predicate);
         }
     }
+
+    /// <summary>Sets a field that the asset bundle holds serialized.</summary>
+    static void Serialized(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
     static StartOfRound BuildShip(int credits, string[] unlocked, out Terminal terminal)
     {
@@ -193,9 +225,11 @@ static class Program
         round.mapScreen.mapCameraStationaryUI = Add<Transform>("MapCameraUI", Vector3.zero, ship);
         round.objectCodePrefab = Add<TextMeshProUGUI>("ObjectCode", Vector3.zero);
         round.objectCodePrefab.font = new TMP_FontAsset();
-        NavMesh.Areas.Add(new Bounds(new Vector3(0f, 1.5f, -6f), new Vector3(8f, 3f, 12f)));
+        Walkable(new Bounds(new Vector3(0f, 1.5f, -6f), new Vector3(8f, 3f, 12f)), ship);
 
         var player = Add<PlayerControllerB>("Player", new Vector3(0f, 0f, -3f));
+        player.gameplayCamera = Add<Camera>("PlayerCamera", new Vector3(0f, 1.5f, -3f), player.transform);
+        player.gameObject.AddComponent<NetworkObject>().Spawn();
         player.playerUsername = "Host";
         player.isInHangarShipRoom = true;
         round.allPlayerScripts = new[] { player };
@@ -231,7 +265,7 @@ static class Program
         var roundManager = new GameObject("RoundManager").AddComponent<RoundManager>();
         roundManager.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
         StartOfRound.Instance.currentLevel = roundManager.currentLevel;
-        NavMesh.Areas.Add(new Bounds(new Vector3(0f, 1.5f, 20f), new Vector3(30f, 3f, 40f)));
+        Walkable(new Bounds(new Vector3(0f, 1.5f, 20f), new Vector3(30f, 3f, 40f)));
         roundManager.outsideAINodes = new[] { new Vector3(8f, 0f, 15f), new Vector3(-10f, 0f, 30f) }
             .Select(p => OnMoon(Add<Transform>("OutsideAINode", p).gameObject)).ToArray();
         roundManager.outsideAIDryNodes = roundManager.outsideAINodes;
@@ -249,7 +283,7 @@ static class Program
             tile.Placement.LocalBounds = new Bounds(new Vector3(0f, 2f, 0f), new Vector3(10f, 4f, 10f));
             tile.Placement.NormalizedPathDepth = i / 2f;
             dungeon.AllTiles.Add(tile);
-            NavMesh.Areas.Add(new Bounds(tile.transform.position + Vector3.up * 2f, new Vector3(10f, 4f, 10f)));
+            Walkable(new Bounds(tile.transform.position + Vector3.up * 2f, new Vector3(10f, 4f, 10f)), tile.transform);
             Add<Transform>("AINode", tile.transform.position + new Vector3(2f, 0f, 0f), tile.transform);
             if (previous != null)
             {
@@ -275,6 +309,27 @@ static class Program
         PlaceItem("Large axle", 40, new Vector3(-2f, -100f, 121f), dungeon.AllTiles[2].transform);
         PlaceItem("Toy robot", 56, new Vector3(2f, -100f, 119f), dungeon.AllTiles[2].transform);
         PlaceItem("Shovel", 0, new Vector3(-3f, -100f, 111f), dungeon.AllTiles[1].transform);
+    }
+
+    /// <summary>A walkable box of the navmesh, on a floor that a falling drone rests on.</summary>
+    static void Walkable(Bounds area, Transform parent = null)
+    {
+        NavMesh.Areas.Add(area);
+        Add<BoxCollider>("Floor", new Vector3(area.center.x, area.min.y - 0.05f, area.center.z), parent).size = new Vector3(area.size.x, 0.1f, area.size.z);
+    }
+
+    // An ordinary door between rooms 1 and 2, spawned closed once the floor is generated, as the
+    // dungeon's doors are: its trigger plays the door's open clip, and a box obstacle stands in the doorway.
+    static void PlaceDoor()
+    {
+        var tile = RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon.AllTiles[0].transform;
+        var door = Add<DoorLock>("Door", tile.position + new Vector3(0f, 0f, 5f), tile);
+        var trigger = door.gameObject.AddComponent<AnimatedObjectTrigger>();
+        (trigger.animationString, trigger.triggerAnimator) = ("open", door.gameObject.AddComponent<Animator>());
+        trigger.triggerAnimator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { new AnimationClip { name = "DoorOpen", length = 0.8f } } };
+        var obstacle = door.gameObject.AddComponent<NavMeshObstacle>();
+        (obstacle.center, obstacle.size) = (new Vector3(0f, 1.25f, 0f), new Vector3(2f, 2.5f, 0.2f));
+        door.gameObject.AddComponent<NetworkObject>().Spawn();
     }
 
     static GameObject OnMoon(GameObject go)

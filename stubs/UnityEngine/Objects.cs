@@ -175,7 +175,7 @@ namespace UnityEngine
         /// <summary>
         /// Copies the hierarchy as Unity does: each component is a fresh instance (field initialisers
         /// run) given the public and [SerializeField] fields of the original, with references into the
-        /// copied hierarchy pointed at the copies.
+        /// copied hierarchy, and events' kept calls, pointed at the copies.
         /// </summary>
         internal GameObject Clone(Transform parent)
         {
@@ -224,6 +224,7 @@ namespace UnityEngine
                     if (field.IsInitOnly || !(field.IsPublic || field.IsDefined(typeof(SerializeField), false))) continue;
                     object value = field.GetValue(from);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
+                    else if (value is Events.UnityEventBase unityEvent) value = unityEvent.CopyFor(map);
                     else if (value is Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
                     {
                         var copy = (Array)array.Clone();

@@ -1,5 +1,6 @@
 // Stand-in for the host assembly UnityEngine (Unity's engine): colliders and physics queries, as rays
 // and sphere casts against the bounds of enabled colliders.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -28,8 +29,15 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        static readonly List<string> names = new List<string> { "Default" };
-        public static int NameToLayer(string name) { int i = names.IndexOf(name); if (i < 0) { names.Add(name); i = names.Count - 1; } return i; }
+        // The layers the plug-in knows by number stand at those numbers; any other name takes the next free one.
+        static readonly string[] names = { "Default", null, null, null, null, null, null, null, null, null, null, "Colliders", null, null, "MapRadar",
+            "NavigationSurface", null, null, null, "Enemies", null, null, "ScanNode", null, null, null, null, null, null, null, null, null };
+        public static int NameToLayer(string name)
+        {
+            int i = Array.IndexOf(names, name);
+            if (i < 0) names[i = Array.IndexOf(names, null)] = name;
+            return i;
+        }
         public static int GetMask(params string[] layers) => layers.Aggregate(0, (m, n) => m | 1 << NameToLayer(n));
     }
 

@@ -126,12 +126,36 @@ namespace UnityEngine.Events
         public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
     }
 
-    public class UnityEvent<T>
+    /// <summary>
+    /// The calls an event keeps with its asset: a target and the name of its method, called without
+    /// arguments. A copy of the asset points them at its own objects.
+    /// </summary>
+    public abstract class UnityEventBase
+    {
+        List<(Object target, string method)> persistentCalls = new List<(Object, string)>();
+
+        public void AddPersistentListener(Object target, string method) => persistentCalls.Add((target, method));
+
+        protected void InvokePersistent()
+        {
+            foreach (var (target, method) in persistentCalls)
+                if (target != null) target.GetType().GetMethod(method, Type.EmptyTypes)?.Invoke(target, null);
+        }
+
+        internal UnityEventBase CopyFor(Dictionary<Object, Object> copies)
+        {
+            var copy = (UnityEventBase)Activator.CreateInstance(GetType());
+            copy.persistentCalls = persistentCalls.ConvertAll(c => (copies.TryGetValue(c.target, out Object mapped) ? mapped : c.target, c.method));
+            return copy;
+        }
+    }
+
+    public class UnityEvent<T> : UnityEventBase
     {
         readonly List<Action<T>> listeners = new List<Action<T>>();
         public void AddListener(Action<T> a) => listeners.Add(a);
         public void RemoveListener(Action<T> a) => listeners.Remove(a);
-        public void Invoke(T value) { foreach (Action<T> a in listeners.ToArray()) a(value); }
+        public void Invoke(T value) { InvokePersistent(); foreach (Action<T> a in listeners.ToArray()) a(value); }
     }
 }
 

@@ -80,7 +80,7 @@ public class GameTests(World world)
     {
         world.OpenScreen();
         Assert.Contains("Secure door code 'b3': closed 1", world.Type("close b3"));
-        Assert.False(Object.FindObjectsOfType<AnimatedObjectTrigger>().Single().boolValue);
+        Assert.False(Object.FindObjectOfType<TerminalAccessibleObject>().GetComponent<AnimatedObjectTrigger>().boolValue);
         Assert.Contains("Secure door code 'b3': opened 1", world.Type("open b3"));
         Assert.Contains("No secure door found with code 'z9'.", world.Type("open z9"));
     }
@@ -144,6 +144,8 @@ public class GameTests(World world)
         StartOfRound.Instance.localPlayerController.transform.position = new Vector3(0f, 0f, -3f);
         Object.Destroy(butler.gameObject);
         Assert.True(drone.Health < health);
+        // The next landing repairs it.
+        StartOfRound.Instance.SetShipReadyToLand();
     }
 
     [Fact]
@@ -331,5 +333,76 @@ public class GameTests(World world)
         Program.Run(10f);
         Assert.False(drone.IsInside);
         Assert.True(drone.OnShip);
+    }
+
+    [Fact]
+    public void ResetButtonBringsBackADroneDisabledByAnExplosionForACharge()
+    {
+        var drone = world.DisabledByAnExplosion();
+        Assert.Equal(0.35f, drone.transform.position.y, 0.01f);
+        var player = StartOfRound.Instance.localPlayerController;
+        var charges = drone.ResetCharges;
+        player.transform.position = drone.transform.position + Vector3.back;
+        try
+        {
+            Assert.Contains("Reset to", world.Type("/use"));
+        }
+        finally
+        {
+            player.transform.position = new Vector3(0f, 0f, -3f);
+        }
+        Assert.False(drone.IsDisabled);
+        Assert.Equal(LCDrone.Core.Hull.DroneHull.ResetHealthFor(drone.MaxHealth, drone.ResetHealthBonus), drone.Health);
+        Assert.Equal(charges - 1, drone.ResetCharges);
+    }
+
+    [Fact]
+    public void WeedKillerSprayedAtADisabledDroneRepairsIt()
+    {
+        var drone = world.DisabledByAnExplosion();
+        var player = StartOfRound.Instance.localPlayerController;
+        var bottle = new GameObject("Weed killer").AddComponent<SprayPaintItem>();
+        (bottle.isWeedKillerSprayBottle, bottle.isHeld, bottle.playerHeldBy, player.currentlyHeldObjectServer) = (true, true, player, bottle);
+        player.transform.position = drone.transform.position + Vector3.back * 2f;
+        player.gameplayCamera.transform.LookAt(drone.transform);
+        try
+        {
+            bottle.ItemActivate(true, buttonDown: true);
+            Program.Run(12f);
+        }
+        finally
+        {
+            player.currentlyHeldObjectServer = null;
+            Object.Destroy(bottle.gameObject);
+            player.transform.position = new Vector3(0f, 0f, -3f);
+        }
+        Assert.False(drone.IsDisabled);
+        Assert.Equal(drone.MaxHealth, drone.Health);
+    }
+
+    [Fact]
+    public void ScanStartsASonarPulseAndAFittedModuleShowsAtItsSlot()
+    {
+        world.OpenScreen();
+        world.Dock();
+        world.Terminal.groupCredits = 5000;
+        world.Fit("scanner");
+        var look = world.Drone().GetComponentsInChildren<Transform>().Single(t => t.name == "Module scanner");
+        Assert.StartsWith("ModuleSlot_", look.parent.name);
+
+        world.Type("scan", 0.5f);
+        Assert.True(GameObject.Find("LCDrone Sonar").GetComponent<UnityEngine.Rendering.HighDefinition.CustomPassVolume>().enabled);
+    }
+
+    [Fact]
+    public void GoingToRoom3OpensTheClosedDoorOnTheWay()
+    {
+        world.OpenScreen();
+        world.Dock();
+        var door = Object.FindObjectOfType<DoorLock>();
+        var trigger = door.GetComponent<AnimatedObjectTrigger>();
+        if (trigger.boolValue) trigger.TriggerAnimationNonPlayer();
+        Assert.Contains("Done 'go to room 3'", world.Type("go to room 3", 40f));
+        Assert.True(trigger.boolValue && door.isDoorOpened);
     }
 }

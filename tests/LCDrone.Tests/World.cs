@@ -63,6 +63,20 @@ public sealed class World
     public static void StartGameCoroutine(MonoBehaviour owner, string method) =>
         owner.StartCoroutine((IEnumerator)owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(owner, null)!);
 
+    /// <summary>Takes the first drone out of its dock, where drones take no damage, and sets off a
+    /// landmine beside it, which disables it; it falls to the ship's floor.</summary>
+    public DroneController DisabledByAnExplosion()
+    {
+        OpenScreen();
+        Dock();
+        Type("forward 1", 3f);
+        var drone = Drone();
+        Landmine.SpawnExplosion(drone.transform.position + Vector3.right, damageRange: 5f);
+        Program.Run(3f);
+        Assert.True(drone.IsDisabled);
+        return drone;
+    }
+
     /// <summary>Stops the selected drone and docks it on the ship.</summary>
     public void Dock()
     {
