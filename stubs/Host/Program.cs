@@ -349,13 +349,27 @@ static class Program
         }
     }
 
-    // An item of no value is equipment.
+    static Transform scrapPrefabs;
+
+    // An item of no value is equipment. Scrap is also on the moon's list of scrap, with its prefab
+    // kept under an inactive root.
     static void PlaceItem(string name, int value, Vector3 position, Transform parent)
     {
         var scrap = Add<GrabbableObject>(name, position, parent);
-        scrap.itemProperties = ScriptableObject.CreateInstance<Item>();
-        (scrap.itemProperties.itemName, scrap.itemProperties.isScrap, scrap.itemProperties.weight) = (name, value > 0, 1.2f);
+        var item = scrap.itemProperties = ScriptableObject.CreateInstance<Item>();
+        (item.itemName, item.isScrap, item.weight, item.minValue, item.maxValue) = (name, value > 0, 1.2f, value, value);
         scrap.SetScrapValue(value);
         scrap.gameObject.AddComponent<NetworkObject>().Spawn();
+        if (value == 0) return;
+        if (scrapPrefabs == null)
+        {
+            scrapPrefabs = new GameObject("scrap prefabs").transform;
+            scrapPrefabs.gameObject.SetActive(false);
+        }
+        var prefab = Add<GrabbableObject>(name, Vector3.zero, scrapPrefabs);
+        prefab.itemProperties = item;
+        item.spawnPrefab = prefab.gameObject;
+        prefab.gameObject.AddComponent<NetworkObject>();
+        RoundManager.Instance.currentLevel.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = item, rarity = 1 });
     }
 }

@@ -405,4 +405,23 @@ public class GameTests(World world)
         Assert.Contains("Done 'go to room 3'", world.Type("go to room 3", 40f));
         Assert.True(trigger.boolValue && door.isDoorOpened);
     }
+
+    [Fact]
+    public void FirstScanOfARoomUncoversTheMoonsScrapAtTheConfiguredChance()
+    {
+        world.OpenScreen();
+        world.Dock();
+        world.Terminal.groupCredits = 5000;
+        world.Fit("scanner");
+        world.Type("go to room 1", 40f);
+        Plugin.BoundConfig.ScanBonusChance.Value = 100f;
+        try
+        {
+            Assert.Matches(@"Scan found a hidden (Large axle \(40\)|Toy robot \(56\))!", world.Type("scan"));
+        }
+        finally
+        {
+            Plugin.BoundConfig.ScanBonusChance.Value = 0f;
+        }
+    }
 }

@@ -21,7 +21,12 @@ public sealed class World
     public readonly string Data = Path.Combine(Path.GetTempPath(), "lcdrone-tests-" + Guid.NewGuid().ToString("N"));
     public readonly Terminal Terminal;
 
-    public World() => Terminal = Program.Start(Data);
+    public World()
+    {
+        Terminal = Program.Start(Data);
+        // No hidden scrap turns up unless a test asks for it, so the rooms hold what the host put there.
+        Plugin.BoundConfig.ScanBonusChance.Value = 0f;
+    }
 
     /// <summary>Types a line into the terminal and gives the screen once the game has run.</summary>
     public string Type(string line, float seconds = 1f) => Program.Submit(Terminal, line, seconds);
