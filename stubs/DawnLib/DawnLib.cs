@@ -315,9 +315,10 @@ namespace Dusk
 
     /// <summary>
     /// The store entries (items and ship furniture) the content loader registered with their
-    /// definition, pricing and predicate. Before each typed line the prices are provided again; "buy <name>"
-    /// gives the request node of the first entry of that name its predicate lets through, or the
-    /// fail node of the first one refused (the terminal's "nothing by that name" node without one).
+    /// definition, pricing and predicate. Before each typed line the prices are provided again;
+    /// "buy <name>" gives the request node of the first entry of that name its predicate lets
+    /// through, or the fail node of the first one refused (the terminal's "nothing by that name"
+    /// node without one).
     /// </summary>
     public static class DuskContent
     {
