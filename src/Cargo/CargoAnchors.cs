@@ -150,7 +150,7 @@ internal sealed class CargoAnchors
         direction.y = 0f;
         if (direction.sqrMagnitude > 0.0001f) return direction;
         Vector3 flattenedFallback = new(fallback.x, 0f, fallback.z);
-        return flattenedFallback.sqrMagnitude > 0.0001f ? fallback : Vector3.forward;
+        return flattenedFallback.sqrMagnitude > 0.0001f ? flattenedFallback : Vector3.forward;
     }
 
     internal CargoAnchors(Transform drone, int droneId, Transform towOrigin = null)
