@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using LCDrone.Core;
+using LCDrone.Core.Behaviors;
 using LCDrone.Core.Save;
 using UnityEngine;
 using Xunit;
@@ -15,6 +16,24 @@ public class CoreTests
         var core = new DroneCore(1);
         CommandOutcome unknown = core.SubmitCommand("fly to the moon");
         Assert.False(unknown.Accepted);
+    }
+
+    [Fact]
+    public void AChangeAskedForByTheDropReportIsDroppedWithoutASecondReport()
+    {
+        var core = new DroneCore(1);
+        var reports = 0;
+        core.Runner.ChangesDropped += _ =>
+        {
+            reports++;
+            core.Runner.Stop(CancelReason.Stopped);
+        };
+        // The outer call holds the runner while 17 changes are asked for: the queue keeps 16.
+        core.Runner.Post(() =>
+        {
+            for (var change = 0; change < 17; change++) core.Runner.Post(() => { });
+        });
+        Assert.Equal(1, reports);
     }
 
     [Fact]

@@ -30,6 +30,7 @@ public sealed class DroneBehaviorRunner
     private readonly Action completeIfFinished;
     private readonly Queue<Action> pending = new();
     private bool busy;
+    private bool reportingDropped;
 
     // Event handlers can ask for changes while an operation is running. Those calls are queued and run once the
     // current operation finishes. The cap keeps a handler that keeps asking for changes from looping forever;
@@ -165,7 +166,20 @@ public sealed class DroneBehaviorRunner
     private void ReportDropped(int count, string logText)
     {
         context.LogError($"Drone behavior runner: {logText}");
-        Raise(ChangesDropped, $"Too many behavior changes at once, ignored {count}.");
+        // Drops caused by ChangesDropped handlers are logged but not raised again.
+        if (reportingDropped)
+        {
+            return;
+        }
+        reportingDropped = true;
+        try
+        {
+            Raise(ChangesDropped, $"Too many behavior changes at once, ignored {count}.");
+        }
+        finally
+        {
+            reportingDropped = false;
+        }
     }
 
     // ---------------------------------------------------------------
