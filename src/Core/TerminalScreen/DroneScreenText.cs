@@ -244,7 +244,7 @@ namespace LCDrone.Core.TerminalScreen
             if (stopLine >= 0 && statusLine >= 0)
             {
                 bool hadYesNo = lines.Remove("yes/y, no/n - Answer the drone's question.");
-                lines[stopLine] = hadYesNo ? StopStatusAnswerHelpLine : StopStatusHelpLine;
+                lines[lines.IndexOf(FormatHelpLine(stop))] = hadYesNo ? StopStatusAnswerHelpLine : StopStatusHelpLine;
                 lines.Remove(FormatHelpLine(status));
             }
             // The combined movement hint is added only when a go to ship command exists and the
