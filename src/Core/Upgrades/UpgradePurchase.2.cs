@@ -53,7 +53,7 @@ namespace LCDrone.Core.Upgrades
 
             // At level 2 of 5, asking for 3 covers levels 3-5 and is fine. Asking for 4 is too
             // many.
-            if (levels < 1 || firstLevel + levels - 1 > definition.MaxLevel)
+            if (levels < 1 || levels - 1 > definition.MaxLevel - firstLevel)
             {
                 return UpgradeRefusal.TooManyLevels;
             }
