@@ -220,6 +220,7 @@ namespace LCDrone.Drone
                 // MaxFallDistance bounds the whole fall, not a single frame.
                 if (fallenDistance >= MaxFallDistance)
                 {
+                    fallenDistance -= drop;
                     GiveUpFalling();
                     return;
                 }

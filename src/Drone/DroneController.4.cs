@@ -314,6 +314,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
             // MaxFallDistance below where it started.
             if (fallenDistance >= MaxFallDistance)
             {
+                fallenDistance -= step;
                 GiveUpFalling();
                 return;
             }

@@ -340,6 +340,12 @@ public class GameTests(World world)
     {
         var drone = world.DisabledByAnExplosion();
         Assert.Equal(0.35f, drone.transform.position.y, 0.01f);
+        // Over a drop with no ground, the fall is given up where it began.
+        var floor = drone.transform.position;
+        drone.transform.position = new Vector3(500f, 10f, 500f);
+        Program.Run(5f);
+        Assert.Equal(10f, drone.transform.position.y, 0.01f);
+        drone.transform.position = floor;
         var player = StartOfRound.Instance.localPlayerController;
         var charges = drone.ResetCharges;
         player.transform.position = drone.transform.position + Vector3.back;
