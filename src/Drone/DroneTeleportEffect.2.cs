@@ -14,6 +14,7 @@ namespace LCDrone.Drone
         /// it is null again after Dispose.
         /// </summary>
         private ParticleSystem? particles;
+        private bool[] loops = Array.Empty<bool>();
 
         internal DroneTeleportEffect(Transform drone)
         {
@@ -28,6 +29,7 @@ namespace LCDrone.Drone
         {
             ParticleSystem? effect = GetOrCreate();
             if (effect == null) return;
+            SetLooping(false);
             effect.Clear(withChildren: true);
             effect.Play(withChildren: true);
         }
@@ -36,11 +38,21 @@ namespace LCDrone.Drone
         {
             ParticleSystem? effect = GetOrCreate();
             if (effect == null) return;
+            // A looping source plays one cycle only, so the arrival stops emitting by itself. Live
+            // particles finish on their own.
+            SetLooping(true);
             effect.Clear(withChildren: true);
             effect.Play(withChildren: true);
-            // A looping source stops emitting at once, so the arrival plays as one burst. Live
-            // particles finish on their own.
-            if (effect.main.loop) effect.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmitting);
+        }
+
+        private void SetLooping(bool arrival)
+        {
+            ParticleSystem[] systems = particles!.GetComponentsInChildren<ParticleSystem>(true);
+            for (int i = 0; i < systems.Length && i < loops.Length; i++)
+            {
+                ParticleSystem.MainModule main = systems[i].main;
+                main.loop = !arrival && loops[i];
+            }
         }
 
         /// <summary>
@@ -92,6 +104,11 @@ namespace LCDrone.Drone
                 UnityEngine.Object.Destroy(effect);
                 return null;
             }
+            ParticleSystem[] systems = effect.GetComponentsInChildren<ParticleSystem>(true);
+            loops = new bool[systems.Length];
+            for (int i = 0; i < systems.Length; i++)
+                loops[i] = systems[i].main.loop;
+
             // Stopped and cleared so the clone shows nothing before the first Play.
             particles.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmittingAndClear);
 

@@ -3,8 +3,8 @@
  * beamUpParticle. The copy is made lazily on first play. It is cloned under the drone, put on the
  * drone's layer, stopped and cleared, reset to the drone's origin, and given a box emitter fitted
  * to the model mesh's bounds in drone space. PlayStart and PlayArrival restart the column.
- * PlayArrival and OnArrived stop a looping column from emitting so its particles fade out, and
- * Dispose destroys the copy.
+ * PlayArrival plays a looping column for one cycle only and OnArrived stops a looping column
+ * from emitting, so its particles fade out, and Dispose destroys the copy.
  */
 using UnityEngine;
 
@@ -21,6 +21,7 @@ internal sealed class DroneTeleportEffect : System.IDisposable
 {
     private readonly Transform drone;
     private ParticleSystem particles;
+    private bool[] loops;
 
     internal DroneTeleportEffect(Transform drone) => this.drone = drone;
 
@@ -32,6 +33,7 @@ internal sealed class DroneTeleportEffect : System.IDisposable
         // next call tries again.
         if (effect == null) return;
 
+        SetLooping(false);
         effect.Clear(true);
         effect.Play(true);
     }
@@ -42,11 +44,20 @@ internal sealed class DroneTeleportEffect : System.IDisposable
         var effect = GetOrCreate();
         if (effect == null) return;
 
+        // A looping system plays one cycle only here, so it stops emitting after arrival.
+        SetLooping(true);
         effect.Clear(true);
         effect.Play(true);
-        // A looping system would otherwise keep emitting after arrival.
-        if (effect.main.loop)
-            effect.Stop(true, ParticleSystemStopBehavior.StopEmitting);
+    }
+
+    private void SetLooping(bool arrival)
+    {
+        var systems = this.particles.GetComponentsInChildren<ParticleSystem>(true);
+        for (var i = 0; i < systems.Length && i < this.loops.Length; i++)
+        {
+            var main = systems[i].main;
+            main.loop = !arrival && this.loops[i];
+        }
     }
 
     /// <summary>Stops a looping column emitting, leaving its particles to run down.</summary>
@@ -89,6 +100,11 @@ internal sealed class DroneTeleportEffect : System.IDisposable
             Object.Destroy(instance);
             return null;
         }
+
+        var systems = instance.GetComponentsInChildren<ParticleSystem>(true);
+        this.loops = new bool[systems.Length];
+        for (var i = 0; i < systems.Length; i++)
+            this.loops[i] = systems[i].main.loop;
 
         // The copy is stopped and cleared straight after cloning, so nothing appears until
         // PlayStart or PlayArrival.
