@@ -78,6 +78,7 @@ namespace LCDrone.Drone
             // A hook takes priority over the towed item.
             if (hook != null && anchors != null)
             {
+                line.enabled = true;
                 PlaceOn(hook.position, anchors.TowTension);
                 return;
             }

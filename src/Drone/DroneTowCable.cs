@@ -79,6 +79,7 @@ internal sealed class DroneTowCable : IDisposable
         // hides the cable.
         if (hook != null && anchors != null)
         {
+            line.enabled = true;
             PlaceOn(hook.position, anchors.TowTension);
             return;
         }
