@@ -73,7 +73,8 @@ internal static class HoarderBugPatches
     {
         // Match vanilla pickup state and drop the held item from the map list.
         GrabbableObject grabbable = item != null ? item.GetComponent<GrabbableObject>() : null;
-        if (grabbable != null)
+        // Cargo still on a drone anchor was not grabbed, so it is left as it is.
+        if (grabbable != null && !CargoAnchors.IsDroneCargoAnchor(grabbable.parentObject))
         {
             grabbable.isHeldByEnemy = true;
             HoarderBugAI.grabbableObjectsInMap.Remove(grabbable.gameObject);

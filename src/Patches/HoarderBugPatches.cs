@@ -89,7 +89,8 @@ internal static class HoarderBugPatches
     private static void GrabItemPostfix(NetworkObject item)
     {
         GrabbableObject grabbable = item != null ? item.GetComponent<GrabbableObject>() : null;
-        if (grabbable != null)
+        // Cargo still on a drone anchor was not grabbed, so it is left as it is.
+        if (grabbable != null && !CargoAnchors.IsDroneCargoAnchor(grabbable.parentObject))
         {
             grabbable.isHeldByEnemy = true;
             HoarderBugAI.grabbableObjectsInMap.Remove(grabbable.gameObject);
