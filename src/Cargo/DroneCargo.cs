@@ -223,7 +223,7 @@ internal sealed class DroneCargo : IDroneCargo, IEquipmentDroneCargo, ITowDroneC
 
         // Otherwise a plain distance test applies: 15 units inside and 50 outside, compared
         // squared. A drone 12 units away inside gives 144 ≤ 225 and counts as Near.
-        float radius = drone.IsInside ? 15f : 50f;
+        float radius = drone.IsInside ? ITowDroneCargo.TowDroneRangeInside : ITowDroneCargo.TowDroneRange;
         return (target.transform.position - drone.transform.position).sqrMagnitude <= radius * radius
             ? TowRange.Near
             : TowRange.Out;

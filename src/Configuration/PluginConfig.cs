@@ -434,7 +434,7 @@ namespace LCDrone.Configuration {
         /// writing 1, so the early return makes every later load a no-op.
         /// </summary>
         void MigrateOldValues(string storedMaxHealth) {
-            if (ConfigVersion.Value >= 1) return;
+            if (ConfigVersion.Value >= ConfigMigrations.CurrentVersion) return;
             // The old MaxHealth is recorded from the raw file text before MaxHealth may be
             // rewritten below, so the value as written survives in LegacyMaxHealth rather than the
             // clamped or migrated one.
@@ -449,7 +449,7 @@ namespace LCDrone.Configuration {
             }
             // Written last, after both values are set, so the file is marked as migrated only once
             // the whole update has run.
-            ConfigVersion.Value = 1;
+            ConfigVersion.Value = ConfigMigrations.CurrentVersion;
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ public static class ConfigMigrations
     public static int MigrateMaxHealth(int configVersion, int maxHealth)
     {
         // Version 0 with 5 becomes 10, and version 0 with 7 stays 7. Version 1 with 5 stays 5.
-        return configVersion < 1 && maxHealth == OldDefaultMaxHealth ? DefaultMaxHealth : maxHealth;
+        return configVersion < CurrentVersion && maxHealth == OldDefaultMaxHealth ? DefaultMaxHealth : maxHealth;
     }
 
     /// <summary>

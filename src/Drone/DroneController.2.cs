@@ -8,6 +8,7 @@
  * hash sets allow one hit per attack until the Prune methods clear them; Nutcracker targeting is
  * mirrored to every client through ClientRpcs.
  */
+using LCDrone.Core.Hull;
 using LCDrone.Patches;
 using Unity.Netcode;
 using UnityEngine;
@@ -42,7 +43,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
             (flea.transform.position - transform.position).sqrMagnitude > 2.15f * 2.15f ||
             !snareFleasHitDuringDrop.Add(flea.NetworkObjectId)) return;
 
-        ApplyDamageFromServer(1, "Snare Flea");
+        ApplyDamageFromServer(DroneDamage.SnareFlea, "Snare Flea");
     }
 
     /// <summary>
@@ -107,7 +108,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
         if (lastBarberHitTimes.TryGetValue(barber.NetworkObjectId, out var lastHitTime) && now - lastHitTime < 1f) return;
 
         lastBarberHitTimes[barber.NetworkObjectId] = now;
-        ApplyDamageFromServer(3, "Barber scissors");
+        ApplyDamageFromServer(DroneDamage.Barber, "Barber scissors");
     }
 
     /// <summary>
@@ -235,7 +236,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
         if (!IsServer || !IsSpawned || IsDisabled || !isInside.Value || onShip.Value || !nutcrackerAttacksDrone.Value ||
             nutcracker == null || !nutcracker.IsSpawned || nutcracker.isEnemyDead) return;
 
-        ApplyDamageFromServer(5, "Nutcracker shotgun");
+        ApplyDamageFromServer(DroneDamage.NutcrackerShot, "Nutcracker shotgun");
     }
 
     /// <summary>
@@ -302,7 +303,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
         if (lastCircuitBeeHitTimes.TryGetValue(bees.NetworkObjectId, out var lastHitTime) && now - lastHitTime < 0.4f) return;
 
         lastCircuitBeeHitTimes[bees.NetworkObjectId] = now;
-        ApplyDamageFromServer(1, "Circuit Bees");
+        ApplyDamageFromServer(DroneDamage.CircuitBees, "Circuit Bees");
     }
 
     /// <summary>
@@ -331,7 +332,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
             Vector3.Distance(dog.transform.position, transform.position) > 4f ||
             !mouthDogsHitDuringLunge.Add(dog.NetworkObjectId)) return;
 
-        ApplyDamageFromServer(4, "Mouth Dog");
+        ApplyDamageFromServer(DroneDamage.MouthDog, "Mouth Dog");
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ namespace LCDrone.Drone
             if (lastThumperHitTimes.TryGetValue(thumper.NetworkObjectId, out float lastHit) && now - lastHit < 0.65f)
                 return;
             lastThumperHitTimes[thumper.NetworkObjectId] = now;
-            ApplyDamageFromServer(2, "Thumper");
+            ApplyDamageFromServer(DroneDamage.Thumper, "Thumper");
         }
 
         /// <summary>Called locally by a shotgun pellet that may have hit this drone.</summary>
@@ -114,7 +114,7 @@ namespace LCDrone.Drone
         {
             // Server only. An explosion deals 10, against 2 for a melee or thumper hit.
             if (IsServer && IsSpawned && !IsDisabled)
-                ApplyDamageFromServer(10, "explosion");
+                ApplyDamageFromServer(DroneDamage.Explosion, "explosion");
         }
 
         [ServerRpc(RequireOwnership = false)]
@@ -125,7 +125,7 @@ namespace LCDrone.Drone
             // force, and must pass the per-sender rate check.
             if (!IsValidNearbyAttacker(senderId, 4f) || force <= 0 || IsDisabled || !CheckMeleeRate(senderId))
                 return;
-            ApplyDamageFromServer(2, "melee");
+            ApplyDamageFromServer(DroneDamage.Melee, "melee");
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace LCDrone.Drone
             // with the audible flag passed along.
             bool audible = destroyed || Time.time >= nextHitNoise;
             if (!destroyed && audible)
-                nextHitNoise = Time.time + 0.5f;
+                nextHitNoise = Time.time + DroneNoise.HitCooldown;
             SendAudioCue(destroyed ? DroneAudio.Cue.Destroyed : DroneAudio.Cue.Damage, audible, worldSound: true);
 
             Plugin.Logger.LogInfo($"[Drone {DroneId}] Took {damage} {source} damage ({health}/{hull.MaxHealth} health).");
@@ -327,7 +327,7 @@ namespace LCDrone.Drone
             // the reset trigger. If the drone has no reset trigger, the drone itself is used.
             Vector3 resetPoint = resetTrigger != null ? resetTrigger.transform.position : transform.position;
             Vector3 playerPoint = player.gameplayCamera != null ? player.gameplayCamera.transform.position : player.transform.position;
-            if (Vector3.Distance(playerPoint, resetPoint) > 4f)
+            if (Vector3.Distance(playerPoint, resetPoint) > ResetDistance)
             {
                 SendPrivateLine(senderId, DroneLogKind.Error, $"Move closer to reset Drone {DroneId}.");
                 return;
@@ -583,7 +583,7 @@ namespace LCDrone.Drone
             // reaches past desired by GroundClearance plus 1. For example, origin y 2 and desired
             // y 1 give a probe at y 2.5 with length 1.5 + GroundClearance + 1.
             Vector3 probe = new Vector3(desired.x, Mathf.Max(origin.y, desired.y) + 0.5f, desired.z);
-            float floorY = FindGroundY(probe, (probe.y - desired.y) + GroundClearance + 1f);
+            float floorY = FindGroundY(probe, (probe.y - desired.y) + GroundClearance + TowGroundSearch);
             if (desired.y < floorY)
                 desired.y = floorY;
 
@@ -591,7 +591,7 @@ namespace LCDrone.Drone
             SetInside(tower.IsInside);
             SetOnShip(tower.OnShip);
             // Only moves longer than 4 units (16 squared) are passed to SyncTeleport.
-            if ((desired - previous).sqrMagnitude > 16f)
+            if ((desired - previous).sqrMagnitude > TowTeleportDistance * TowTeleportDistance)
                 SyncTeleport();
         }
 
@@ -734,7 +734,7 @@ namespace LCDrone.Drone
             SyncHull();
             TeleportEffectsClientRpc(true, dropOnShip);
             if (dropOnShip)
-                shipDropAt = Time.time + 0.5f;
+                shipDropAt = Time.time + ShipDropDelay;
         }
 
         private void UpdateShipDrop()

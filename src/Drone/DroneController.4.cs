@@ -286,12 +286,12 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
             // Resting height within 0.15 m below the drone counts as grounded: at y 10, ground
             // resting at 9.9 keeps it still, while 9.5 or nothing found within reach starts a
             // fall.
-            if (FindGroundY(0.75f) >= transform.position.y - 0.15f) return;
+            if (FindGroundY(0.75f) >= transform.position.y - GroundTolerance) return;
             StartFall();
         }
 
         // Speed grows by FallAcceleration each second and is capped at 20.
-        fallSpeed = Mathf.Min(20f, fallSpeed + FallAcceleration * Time.deltaTime);
+        fallSpeed = Mathf.Min(MaxFallSpeed, fallSpeed + FallAcceleration * Time.deltaTime);
         float step = fallSpeed * Time.deltaTime;
         // The probe reaches past this frame's step so ground just below the next position is found
         // before passing it.
@@ -478,7 +478,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
             if (cue == DroneAudio.Cue.Confirm || cue == DroneAudio.Cue.Cancel || cue == DroneAudio.Cue.Error)
             {
                 if (pendingCommandCue == null)
-                    pendingCommandCueDue = Time.time + 0.15f;
+                    pendingCommandCueDue = Time.time + CommandCueMergeWindow;
                 else if (CommandCuePriority(cue) <= CommandCuePriority(pendingCommandCue.Value))
                     return;
 
@@ -565,7 +565,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
         if (IsDisabled || navigator == null || !navigator.HasActiveRoute || !navigator.IsMoving ||
             Time.time < nextHoverNoise)
             return;
-        nextHoverNoise = Time.time + 2f;
+        nextHoverNoise = Time.time + DroneNoise.HoverInterval;
         SendNoise(DroneNoise.Event.Hover);
     }
 

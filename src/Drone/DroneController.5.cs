@@ -159,7 +159,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
         // This allows one resync per sender per second. For example, a request at 10.0 s runs, one
         // at 10.6 s is ignored, and one at 11.1 s runs again.
         if (lastResyncTimes.TryGetValue(senderClientId, out float lastResyncTime) &&
-            now - lastResyncTime < 1f)
+            now - lastResyncTime < ResyncInterval)
         {
             return;
         }

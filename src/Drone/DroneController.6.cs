@@ -349,7 +349,7 @@ namespace LCDrone.Drone
                 return;
             }
 
-            dockPendingUntil = Time.time + 20f;
+            dockPendingUntil = Time.time + RestoreDockWait;
             if (DroneDock.Current != null)
             {
                 StowRestoredDrone();
@@ -603,7 +603,7 @@ namespace LCDrone.Drone
             }
 
             float distance = Vector3.Distance(enemy.transform.position, transform.position);
-            if (distance > 4f)
+            if (distance > ContactMaxDistance)
             {
                 return;
             }
@@ -657,7 +657,7 @@ namespace LCDrone.Drone
         /// </summary>
         int IVisibleThreat.GetThreatLevel(Vector3 seenByPosition)
         {
-            return 2;
+            return DroneThreat.ThreatLevel;
         }
 
         int IVisibleThreat.GetInterestLevel()

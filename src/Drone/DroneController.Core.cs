@@ -306,7 +306,7 @@ public partial class DroneController
 
         var interior = MapService.Map;
         // A missing interior map is published as 0, which clients treat as unknown and skip.
-        ulong interiorValue = (ulong)(interior?.FingerprintValue ?? 0);
+        ulong interiorValue = interior?.FingerprintValue ?? 0;
         ulong outsideValue = MapService.OutsideFingerprint;
         // Each value is written only when it differs, so an unchanged map sends no update.
         if (hostInteriorFingerprint.Value != interiorValue)
@@ -330,7 +330,7 @@ public partial class DroneController
 
         var interior = MapService.Map;
         CheckMapFingerprint(ref lastInteriorCheck, "interior", "interior", "room numbers",
-            hostInteriorFingerprint.Value, (ulong)(interior?.FingerprintValue ?? 0));
+            hostInteriorFingerprint.Value, interior?.FingerprintValue ?? 0);
         CheckMapFingerprint(ref lastOutsideCheck, "outside", "moon", "outside targets",
             hostOutsideFingerprint.Value, MapService.OutsideFingerprint);
         // Label visibility is refreshed after every check, whatever the outcome.

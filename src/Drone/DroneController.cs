@@ -324,9 +324,9 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	/// </summary>
 	internal bool IsResetTrigger(InteractTrigger trigger)
 	{
-		if ((Object)resetTrigger != (Object)null)
+		if (resetTrigger != null)
 		{
-			return (Object)trigger == (Object)resetTrigger;
+			return trigger == resetTrigger;
 		}
 		return false;
 	}
@@ -382,7 +382,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	/// <summary>
 	/// Null while unlocked, so a holder id of 0 (the host) is not confused with no holder.
 	/// </summary>
-	public ulong? LockHolderId => IsLocked ? lockHolder.Value : ((ulong?)null);
+	public ulong? LockHolderId => IsLocked ? lockHolder.Value : null;
 
 	public string LockHolderName => IsLocked ? lockHolderName.Value.ToString() : "";
 
@@ -391,7 +391,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		get
         {
 			// False when there is no NetworkManager, even if lockHolder still holds an id.
-			if (IsLocked && (Object)base.NetworkManager != (Object)null)
+			if (IsLocked && base.NetworkManager != null)
             {
 				return lockHolder.Value == base.NetworkManager.LocalClientId;
             }
@@ -409,18 +409,18 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	{
 		base.OnNetworkSpawn();
 		networkTransform = GetComponent<NetworkTransform>();
-		if ((Object)networkTransform == (Object)null)
+		if (networkTransform == null)
 		{
-			Plugin.Logger.LogError((object)"The drone prefab has no NetworkTransform, its position won't be synced.");
+			Plugin.Logger.LogError("The drone prefab has no NetworkTransform, its position won't be synced.");
 		}
 		else if (!(networkTransform is DroneNetworkTransform))
 		{
-			Plugin.Logger.LogWarning((object)"The drone prefab has a plain NetworkTransform instead of a DroneNetworkTransform; clients won't see the drone enter or leave the ship correctly.");
+			Plugin.Logger.LogWarning("The drone prefab has a plain NetworkTransform instead of a DroneNetworkTransform; clients won't see the drone enter or leave the ship correctly.");
 		}
 		// The agent is switched off on every peer. On the server it is handed to CreateNavigator
 		// further down, so it may be null there.
 		NavMeshAgent component = GetComponent<NavMeshAgent>();
-		if ((Object)component != (Object)null)
+		if (component != null)
 		{
 			component.enabled = false;
 		}
@@ -469,7 +469,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		UpdateResetTrigger();
 		modelAnimator = GetComponentInChildren<Animator>();
 		MeshRenderer[] componentsInChildren = GetComponentsInChildren<MeshRenderer>(includeInactive: true);
-		thrusterPulses = componentsInChildren.FirstOrDefault((MeshRenderer renderer) => ((Object)renderer).name == "ThrusterPulses")?.gameObject;
+		thrusterPulses = componentsInChildren.FirstOrDefault((MeshRenderer renderer) => renderer.name == "ThrusterPulses")?.gameObject;
 		DroneThrusterColors.RegisterPanels(componentsInChildren);
 		UpdateModelAnimation();
 		IgnorePlayerCollisions();
@@ -489,7 +489,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			{
             }, delegate(string message)
 			{
-				Plugin.Logger.LogError((object)message);
+				Plugin.Logger.LogError(message);
 			});
 			core.LineLogged += SendLogLine;
 			core.Lock.Changed += SyncLock;
@@ -527,7 +527,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		SubscribeToDock();
 		// Only clients pull these from the server, and the transform resync is requested only when
 		// a NetworkTransform exists.
-		if (!base.IsServer && (Object)networkTransform != (Object)null)
+		if (!base.IsServer && networkTransform != null)
 		{
 			RequestTransformResyncServerRpc();
 		}
@@ -548,7 +548,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	/// </summary>
 	public override void OnNetworkDespawn()
 	{
-		if ((Object)thrusterPulses != (Object)null)
+		if (thrusterPulses != null)
 		{
 			thrusterPulses.SetActive(value: false);
 			thrusterPulses = null;
@@ -762,8 +762,8 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			return;
 		}
 		DroneController droneController = FindTowedDrone();
-		cargoAnchors.TowedDrone = (((Object)droneController != (Object)null) ? droneController.transform : null);
-		if (base.IsServer && (Object)droneController != (Object)null)
+		cargoAnchors.TowedDrone = ((droneController != null) ? droneController.transform : null);
+		if (base.IsServer && droneController != null)
 		{
 			try
 			{
@@ -780,17 +780,17 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		{
 			// UpdateTow runs once per frame on either path: above for a server with a towed drone,
 			// here in every other case.
-			if (!base.IsServer || (Object)droneController == (Object)null)
+			if (!base.IsServer || droneController == null)
 			{
 				cargoAnchors.UpdateTow(Time.deltaTime);
 			}
 			// A hook point is passed only while the found drone is still marked as towed;
 			// otherwise it is null.
-			towCable?.Update(moduleVisualsShown?.ShownFor(ModuleCatalog.Tow), cargoAnchors, ((Object)droneController != (Object)null && droneController.IsTowed) ? droneController.TowHookPoint : null);
+			towCable?.Update(moduleVisualsShown?.ShownFor(ModuleCatalog.Tow), cargoAnchors, (droneController != null && droneController.IsTowed) ? droneController.TowHookPoint : null);
 		}
 		catch (Exception error2)
 		{
-			Plugin.Logger.LogError((object)$"[Drone {DroneId}] Tow cable update failed: {error2}");
+			Plugin.Logger.LogError($"[Drone {DroneId}] Tow cable update failed: {error2}");
 			// After a cable failure the cable is discarded, and later frames skip it through the
 			// null-conditional call.
 			towCable?.Dispose();
@@ -824,7 +824,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	{
 		if (!base.IsSpawned)
 		{
-			Plugin.Logger.LogWarning((object)"Tried to send a drone command to a drone that is not spawned.");
+			Plugin.Logger.LogWarning("Tried to send a drone command to a drone that is not spawned.");
 			return;
 		}
 		// A null line becomes empty, and the line is trimmed before both checks. Example: "
@@ -837,9 +837,9 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			DroneLog.AddLocal(DroneLogKind.Error, $"Drone {DroneId} is disabled.");
 			audio?.PlayTerminalError();
 		}
-		else if (line.Length > 128)
+		else if (line.Length > MaxCommandLength)
 		{
-			DroneLog.AddLocal(DroneLogKind.Error, $"Command too long (max {128} characters).");
+			DroneLog.AddLocal(DroneLogKind.Error, $"Command too long (max {MaxCommandLength} characters).");
 			audio?.PlayTerminalError();
 		}
 		else
@@ -914,7 +914,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		DropCargo("The drone was lost");
 		LeaveTowFromServer("it was lost");
 		core?.ReportLost(reason);
-		Plugin.Logger.LogWarning((object)$"[Drone {DroneId}] {reason}");
+		Plugin.Logger.LogWarning($"[Drone {DroneId}] {reason}");
 		DroneFleetSave.MarkLost(this);
 		base.NetworkObject.Despawn();
 		return true;
@@ -934,7 +934,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		}
 		catch (Exception error)
 		{
-			Plugin.Logger.LogError((object)$"[Drone {DroneId}] Dropping the cargo failed: {error}");
+			Plugin.Logger.LogError($"[Drone {DroneId}] Dropping the cargo failed: {error}");
 		}
 	}
 
@@ -946,7 +946,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			return false;
 		}
 		// A hit with no player uses client id 0.
-		ulong senderId = (ulong)((!((Object)playerWhoHit != (Object)null)) ? 0 : playerWhoHit.actualClientId);
+		ulong senderId = playerWhoHit != null ? playerWhoHit.actualClientId : 0;
 		if (base.IsServer)
 		{
 			// The server applies a fixed 2 damage, whatever the force, but only for an attacker
@@ -954,7 +954,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			// deal 2.
 			if (IsValidNearbyAttacker(senderId, 4f) && CheckMeleeRate(senderId))
 			{
-				ApplyDamageFromServer(2, "melee");
+				ApplyDamageFromServer(DroneDamage.Melee, "melee");
 			}
 		}
 		else
@@ -969,7 +969,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	{
 		// Only the peer that owns the dog reports, and only while the dog is alive, in behaviour
 		// state index 3, and dog attacks are switched on.
-		if (!base.IsSpawned || IsDisabled || !mouthDogAttacksDrone.Value || (Object)dog == (Object)null || !dog.IsOwner || dog.isEnemyDead || dog.currentBehaviourStateIndex != 3)
+		if (!base.IsSpawned || IsDisabled || !mouthDogAttacksDrone.Value || dog == null || !dog.IsOwner || dog.isEnemyDead || dog.currentBehaviourStateIndex != 3)
 		{
 			return;
 		}
@@ -987,7 +987,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	{
 		// Only the flea's owner reports, and only while the drone is inside, off the ship, and the
 		// flea is alive, in behaviour state index 2 and clinging to the ceiling.
-		if (base.IsSpawned && !IsDisabled && isInside.Value && !onShip.Value && snareFleaAttacksDrone.Value && (Object)flea != (Object)null && flea.IsOwner && !flea.isEnemyDead && flea.currentBehaviourStateIndex == 2 && flea.clingingToCeiling)
+		if (base.IsSpawned && !IsDisabled && isInside.Value && !onShip.Value && snareFleaAttacksDrone.Value && flea != null && flea.IsOwner && !flea.isEnemyDead && flea.currentBehaviourStateIndex == 2 && flea.clingingToCeiling)
         {
 			if (base.IsServer)
 			{

@@ -76,7 +76,7 @@ internal static class MapLabels {
         // that means.
         GetHostFingerprints(out ulong interior, out ulong hostOutside);
         // With no map, our interior fingerprint is taken as 0.
-        bool rooms = MapLabelText.MatchesHost(interior, (ulong)(MapService.Map?.FingerprintValue ?? 0));
+        bool rooms = MapLabelText.MatchesHost(interior, MapService.Map?.FingerprintValue ?? 0);
         bool outside = MapLabelText.MatchesHost(hostOutside, MapService.OutsideFingerprint);
         SetRoomLabelsShown(rooms);
         SetShown(outsideLabels, ref outsideLabelsShown, outside, "outside");

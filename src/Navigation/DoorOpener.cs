@@ -347,7 +347,7 @@ namespace LCDrone.Navigation {
                 }
             }
             doorsMap = map;
-            nextRefresh = now + 5f;
+            nextRefresh = now + EmptyRetryInterval;
 
             // Reuse the info for doors we already know, keeping their state.
             Dictionary<DoorLock, DoorInfo> known = new Dictionary<DoorLock, DoorInfo>();

@@ -32,7 +32,7 @@ internal sealed class ElevatorClientClamp
         var carPosition = car.elevatorInsidePoint.position;
         // Movement over 0.005 units in a frame (0.005² = 0.000025) restarts the move timer. The
         // first frame after the car was lost always counts as movement.
-        if (!hasLastCarPosition || (carPosition - lastCarPosition).sqrMagnitude > 0.000025f)
+        if (!hasLastCarPosition || (carPosition - lastCarPosition).sqrMagnitude > ElevatorCarMath.ClientMoveThreshold * ElevatorCarMath.ClientMoveThreshold)
             lastCarMoveTime = Time.time;
         lastCarPosition = carPosition;
         hasLastCarPosition = true;

@@ -76,7 +76,7 @@ internal sealed class ElevatorRider
 
         // A step over 0.005 units (0.005² = 0.000025) clears the stillness timer. The timer
         // restarts on the first frame after that with no such step.
-        if ((car.elevatorInsidePoint.position - lastCarPosition).sqrMagnitude > 0.000025f)
+        if ((car.elevatorInsidePoint.position - lastCarPosition).sqrMagnitude > StillDistance * StillDistance)
             carStillSince = -1f;
         else if (carStillSince < 0f)
             carStillSince = Time.time;

@@ -11,6 +11,7 @@ namespace LCDrone.TerminalScreen;
 
 using System.Collections.Generic;
 using LCDrone.Configuration;
+using LCDrone.Core.TerminalScreen;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -75,7 +76,7 @@ internal sealed class CommandStationView : System.IDisposable
     /// Reference lines for FitFontToWidth; the log is shrunk until the widest of the three fits on
     /// one line.
     /// </summary>
-    static readonly string[] WidestHelpLines = ["select <n|d<n>> locks; d<n> <command> targets n.", "stop - Cancel task; status; y/n - Answer drone.", new('0', 48)];
+    static readonly string[] WidestHelpLines = ["select <n|d<n>> locks; d<n> <command> targets n.", "stop - Cancel task; status; y/n - Answer drone.", new('0', DroneScreenText.MaxHelpLineLength)];
 
     internal CommandStationView(Transform anchor, System.Action close, bool gamepad, StationMonitor monitor)
     {

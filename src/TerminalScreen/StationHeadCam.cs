@@ -380,7 +380,7 @@ namespace LCDrone.TerminalScreen
                 distance + WallMargin, round.collidersAndRoomMaskAndDefault,
                 QueryTriggerInteraction.Ignore);
             float nearest = float.MaxValue;
-            var ownDrone = ((Component)target).GetComponentInParent<DroneController>();
+            var ownDrone = target.GetComponentInParent<DroneController>();
             for (int i = 0; i < hitCount; i++)
             {
                 RaycastHit hit = wallHits[i];
@@ -390,7 +390,7 @@ namespace LCDrone.TerminalScreen
                     continue;
                 }
                 if (ownDrone != null
-                    && ((Component)hit.collider).GetComponentInParent<DroneController>() == ownDrone)
+                    && hit.collider.GetComponentInParent<DroneController>() == ownDrone)
                 {
                     continue;
                 }

@@ -88,7 +88,7 @@ public abstract class CompositeBehavior : DroneBehavior
                     return;
                 // Idle or Cancelled children fail the composite.
                 default:
-                    Fail(string.Format("step '{0}' ended unexpectedly ({1})", CurrentStep.Name, (object)CurrentStep.Status));
+                    Fail(string.Format("step '{0}' ended unexpectedly ({1})", CurrentStep.Name, CurrentStep.Status));
                     return;
                 case BehaviorStatus.Succeeded:
                     // ContinueAfterFailedStep or NextStep may already have settled the composite.

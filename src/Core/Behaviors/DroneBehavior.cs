@@ -144,7 +144,7 @@ public abstract class DroneBehavior
     {
         // Logged even when the task had already settled. Status is only changed while Running, and
         // then ExitReason is Faulted though Status is Failed.
-        Context.LogError(string.Format("Drone behavior '{0}' threw an exception: {1}", Name, (object)e));
+        Context.LogError(string.Format("Drone behavior '{0}' threw an exception: {1}", Name, e));
         if (Status != BehaviorStatus.Running)
         {
             return;
@@ -169,12 +169,12 @@ public abstract class DroneBehavior
         }
         catch (Exception e)
         {
-            Context.LogError(string.Format("Drone behavior '{0}' threw an exception during cleanup ({1}): {2}", Name, (object)Status, (object)e));
+            Context.LogError(string.Format("Drone behavior '{0}' threw an exception during cleanup ({1}): {2}", Name, Status, e));
         }
     }
 
     public override string ToString()
     {
-        return string.Format("{0} ({1})", Name, (object)Status);
+        return string.Format("{0} ({1})", Name, Status);
     }
 }

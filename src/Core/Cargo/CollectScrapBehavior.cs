@@ -100,7 +100,7 @@ public sealed class CollectScrapBehavior : CompositeBehavior, IAsksQuestion
             Fail(scopeError ?? "Don't know where to collect.");
             return;
         }
-        Context.Log(string.Format("'{0}': collecting {1}", Name, (object)scope));
+        Context.Log(string.Format("'{0}': collecting {1}", Name, scope));
     }
 
     protected override void OnTick(float deltaTime)
@@ -158,7 +158,7 @@ public sealed class CollectScrapBehavior : CompositeBehavior, IAsksQuestion
                     if (!approved.Value)
                     {
                         skipped.Add(current.Id);
-                        Context.Log(string.Format("'{0}': declined equipment {1}", Name, (object)current));
+                        Context.Log(string.Format("'{0}': declined equipment {1}", Name, current));
                         report("Skipped " + current.Name + ": you chose not to pick it up.");
                         hasCurrent = false;
                         // Rescan at once; a decline starts no step.
@@ -210,7 +210,7 @@ public sealed class CollectScrapBehavior : CompositeBehavior, IAsksQuestion
                 current = pick.Best;
                 hasCurrent = true;
                 currentPickupStarted = true;
-                Context.Log(string.Format("'{0}': next scrap {1}", Name, (object)current));
+                Context.Log(string.Format("'{0}': next scrap {1}", Name, current));
                 return CreatePickup(current);
             }
 
@@ -225,12 +225,12 @@ public sealed class CollectScrapBehavior : CompositeBehavior, IAsksQuestion
                 hasCurrent = true;
                 // Not counted as started until the player says yes.
                 currentPickupStarted = false;
-                Context.Log(string.Format("'{0}': asking about equipment {1}", Name, (object)current));
+                Context.Log(string.Format("'{0}': asking about equipment {1}", Name, current));
                 equipmentPrompt = new EquipmentPromptBehavior(current.Name, report);
                 return equipmentPrompt;
             }
 
-            Context.Log(string.Format("'{0}': done, collected {1}, skipped {2}, {3} too heavy", Name, (object)Collected, (object)skipped.Count, (object)tooHeavy));
+            Context.Log(string.Format("'{0}': done, collected {1}, skipped {2}, {3} too heavy", Name, Collected, skipped.Count, tooHeavy));
 
             // Unreachable items sit in skipped, so they already clear this. Two-handed items do
             // not, and are reported on their own below.
@@ -305,7 +305,7 @@ public sealed class CollectScrapBehavior : CompositeBehavior, IAsksQuestion
             UnreachableCount++;
         }
 
-        Context.Log(string.Format("'{0}': skipped {1}: {2}", Name, (object)current, (object)step.FailReason));
+        Context.Log(string.Format("'{0}': skipped {1}: {2}", Name, current, step.FailReason));
 
         if (stuck)
         {

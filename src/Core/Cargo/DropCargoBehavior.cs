@@ -41,7 +41,7 @@ public sealed class DropCargoBehavior : DroneBehavior
 
         // Result keeps whatever the drop helper reports; this class reads nothing back from it.
         Result = All ? CargoDrops.DropAll(cargo) : CargoDrops.DropLast(cargo);
-        Context.Log(string.Format("'{0}': {1}", Name, (object)Result));
+        Context.Log(string.Format("'{0}': {1}", Name, Result));
         report(Delivering ? CargoText.FormatDelivered(Result) : CargoText.FormatDropped(Result));
         Succeed();
     }

@@ -34,8 +34,8 @@ public static class TowCommands
     {
         // {0:0} prints whole meters, e.g. "within 50 m".
         if (!inside)
-            return string.Format("within {0:0} m", 50f);
-        return string.Format("in this room or within {0:0} m", 15f);
+            return string.Format("within {0:0} m", ITowDroneCargo.TowDroneRange);
+        return string.Format("in this room or within {0:0} m", ITowDroneCargo.TowDroneRangeInside);
     }
 
     public static string DroneRefused(DroneTowRefusal refusal, int droneId)
