@@ -32,7 +32,7 @@ internal static class PickupDoors
         // Only bool triggers that are closed when registered and that have an animator are kept.
         if (!trigger.isBool || trigger.boolValue || animator == null) return;
 
-        bool big = trigger.TryGetComponent<TerminalAccessibleObject>(out var big2) && big2.isBigDoor;
+        bool big = trigger.TryGetComponent<TerminalAccessibleObject>(out var accessible) && accessible.isBigDoor;
         // DoorLock, or the locked door mesh.
         bool locked = trigger.GetComponent<DoorLock>() != null
                       || (trigger.animationString == "Open"

@@ -98,12 +98,12 @@ namespace LCDrone.Drone
                 // this drone's body.
                 if (collider.GetComponentInParent<NetworkObject>() != NetworkObject)
                     continue;
-                Vector3 point2 = collider.ClosestPoint(point);
-                float sqrDistance = (point2 - point).sqrMagnitude;
+                Vector3 colliderPoint = collider.ClosestPoint(point);
+                float sqrDistance = (colliderPoint - point).sqrMagnitude;
                 if (sqrDistance < closestSqrDistance)
                 {
                     closestSqrDistance = sqrDistance;
-                    closestPoint = point2;
+                    closestPoint = colliderPoint;
                 }
             }
             return closestPoint;

@@ -643,26 +643,26 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		{
 			CheckTowLink();
 		}
-		catch (Exception error2)
+		catch (Exception error)
 		{
-			LogServerError("Tow", error2);
+			LogServerError("Tow", error);
 		}
 		try
 		{
 			UpdateTeleport();
 			UpdateShipDrop();
 		}
-		catch (Exception error3)
+		catch (Exception error)
 		{
-			LogServerError("Teleport", error3);
+			LogServerError("Teleport", error);
 		}
 		try
 		{
 			UpdateRepair();
 		}
-		catch (Exception error4)
+		catch (Exception error)
 		{
-			LogServerError("Repair", error4);
+			LogServerError("Repair", error);
 		}
 		UpdateHoverNoise();
 		FlushPendingCommandCue();
@@ -672,18 +672,18 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			{
 				cargo.ServerUpdate();
 			}
-			catch (Exception error5)
+			catch (Exception error)
 			{
-				LogServerError("Cargo", error5);
+				LogServerError("Cargo", error);
 			}
 		}
 		try
 		{
 			UpdateTurret();
 		}
-		catch (Exception error6)
+		catch (Exception error)
 		{
-			LogServerError("Turret", error6);
+			LogServerError("Turret", error);
 		}
 		CheckLockHolder();
 		// The core ticks after the subsystems, and the behaviour name and status light are synced
@@ -788,9 +788,9 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			// otherwise it is null.
 			towCable?.Update(moduleVisualsShown?.ShownFor(ModuleCatalog.Tow), cargoAnchors, (droneController != null && droneController.IsTowed) ? droneController.TowHookPoint : null);
 		}
-		catch (Exception error2)
+		catch (Exception error)
 		{
-			Plugin.Logger.LogError($"[Drone {DroneId}] Tow cable update failed: {error2}");
+			Plugin.Logger.LogError($"[Drone {DroneId}] Tow cable update failed: {error}");
 			// After a cable failure the cable is discarded, and later frames skip it through the
 			// null-conditional call.
 			towCable?.Dispose();

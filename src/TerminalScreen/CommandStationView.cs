@@ -204,13 +204,13 @@ internal sealed class CommandStationView : System.IDisposable
             // picture keeps the texture's own shape.
             if (monitor != null)
             {
-                RectTransform area2 = Rect(panel, "Map", new(ConsoleWidthWithMap, 0f), Vector2.one);
+                RectTransform mapRect = Rect(panel, "Map", new(ConsoleWidthWithMap, 0f), Vector2.one);
                 // The map sits right of the 35% console share, inset 18 pixels at the bottom and
                 // top and 22 on the right.
-                area2.offsetMin = new(0f, LogFontSize);
-                area2.offsetMax = new(-22f, -18f);
-                mapArea = area2.gameObject;
-                RectTransform picturePanel = Rect(area2, "Picture Frame", Vector2.zero, Vector2.one);
+                mapRect.offsetMin = new(0f, LogFontSize);
+                mapRect.offsetMax = new(-22f, -18f);
+                mapArea = mapRect.gameObject;
+                RectTransform picturePanel = Rect(mapRect, "Picture Frame", Vector2.zero, Vector2.one);
                 // Room for the name strip below the picture.
                 picturePanel.offsetMin = new(0f, 30f);
                 AspectRatioFitter fit = picturePanel.gameObject.AddComponent<AspectRatioFitter>();
@@ -229,7 +229,7 @@ internal sealed class CommandStationView : System.IDisposable
                 // The inset is null when the monitor has no head-camera texture; UpdateMap checks
                 // for that.
                 cameraInset = CreateCameraInset(picture, monitor.HeadCamTexture);
-                RectTransform name = Rect(area2, "Target", Vector2.zero, Vector2.right);
+                RectTransform name = Rect(mapRect, "Target", Vector2.zero, Vector2.right);
                 name.offsetMax = new(0f, 26f);
                 mapName = Text(name, font, 16f, TextAlignmentOptions.Center);
             }
