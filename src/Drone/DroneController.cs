@@ -391,9 +391,9 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		get
         {
 			// False when there is no NetworkManager, even if lockHolder still holds an id.
-			if (IsLocked && base.NetworkManager != null)
+			if (IsLocked && NetworkManager != null)
             {
-				return lockHolder.Value == base.NetworkManager.LocalClientId;
+				return lockHolder.Value == NetworkManager.LocalClientId;
             }
 			return false;
 		}
@@ -424,7 +424,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		{
 			component.enabled = false;
 		}
-		if (base.IsServer)
+		if (IsServer)
 		{
 			// An empty id means a fresh drone, not a restored one. It gets a new 32-hex-digit
 			// GUID.
@@ -460,9 +460,9 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		disabled.OnValueChanged += OnDisabledChanged;
 		installedModules.OnValueChanged += OnInstalledModulesChanged;
 		lampOn.OnValueChanged += OnLampChanged;
-		moduleVisualsShown = new DroneModuleVisuals(base.transform, moduleSlots, moduleVisuals);
-		lamp = new DroneLamp(base.transform);
-		statusLed = new DroneStatusLed(base.transform);
+		moduleVisualsShown = new DroneModuleVisuals(transform, moduleSlots, moduleVisuals);
+		lamp = new DroneLamp(transform);
+		statusLed = new DroneStatusLed(transform);
 		statusLed.Show(StatusLightState, Time.time);
 		turret = new DroneTurret(this);
 		ShowLamp();
@@ -473,17 +473,17 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		DroneThrusterColors.RegisterPanels(componentsInChildren);
 		UpdateModelAnimation();
 		IgnorePlayerCollisions();
-		audio = new DroneAudio(base.transform, commandConfirmSound, commandCancelSound, commandErrorSound, healthLossSound, destroyedSound, hoverSound, hitSound);
+		audio = new DroneAudio(transform, commandConfirmSound, commandCancelSound, commandErrorSound, healthLossSound, destroyedSound, hoverSound, hitSound);
 		activeBehaviorName.OnValueChanged += OnSyncedNameChanged;
 		lockHolder.OnValueChanged += OnLockHolderChanged;
 		lockHolderName.OnValueChanged += OnSyncedNameChanged;
 		ApplyMapMarkerAppearance();
 		AddToRadar();
-		cargoAnchors = new CargoAnchors(base.transform, droneId.Value, moduleVisualsShown.SlotTransform(5));
+		cargoAnchors = new CargoAnchors(transform, droneId.Value, moduleVisualsShown.SlotTransform(5));
 		towCable = new DroneTowCable(towCableMaterial);
 		// Only the server owns a DroneCore. Its first callback does nothing, and errors go to the
 		// plugin log.
-		if (base.IsServer)
+		if (IsServer)
 		{
 			core = new DroneCore(droneId.Value, delegate
 			{
@@ -514,7 +514,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 			core.BonusScrap = new BonusScrapSpawner(this);
 			core.ScanPulse = SendScanPulse;
 			SyncModulesFromServer();
-			disconnectSource = base.NetworkManager;
+			disconnectSource = NetworkManager;
 			disconnectSource.OnClientDisconnectCallback += OnClientDisconnected;
 		}
 		hostInteriorFingerprint.OnValueChanged += OnHostFingerprintChanged;
@@ -527,11 +527,11 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		SubscribeToDock();
 		// Only clients pull these from the server, and the transform resync is requested only when
 		// a NetworkTransform exists.
-		if (!base.IsServer && networkTransform != null)
+		if (!IsServer && networkTransform != null)
 		{
 			RequestTransformResyncServerRpc();
 		}
-		if (!base.IsServer)
+		if (!IsServer)
 		{
 			RequestLogHistoryServerRpc();
 			RequestBonusScrapServerRpc();
@@ -612,7 +612,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		}
 		UpdateTurretAim();
 		UpdateStatusLed();
-		if (core == null || !base.IsServer)
+		if (core == null || !IsServer)
 		{
 			return;
 		}
@@ -631,7 +631,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		}
 		// Checked again after the navigator step, so the remaining server work skips a drone that
 		// is no longer spawned or has lost its core.
-		if (!base.IsSpawned || core == null)
+		if (!IsSpawned || core == null)
 		{
 			return;
 		}
@@ -724,15 +724,15 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	private void LateUpdate()
 	{
 		// Clients clamp the drone's transform for elevators only once it is spawned.
-		if (!base.IsServer)
+		if (!IsServer)
 		{
-			if (base.IsSpawned)
+			if (IsSpawned)
 			{
 				if (clientElevatorClamp == null)
 				{
 					clientElevatorClamp = new ElevatorClientClamp(DroneId);
 				}
-				clientElevatorClamp.Apply(base.transform);
+				clientElevatorClamp.Apply(transform);
 			}
 			UpdateTowLooks();
 		}
@@ -763,7 +763,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		}
 		DroneController droneController = FindTowedDrone();
 		cargoAnchors.TowedDrone = ((droneController != null) ? droneController.transform : null);
-		if (base.IsServer && droneController != null)
+		if (IsServer && droneController != null)
 		{
 			try
 			{
@@ -780,7 +780,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		{
 			// UpdateTow runs once per frame on either path: above for a server with a towed drone,
 			// here in every other case.
-			if (!base.IsServer || droneController == null)
+			if (!IsServer || droneController == null)
 			{
 				cargoAnchors.UpdateTow(Time.deltaTime);
 			}
@@ -822,7 +822,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 
 	internal void SubmitCommand(string line, bool fromCommandStation)
 	{
-		if (!base.IsSpawned)
+		if (!IsSpawned)
 		{
 			Plugin.Logger.LogWarning("Tried to send a drone command to a drone that is not spawned.");
 			return;
@@ -858,7 +858,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	/// </summary>
 	internal void RequestSelect(bool focusShipMonitor)
 	{
-		if (base.IsSpawned)
+		if (IsSpawned)
         {
 			SelectServerRpc(focusShipMonitor);
 		}
@@ -866,7 +866,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 
 	public void RequestRelease()
 	{
-		if (base.IsSpawned)
+		if (IsSpawned)
         {
 			ReleaseServerRpc();
 		}
@@ -875,7 +875,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	public void RequestResetOnLocalClient()
 	{
 		// Only sent while the drone is disabled and spawned.
-		if (base.IsSpawned && IsDisabled)
+		if (IsSpawned && IsDisabled)
         {
 			RequestResetServerRpc();
 		}
@@ -888,7 +888,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	/// </summary>
 	internal bool DespawnFromServer()
 	{
-		if (!base.IsServer || !base.IsSpawned)
+		if (!IsServer || !IsSpawned)
 		{
 			return false;
 		}
@@ -896,7 +896,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		DropCargo("Despawning");
 		LeaveTowFromServer("it went away");
 		DroneFleetSave.RemoveOwned(this);
-		base.NetworkObject.Despawn();
+		NetworkObject.Despawn();
 		return true;
 	}
 
@@ -906,7 +906,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	/// </summary>
 	internal bool DespawnLostFromServer(string reason)
 	{
-		if (!base.IsServer || !base.IsSpawned)
+		if (!IsServer || !IsSpawned)
 		{
 			return false;
 		}
@@ -916,7 +916,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 		core?.ReportLost(reason);
 		Plugin.Logger.LogWarning($"[Drone {DroneId}] {reason}");
 		DroneFleetSave.MarkLost(this);
-		base.NetworkObject.Despawn();
+		NetworkObject.Despawn();
 		return true;
 	}
 
@@ -924,7 +924,7 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	{
 		// Does nothing on clients, after despawn, or before cargo exists. A failing DropAll is
 		// logged instead of thrown.
-		if (!base.IsServer || !base.IsSpawned || cargo == null)
+		if (!IsServer || !IsSpawned || cargo == null)
 		{
 			return;
 		}
@@ -941,13 +941,13 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	bool IHittable.Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit, bool playHitSFX, int hitID)
 	{
 		// A zero or negative force, or a disabled drone, is ignored and returns false.
-		if (!base.IsSpawned || IsDisabled || force <= 0)
+		if (!IsSpawned || IsDisabled || force <= 0)
 		{
 			return false;
 		}
 		// A hit with no player uses client id 0.
 		ulong senderId = playerWhoHit != null ? playerWhoHit.actualClientId : 0;
-		if (base.IsServer)
+		if (IsServer)
 		{
 			// The server applies a fixed 2 damage, whatever the force, but only for an attacker
 			// within 4 units who passes the melee rate check. Example: force 1 and force 5 both
@@ -969,11 +969,11 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	{
 		// Only the peer that owns the dog reports, and only while the dog is alive, in behaviour
 		// state index 3, and dog attacks are switched on.
-		if (!base.IsSpawned || IsDisabled || !mouthDogAttacksDrone.Value || dog == null || !dog.IsOwner || dog.isEnemyDead || dog.currentBehaviourStateIndex != 3)
+		if (!IsSpawned || IsDisabled || !mouthDogAttacksDrone.Value || dog == null || !dog.IsOwner || dog.isEnemyDead || dog.currentBehaviourStateIndex != 3)
 		{
 			return;
 		}
-		if (base.IsServer)
+		if (IsServer)
         {
             ApplyMouthDogCollisionFromServer(dog, 0uL);
 		}
@@ -987,9 +987,9 @@ public partial class DroneController : NetworkBehaviour, IHittable, IVisibleThre
 	{
 		// Only the flea's owner reports, and only while the drone is inside, off the ship, and the
 		// flea is alive, in behaviour state index 2 and clinging to the ceiling.
-		if (base.IsSpawned && !IsDisabled && isInside.Value && !onShip.Value && snareFleaAttacksDrone.Value && flea != null && flea.IsOwner && !flea.isEnemyDead && flea.currentBehaviourStateIndex == 2 && flea.clingingToCeiling)
+		if (IsSpawned && !IsDisabled && isInside.Value && !onShip.Value && snareFleaAttacksDrone.Value && flea != null && flea.IsOwner && !flea.isEnemyDead && flea.currentBehaviourStateIndex == 2 && flea.clingingToCeiling)
         {
-			if (base.IsServer)
+			if (IsServer)
 			{
 				ApplySnareFleaCollisionFromServer(flea, 0uL);
                 return;
