@@ -72,8 +72,6 @@ namespace LCDrone.Drone
             {
                 hook = towedHook;
                 SetTarget(null);
-                // Turned back on because SetTarget(null) just hid the line.
-                if (hook != null && line != null) line.enabled = true;
             }
             // A hook takes priority over the towed item.
             if (hook != null && anchors != null)

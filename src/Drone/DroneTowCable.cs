@@ -71,8 +71,6 @@ internal sealed class DroneTowCable : IDisposable
             hook = towedHook;
 
             SetTarget(null);
-
-            if (hook != null) line.enabled = true;
         }
 
         // The hook wins over a towed item. With a hook but no anchors, the code falls through and
