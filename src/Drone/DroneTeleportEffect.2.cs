@@ -14,6 +14,7 @@ namespace LCDrone.Drone
         /// it is null again after Dispose.
         /// </summary>
         private ParticleSystem? particles;
+        private ParticleSystem[] systems = Array.Empty<ParticleSystem>();
         private bool[] loops = Array.Empty<bool>();
 
         internal DroneTeleportEffect(Transform drone)
@@ -47,8 +48,7 @@ namespace LCDrone.Drone
 
         private void SetLooping(bool arrival)
         {
-            ParticleSystem[] systems = particles!.GetComponentsInChildren<ParticleSystem>(true);
-            for (int i = 0; i < systems.Length && i < loops.Length; i++)
+            for (int i = 0; i < systems.Length; i++)
             {
                 ParticleSystem.MainModule main = systems[i].main;
                 main.loop = !arrival && loops[i];
@@ -104,7 +104,7 @@ namespace LCDrone.Drone
                 UnityEngine.Object.Destroy(effect);
                 return null;
             }
-            ParticleSystem[] systems = effect.GetComponentsInChildren<ParticleSystem>(true);
+            systems = effect.GetComponentsInChildren<ParticleSystem>(true);
             loops = new bool[systems.Length];
             for (int i = 0; i < systems.Length; i++)
                 loops[i] = systems[i].main.loop;

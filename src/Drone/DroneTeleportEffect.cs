@@ -21,6 +21,7 @@ internal sealed class DroneTeleportEffect : System.IDisposable
 {
     private readonly Transform drone;
     private ParticleSystem particles;
+    private ParticleSystem[] systems;
     private bool[] loops;
 
     internal DroneTeleportEffect(Transform drone) => this.drone = drone;
@@ -52,10 +53,9 @@ internal sealed class DroneTeleportEffect : System.IDisposable
 
     private void SetLooping(bool arrival)
     {
-        var systems = this.particles.GetComponentsInChildren<ParticleSystem>(true);
-        for (var i = 0; i < systems.Length && i < this.loops.Length; i++)
+        for (var i = 0; i < this.systems.Length; i++)
         {
-            var main = systems[i].main;
+            var main = this.systems[i].main;
             main.loop = !arrival && this.loops[i];
         }
     }
@@ -101,10 +101,10 @@ internal sealed class DroneTeleportEffect : System.IDisposable
             return null;
         }
 
-        var systems = instance.GetComponentsInChildren<ParticleSystem>(true);
-        this.loops = new bool[systems.Length];
-        for (var i = 0; i < systems.Length; i++)
-            this.loops[i] = systems[i].main.loop;
+        this.systems = instance.GetComponentsInChildren<ParticleSystem>(true);
+        this.loops = new bool[this.systems.Length];
+        for (var i = 0; i < this.systems.Length; i++)
+            this.loops[i] = this.systems[i].main.loop;
 
         // The copy is stopped and cleared straight after cloning, so nothing appears until
         // PlayStart or PlayArrival.
